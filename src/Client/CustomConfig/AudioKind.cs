@@ -1,0 +1,11 @@
+namespace SmartSearch.Plugin.Client.CustomConfig
+{
+    /// <summary>
+    /// Audio source kinds.
+    /// </summary>
+    public enum AudioKind
+    {
+        AudioFile,
+        TextToSpeech
+    }
+}
