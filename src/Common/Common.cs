@@ -22,8 +22,6 @@ using Genetec.Sdk.Media;
 using Genetec.Sdk.Media.Reader;
 using Genetec.Sdk.Actions.CustomAction;
 using Genetec.Sdk.Queries;
-using SmartSearch.Plugin.OverlayControl;
-using Model;
 
 namespace SmartSearch.Plugin.Common
 {
@@ -275,7 +273,7 @@ namespace SmartSearch.Plugin.Common
 
             foreach (var item in collection)
             {
-                if (item.Action.Type != ActionType.CustomAction)
+                if (item.Action.Type != Genetec.Sdk.ActionType.CustomAction)
                     continue;
 
                 if (item.Action is CustomAction action && dicAction != null && dicAction.ContainsKey(action.CustomActionType))

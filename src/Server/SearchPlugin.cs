@@ -23,7 +23,6 @@ using SmartSearch.Plugin.Server.CustomAction;
 using SmartSearch.Plugin.Server.CustomReport;
 using SmartSearch.Plugin.Server.CustomRequst;
 using SmartSearch.Plugin.Server.Database;
-using SmartSearch.Plugin.Server.Request;
 
 namespace SmartSearch.Plugin.Server
 {

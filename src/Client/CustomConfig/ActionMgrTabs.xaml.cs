@@ -1,4 +1,3 @@
-using SmartSearch.Plugin.Client.Controls;
 using SmartSearch.Plugin.Common;
 using SmartSearch.Plugin.Common.Resources;
 using System;

@@ -2,7 +2,6 @@ using Microsoft.Win32;
 using SmartSearch.Plugin.Common;
 using SmartSearch.Plugin.Common.Audio;
 using SmartSearch.Plugin.Common.Controls;
-using SmartSearch.Plugin.Common.Model;
 using SmartSearch.Plugin.Common.Resources;
 using System;
 using System.Collections.Generic;

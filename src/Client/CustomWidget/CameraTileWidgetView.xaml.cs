@@ -218,21 +218,21 @@ namespace SmartSearch.Plugin.Client.CustomWidget
             {
                 m_imgOverlay.Source = GlobalImage.OverlayCheck;
                 // The tooltip shows an operation in progress when its flag bit is set in op. For
-                // example, Show with SetROI gives "Showing", and Hide with RemoveROI gives
+                // example, Show with the Show bit gives "Showing", and Hide with the Hide bit gives
                 // "Hiding".
-                m_btnOverlay.ToolTip = (op & RoiOperations.SetROI) > 0
+                m_btnOverlay.ToolTip = (op & RoiOperations.Show) > 0
                     ? UIStrings.TileWidget.Tooltip.Showing
                     : UIStrings.TileWidget.Tooltip.Hide;
             }
             else
             {
                 m_imgOverlay.Source = GlobalImage.Overlay;
-                m_btnOverlay.ToolTip = (op & RoiOperations.RemoveROI) > 0
+                m_btnOverlay.ToolTip = (op & RoiOperations.Hide) > 0
                     ? UIStrings.TileWidget.Tooltip.Hiding
                     : UIStrings.TileWidget.Tooltip.Show;
             }
 
-            m_btnRefresh.ToolTip = (op & RoiOperations.GetROI) > 0
+            m_btnRefresh.ToolTip = (op & RoiOperations.Refresh) > 0
                 ? UIStrings.TileWidget.Tooltip.Refreshing
                 : UIStrings.TileWidget.Tooltip.Refresh;
 

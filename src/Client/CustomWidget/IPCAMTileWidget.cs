@@ -4,7 +4,6 @@ using Genetec.Sdk.Workspace.Components;
 using Genetec.Sdk.Workspace.Components.TileWidget;
 using Genetec.Sdk.Workspace.Pages.Contents;
 using SmartSearch.Plugin.Common;
-using SmartSearch.Plugin.Common.BonjourService;
 using SmartSearch.Plugin.Common.Resources;
 using System;
 

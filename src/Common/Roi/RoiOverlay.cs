@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using CGI_TEST.WebAPI;
 using Genetec.Sdk;
 using Genetec.Sdk.Entities;
 using Genetec.Sdk.Media.Overlay;
@@ -45,7 +44,7 @@ namespace SmartSearch.Plugin.Common.Roi
                     roiName.StartsWith(ROI_PREFIX))
                 {
                     GlobalLogger.Info(_logger, $"set overlay: {roiName} status:{status}");
-                    if (status == RoiStatus.Status_None)
+                    if (status == RoiStatus.Hide)
                     {
                         // Remove the overlay
                         OverlayFactory.Remove(camera, roiName, false);
@@ -64,9 +63,9 @@ namespace SmartSearch.Plugin.Common.Roi
                             Layer layer = await CreateLayer(overlay, roiName);
                             if (layer != null)
                             {
-                                // This branch only runs for a status other than Status_None, so
+                                // This branch only runs for a status other than Hide, so
                                 // the layer is always shown by default here.
-                                layer.IsDisplayedByDefault = (status != RoiStatus.Status_None);
+                                layer.IsDisplayedByDefault = (status != RoiStatus.Hide);
                                 layer.Update();
                             }
                         }
@@ -214,7 +213,7 @@ namespace SmartSearch.Plugin.Common.Roi
                                     layer.Clear();
                                     // Points are already in canvasWidth x canvasHeight coordinates (Web UI); skip Layer.DrawingSurfaceWidth, which has a SDK bug.
                                     RoiDraw.Draw(layer, feat.Geometry, region, canvasWidth, canvasHeight, canvasWidthP, canvasHeightP);
-                                    layer.IsDisplayedByDefault = (status != RoiStatus.Status_None);
+                                    layer.IsDisplayedByDefault = (status != RoiStatus.Hide);
 
                                     await WaitLayerUpdate(layer, roiName);
                                 }

@@ -47,7 +47,7 @@ namespace SmartSearch.Plugin.Server.CustomAction
             try
             {
                 // Only custom actions are executed; any other action type is logged and dropped.
-                if (e.ActionType != ActionType.CustomAction || !(e.Action is Genetec.Sdk.Actions.CustomAction.CustomAction action))
+                if (e.ActionType != Genetec.Sdk.ActionType.CustomAction || !(e.Action is Genetec.Sdk.Actions.CustomAction.CustomAction action))
                 {
                     GlobalLogger.Info(_logger, $"OnActionReceived {e.ActionType}: {e.Action.ActionName} for EntityName: {srcEntity?.Name} EntityType:{srcEntity?.EntityType} with EventName:{srcEvent.EventName} EventType:{srcEvent.Type}");
                     return;

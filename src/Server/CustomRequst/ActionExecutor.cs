@@ -11,6 +11,7 @@ using Genetec.Sdk.Media;
 using SmartSearch.Plugin.Common;
 using SmartSearch.Plugin.Common.Audio;
 using SmartSearch.Plugin.Common.Request;
+using ActionType = SmartSearch.Plugin.Common.ActionType;
 
 namespace SmartSearch.Plugin.Server.CustomRequst
 {
@@ -199,7 +200,7 @@ namespace SmartSearch.Plugin.Server.CustomRequst
                 var ct = localCts.Token;
                 // Fire-and-forget: the caller does not await the transmission.
                 Task.Run(async () => await RunAudioPlaybackAsync(camId, localTransmitter, localWav, localState, ct))
-                    .ContinueWith((_) =>
+                    .ContinueWith((t) =>
                     {
                         // Removes the entry only if it is still this playback's context; otherwise
                         // a newer playback replaced it and must stay tracked.

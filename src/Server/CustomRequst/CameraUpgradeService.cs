@@ -90,7 +90,7 @@ namespace SmartSearch.Plugin.Server.CustomRequst
                 List<Guid> guids;
                 if (data != null)
                 {
-                    var checkCam = Request.JsonMessage<CheckCamVersion>.Deserialize(data);
+                    var checkCam = Common.Request.JsonMessage<CheckCamVersion>.Deserialize(data);
                     // Ids that fail to parse are dropped silently; "a, bad, c" with two valid
                     // GUIDs checks just those two. An empty or missing list means every camera.
                     if (!string.IsNullOrEmpty(checkCam.cams))
@@ -162,7 +162,7 @@ namespace SmartSearch.Plugin.Server.CustomRequst
         {
             lock (_lock)
             {
-                var upgrade = Request.JsonMessage<UpgradeCam>.Deserialize(data);
+                var upgrade = Common.Request.JsonMessage<UpgradeCam>.Deserialize(data);
                 if (string.IsNullOrEmpty(upgrade.cams))
                 {
                     GlobalLogger.Info(_logger, "Upgrade rejected: no ids provided");

@@ -82,7 +82,7 @@ namespace SmartSearch.Plugin.Server.CustomRequst
         public byte[] Set(byte[] data)
         {
             // A null message or list is treated as nothing to save and still returns Ok.
-            var setPreset = Request.JsonMessage<SetPresetData>.Deserialize(data);
+            var setPreset = Common.Request.JsonMessage<SetPresetData>.Deserialize(data);
             if (setPreset?.list == null)
                 return ExecResult.Ok();
 
@@ -107,7 +107,7 @@ namespace SmartSearch.Plugin.Server.CustomRequst
 
         public byte[] Delete(byte[] data)
         {
-            var delPreset = Request.JsonMessage<DelPresetData>.Deserialize(data);
+            var delPreset = Common.Request.JsonMessage<DelPresetData>.Deserialize(data);
             if (string.IsNullOrEmpty(delPreset?.ids))
                 return ExecResult.Ok();
 

@@ -603,7 +603,7 @@ namespace SmartSearch.Plugin.Server.Metadata
 
         private void ParseShapeInfo(XmlNode shape, XmlNamespaceManager namespaceManager, BoundBoxHelper boxHelper, ref ObjectData metadata)
         {
-            if (metadata.objType == ObjType.ObjType_Unknown)
+            if (metadata.objType == ObjType.ObjType_None)
             {
                 // The shape's ObjectType is used only when no earlier section set a type. An
                 // unknown value still writes the default through TryGetValue.
