@@ -1,0 +1,288 @@
+// Stand-in of the platform SDK, written from the project's calls: audio to a camera, overlays and recorded media.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Media;
+using Genetec.Sdk.Entities;
+
+namespace Genetec.Sdk.Media
+{
+  /// <summary>
+  /// Takes the PCM a caller queues for a camera and counts it; the engine lists every transmitter
+  /// it initialized.
+  /// </summary>
+  public class AudioTransmitter : IDisposable
+  {
+    private long _bytesQueued;
+
+    public Guid Camera { get; private set; }
+    public long BytesQueued => Interlocked.Read(ref _bytesQueued);
+    public bool IsTransmitting { get; private set; }
+    public bool IsDisposed { get; private set; }
+    public int IdealPayloadSize { get; set; } = 1000;
+
+    public event UnhandledExceptionEventHandler UnhandledException;
+
+    /// <summary>Throws NoAudioOnCameraException unless the id is a camera with audio out.</summary>
+    public void Initialize(IEngine engine, Guid camera)
+    {
+      if (!(engine.GetEntity(camera) is Camera cam) || !cam.HasAudioOut)
+        throw new NoAudioOnCameraException($"Camera {camera} has no audio output");
+      Camera = camera;
+      (engine as Engine)?.AddAudioTransmitter(this);
+    }
+
+    public Task StartTransmitting()
+    {
+      IsTransmitting = true;
+      return Task.CompletedTask;
+    }
+
+    public void QueueBuffer(byte[] buffer, int offset, int count)
+    {
+      Interlocked.Add(ref _bytesQueued, count);
+    }
+
+    public void StopTransmitting()
+    {
+      IsTransmitting = false;
+    }
+
+    /// <summary>Host side: raises UnhandledException, as a failing transmission would.</summary>
+    public void Fail(Exception exception)
+    {
+      UnhandledException?.Invoke(this, new UnhandledExceptionEventArgs(exception, false));
+    }
+
+    public void Dispose()
+    {
+      IsTransmitting = false;
+      IsDisposed = true;
+    }
+  }
+
+  public class NoAudioOnCameraException : Exception
+  {
+    public NoAudioOnCameraException(string message) : base(message) { }
+  }
+}
+
+namespace Genetec.Sdk.Media.Overlay
+{
+  /// <summary>
+  /// Keeps one overlay per camera and name; getting one adds a metadata stream of that name to
+  /// the camera, removing it takes the stream away.
+  /// </summary>
+  public static class OverlayFactory
+  {
+    private static readonly Dictionary<(Guid, string), Overlay> _overlays = new Dictionary<(Guid, string), Overlay>();
+
+    public static void Initialize(IEngine engine)
+    {
+    }
+
+    public static Overlay Get(Camera camera, string name)
+    {
+      lock (_overlays)
+      {
+        if (!_overlays.TryGetValue((camera.Guid, name), out var overlay))
+        {
+          overlay = new Overlay(camera.Guid, name);
+          _overlays[(camera.Guid, name)] = overlay;
+        }
+        lock (camera.MetadataStreams)
+        {
+          if (!camera.MetadataStreams.Any(s => s.Name == name))
+            camera.MetadataStreams.Add(new MetadataStream { Name = name });
+        }
+        return overlay;
+      }
+    }
+
+    public static void Remove(Camera camera, string name, bool b)
+    {
+      lock (_overlays) _overlays.Remove((camera.Guid, name));
+      lock (camera.MetadataStreams) camera.MetadataStreams.RemoveAll(s => s.Name == name);
+    }
+
+    internal static void Forget(Overlay overlay)
+    {
+      lock (_overlays)
+      {
+        if (_overlays.TryGetValue((overlay.Camera, overlay.Name), out var current) && current == overlay)
+          _overlays.Remove((overlay.Camera, overlay.Name));
+      }
+    }
+  }
+
+  public class Overlay : IDisposable
+  {
+    internal Overlay(Guid camera, string name)
+    {
+      Camera = camera;
+      Name = name;
+    }
+
+    public Guid Camera { get; }
+    public string Name { get; }
+    public double DrawingSurfaceWidth { get; private set; }
+    public double DrawingSurfaceHeight { get; private set; }
+    public bool IsReadyForUpdate { get; private set; } = true;
+    public List<Layer> Layers { get; } = new List<Layer>();
+
+    public void Initialize(double height, double width)
+    {
+      DrawingSurfaceHeight = height;
+      DrawingSurfaceWidth = width;
+    }
+
+    public Layer CreateLayer(Guid id, string name)
+    {
+      lock (Layers)
+      {
+        var layer = Layers.FirstOrDefault(l => l.Id == id);
+        if (layer == null)
+        {
+          layer = new Layer(id, name);
+          Layers.Add(layer);
+        }
+        return layer;
+      }
+    }
+
+    public void Dispose()
+    {
+      IsReadyForUpdate = false;
+      OverlayFactory.Forget(this);
+    }
+  }
+
+  /// <summary>Keeps what was drawn on it until Clear.</summary>
+  public class Layer
+  {
+    internal Layer(Guid id, string name)
+    {
+      Id = id;
+      Name = name;
+    }
+
+    public Guid Id { get; }
+    public string Name { get; }
+    public bool IsDisplayedByDefault { get; set; }
+    public bool IsRecorderInitialized => true;
+    public bool IsReady { get; private set; }
+    public int UpdateCount { get; private set; }
+    public List<(Point From, Point To)> Lines { get; } = new List<(Point, Point)>();
+    public List<Rect> Images { get; } = new List<Rect>();
+    public List<(string Text, double X, double Y)> Texts { get; } = new List<(string, double, double)>();
+
+    public void DrawLine(Pen pen, Point from, Point to)
+    {
+      Lines.Add((from, to));
+      IsReady = false;
+    }
+
+    public void DrawImage(ImageSource image, double x, double y, double width, double height)
+    {
+      Images.Add(new Rect(x, y, width, height));
+      IsReady = false;
+    }
+
+    public void DrawText(string text, string typeface, double size, string color, double x, double y)
+    {
+      Texts.Add((text, x, y));
+      IsReady = false;
+    }
+
+    public void Clear()
+    {
+      Lines.Clear();
+      Images.Clear();
+      Texts.Clear();
+      IsReady = false;
+    }
+
+    public void Update()
+    {
+      UpdateCount++;
+      IsReady = true;
+    }
+  }
+}
+
+namespace Genetec.Sdk.Media.Reader
+{
+  /// <summary>
+  /// Reads what a host recorded for a camera on the engine: the video querier gives a sequence
+  /// per recorded frame (thumbnail), the metadata querier a sequence per metadata frame and the
+  /// frames themselves.
+  /// </summary>
+  public class PlaybackSequenceQuerier
+  {
+    private readonly Engine _engine;
+    private readonly Guid _camera;
+    private readonly bool _metadata;
+
+    private PlaybackSequenceQuerier(IEngine engine, Guid camera, bool metadata)
+    {
+      _engine = (Engine)engine;
+      _camera = camera;
+      _metadata = metadata;
+    }
+
+    public static PlaybackSequenceQuerier CreateVideoQuerier(IEngine engine, Guid camera)
+    {
+      return new PlaybackSequenceQuerier(engine, camera, false);
+    }
+
+    public static PlaybackSequenceQuerier CreateMetadataQuerier(IEngine engine, Guid camera)
+    {
+      return new PlaybackSequenceQuerier(engine, camera, true);
+    }
+
+    public Task<IList<PlaybackSequence>> QuerySequencesAsync(DateTimeRange range, CancellationToken token)
+    {
+      var times = _metadata
+        ? _engine.GetMetadata(_camera).Select(f => f.Timestamp)
+        : _engine.GetThumbnails(_camera).Select(f => f.Timestamp);
+      IList<PlaybackSequence> sequences = times
+        .Where(t => t >= range.StartTime && t <= range.EndTime)
+        .Select(t => new PlaybackSequence(new DateTimeRange(t, t)))
+        .ToList();
+      return Task.FromResult(sequences);
+    }
+
+    /// <summary>The recorded metadata frames in the range, oldest first (empty for a video querier).</summary>
+    public Task<IList<MetadataFrame>> QueryFramesAsync(DateTimeRange range, CancellationToken token)
+    {
+      IList<MetadataFrame> frames = _metadata
+        ? _engine.GetMetadata(_camera)
+            .Where(f => f.Timestamp >= range.StartTime && f.Timestamp <= range.EndTime)
+            .Select(f => new MetadataFrame(f.Timestamp, f.Xml))
+            .ToList()
+        : new List<MetadataFrame>();
+      return Task.FromResult(frames);
+    }
+  }
+
+  public class PlaybackSequence
+  {
+    public PlaybackSequence(DateTimeRange range) { Range = range; }
+    public DateTimeRange Range { get; }
+  }
+
+  public class MetadataFrame
+  {
+    public MetadataFrame(DateTime timestamp, string xml)
+    {
+      Timestamp = timestamp;
+      Xml = xml;
+    }
+
+    public DateTime Timestamp { get; }
+    public string Xml { get; }
+  }
+}
