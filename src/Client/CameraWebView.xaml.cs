@@ -382,7 +382,7 @@ namespace SmartSearch.Plugin.Client
         private async Task BuildNaviAsync(string url, string username, string password, bool autoHideNavi = false)
         {
             // Always re-probe (no cache), so users always see freshly-fetched capabilities and navigation.
-            CameraCaps caps = await CameraCapabilities.FetchAsync(url, username, password, forceRefresh: true);
+            CameraCaps caps = await CameraCapabilities.FetchAsync(url, username, password, getMsType: true);
 
             if (caps.Status == StatusValue.AuthFailed)
             {

@@ -1,5 +1,6 @@
 using Genetec.Sdk.Entities;
 using SmartSearch.Plugin.Common;
+using SmartSearch.Plugin.Common.Resources;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -244,7 +245,7 @@ namespace SmartSearch.Plugin.Client.CustomConfig
             var ts = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
             // The number is the list count plus one. MakeUniqueName appends "(2)", "(3)" and so on
             // if that name is already taken.
-            var item = new ActionPreset { Guid = Guid.NewGuid(), Ts = ts, Name = MakeUniqueName(string.Format(Resources.UIStrings.ActionPreset.Name.DefaultFormat, m_items.Count + 1)) };
+            var item = new ActionPreset { Guid = Guid.NewGuid(), Ts = ts, Name = MakeUniqueName(string.Format(UIStrings.ActionPreset.Name.DefaultFormat, m_items.Count + 1)) };
             
             item.PropertyChanged += OnItemPropertyChanged;
             // Validated before it is added, so the duplicate check cannot match the new item
@@ -270,7 +271,7 @@ namespace SmartSearch.Plugin.Client.CustomConfig
                 {
                     Guid = Guid.NewGuid(),
                     Ts = ts + i,
-                    Name = MakeUniqueName(src.Name + Resources.UIStrings.ActionPreset.Name.DuplicateSuffix),
+                    Name = MakeUniqueName(src.Name + UIStrings.ActionPreset.Name.DuplicateSuffix),
                     ActionId = src.ActionId,
                     ActionMissing = src.ActionMissing,
                     LinkCameras = src.LinkCameras,
@@ -452,7 +453,7 @@ namespace SmartSearch.Plugin.Client.CustomConfig
             var btn = m_testBtn;
             var originalContent = btn.Content;
             btn.IsEnabled = false;
-            btn.Content = Resources.UIStrings.Common.Button.Testing;
+            btn.Content = UIStrings.Common.Button.Testing;
 
             TestActionRequested?.Invoke(data, action.Icon, (result) => {
                 btn.Content = originalContent;
@@ -510,8 +511,8 @@ namespace SmartSearch.Plugin.Client.CustomConfig
             bool singleSelected = selectedCount == 1 && m_selected != null;
 
             m_emptyHint.Content = selectedCount > 1
-                ? string.Format(Resources.UIStrings.ActionPreset.Hint.MultiSelectFormat, selectedCount)
-                : Resources.UIStrings.ActionPreset.Hint.Empty;
+                ? string.Format(UIStrings.ActionPreset.Hint.MultiSelectFormat, selectedCount)
+                : UIStrings.ActionPreset.Hint.Empty;
 
             m_emptyHint.Visibility = singleSelected ? Visibility.Collapsed : Visibility.Visible;
             m_editForm.Visibility = singleSelected ? Visibility.Visible : Visibility.Collapsed;
@@ -545,19 +546,19 @@ namespace SmartSearch.Plugin.Client.CustomConfig
         {
             if (string.IsNullOrWhiteSpace(item.Name))
             {
-                item.NameError = Resources.UIStrings.ActionPreset.Error.NameEmpty;
+                item.NameError = UIStrings.ActionPreset.Error.NameEmpty;
                 return;
             }
 
             if (item.Name.Length > MaxNameLength)
             {
-                item.NameError = string.Format(Resources.UIStrings.ActionPreset.Error.NameTooLongFormat, MaxNameLength);
+                item.NameError = string.Format(UIStrings.ActionPreset.Error.NameTooLongFormat, MaxNameLength);
                 return;
             }
 
             // Ordinal comparison, so names that differ only in case do not count as duplicates.
             bool dup = m_items.Any(x => !ReferenceEquals(x, item) && string.Equals(x.Name, item.Name, StringComparison.Ordinal));
-            item.NameError = dup ? Resources.UIStrings.ActionPreset.Error.NameDuplicate : null;
+            item.NameError = dup ? UIStrings.ActionPreset.Error.NameDuplicate : null;
         }
 
         private string MakeUniqueName(string baseName)
