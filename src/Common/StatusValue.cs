@@ -40,7 +40,7 @@ namespace SmartSearch.Plugin.Common
     {
         public const string Init = "init";
         public const string ReadyToUpgrade = "ready";
-        public const string Complete = "complete";
+        public const string Complete = "100";
         public const string Fail = "fail";
         public const string Success = "success";
     }

@@ -187,6 +187,11 @@ namespace Genetec.Sdk.Workspace.Services
     void Register(Pages.ConfigPage page);
   }
 
+  public interface INotificationService
+  {
+    void Notify(string title, string text, System.Windows.Media.ImageSource image, BackgroundProcessResult result);
+  }
+
   public interface IContextualActionsService
   {
     void Register(ContextualAction.ContextualActionGroup group);

@@ -57,7 +57,7 @@ namespace SmartSearch.Plugin.Server.CustomRequst
             Descriptors = new ActionDescriptorUpdater(_engine, ActionData, PresetData);
 
             _db.RoleDatabase.DatabaseStateChanged += OnDatabaseStateChanged;
-            _engine.RequestManager.AddRequestHandler<ReqBytes, RespBytes>(OnRequest);
+            _engine.RequestManager.AddRequestHandler<ReqBytes, RespBytes>(_role.Guid, OnRequest);
         }
 
         /// <summary>
@@ -78,9 +78,9 @@ namespace SmartSearch.Plugin.Server.CustomRequst
             Descriptors.Update(load: true);
         }
 
-        private async void OnRequest(ReqBytes request, RequestCompletion<RespBytes> completion)
+        private async Task<RespBytes> OnRequest(ReqBytes request)
         {
-            completion.SetResponse(new RespBytes(await Dispatch(request.Cmd, request.Value)));
+            return new RespBytes(await Dispatch(request.Cmd, request.Value));
         }
 
         /// <summary>
@@ -188,7 +188,7 @@ namespace SmartSearch.Plugin.Server.CustomRequst
 
         public void Dispose()
         {
-            _engine.RequestManager.RemoveRequestHandler<ReqBytes, RespBytes>(OnRequest);
+            _engine.RequestManager.RemoveRequestHandler<ReqBytes, RespBytes>(_role.Guid);
             _db.RoleDatabase.DatabaseStateChanged -= OnDatabaseStateChanged;
             ActionData?.Dispose();
             CameraAuth?.Dispose();
