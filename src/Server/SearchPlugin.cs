@@ -164,9 +164,7 @@ namespace SmartSearch.Plugin.Server
         // failure is logged at info level.
         try
         {
-          _role.SetImages(
-            GlobalImage.LoadBitmapImage("Images/" + Global.ManufacturerName + "_manufacturer.png", 0, 0),
-            GlobalImage.LoadBitmapImage("Images/" + Global.ManufacturerName + "_manufacturer_256.png", 0, 0));
+          SetRoleImages();
         }
         catch (Exception ex)
         {
@@ -179,6 +177,16 @@ namespace SmartSearch.Plugin.Server
       {
         Logger.TraceError(ex, $"OnPluginStart failed: {ex}");
       }
+    }
+
+    /// <summary>
+    /// Kept apart so that a missing WPF runtime fails only this call, inside the caller's try.
+    /// </summary>
+    private void SetRoleImages()
+    {
+      _role.SetImages(
+        GlobalImage.LoadBitmapImage("Images/" + Global.ManufacturerName + "_manufacturer.png", 0, 0),
+        GlobalImage.LoadBitmapImage("Images/" + Global.ManufacturerName + "_manufacturer_256.png", 0, 0));
     }
     #endregion
 

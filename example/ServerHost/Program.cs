@@ -1,0 +1,109 @@
+/*
+ * The example host. It does the platform's part for the server role on the SDK stand-in: it builds
+ * the engine with the role entity and two of the maker's cameras (camera stand-ins on this machine,
+ * see App.config), hands the role its database information, loads and starts SearchPlugin, then
+ * reads lines from standard input and prints each answer:
+ *   <cmd> [json]    a client request to the role, sent through the RequestManager as a client does
+ *   quit            disposes the plugin
+ */
+using System;
+using System.Configuration;
+using System.Linq;
+using System.Net;
+using System.Net.NetworkInformation;
+using System.Text;
+using Genetec.Sdk;
+using Genetec.Sdk.Entities;
+using Genetec.Sdk.Plugin;
+using Genetec.Sdk.Plugin.Objects;
+using SmartSearch.Plugin;
+using SmartSearch.Plugin.Common.Request;
+using SmartSearch.Plugin.Server;
+using Stubs.Camera;
+
+namespace ServerHost
+{
+    internal static class Program
+    {
+        private static Engine s_engine;
+        private static Role s_role;
+        private static Camera[] s_cameras;
+
+        private static void Main()
+        {
+            var settings = ConfigurationManager.AppSettings;
+            s_engine = new Engine();
+            s_role = new Role { Name = Global.SearchPluginName, SubType = Global.SearchPluginId };
+            var archiver = new Role { Name = "Archiver" };
+            s_engine.AddEntity(s_role);
+            s_engine.AddEntity(archiver);
+            s_engine.AddEntity(new SystemConfiguration { Name = "System" });
+
+            var ports = settings["CameraPorts"].Split(';').Select(int.Parse).ToArray();
+            var stands = ports.Select(port => new CameraStub(port)
+            {
+                Username = settings["CameraUsername"],
+                Password = settings["CameraPassword"],
+                Model = "TX-2000",
+                MsType = "CCTV",
+                FirmwareVersion = "1.0.0",
+                OnlineVersion = "1.1.0",
+            }).ToArray();
+            s_cameras = new Camera[ports.Length];
+            for (int i = 0; i < ports.Length; i++)
+            {
+                stands[i].Start();
+                var unit = new VideoUnit
+                {
+                    Name = "Unit " + (i + 1),
+                    Manufacturer = Global.ManufacturerName,
+                    Model = "TX-2000",
+                    FirmwareVersion = "1.0.0",
+                    MacAddress = PhysicalAddress.Parse("00-11-22-33-44-0" + (i + 1)),
+                    IPAddress = IPAddress.Parse(settings["CameraAddress"]),
+                    CommandPort = ports[i],
+                    ArchiverRole = archiver,
+                };
+                var camera = new Camera { Name = "Camera " + (i + 1), Unit = unit.Guid };
+                unit.Cameras.Add(camera.Guid);
+                s_engine.AddEntity(unit);
+                s_engine.AddEntity(camera);
+                s_cameras[i] = camera;
+                Console.WriteLine($"camera {camera.Name} {camera.Guid} at {stands[i].Address}");
+            }
+
+            var plugin = new SearchPlugin();
+            Plugin.Load(plugin, s_engine, s_role.Guid, new DatabaseConfiguration(settings["DatabaseConnection"]));
+            plugin.DatabaseManager.OnDatabaseStateChanged(new DatabaseNotification(DatabaseState.Connected));
+            Console.WriteLine("ready");
+
+            string line;
+            while ((line = Console.ReadLine()) != null)
+            {
+                line = line.Trim();
+                if (line.Length == 0) continue;
+                if (line == "quit") break;
+                int space = line.IndexOf(' ');
+                string cmd = space < 0 ? line : line.Substring(0, space);
+                string arg = space < 0 ? null : line.Substring(space + 1).Trim();
+                try
+                {
+                    Send(cmd, arg);
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine("error: " + ex.GetBaseException().Message);
+                }
+            }
+            plugin.Dispose();
+            foreach (var stand in stands) stand.Stop();
+        }
+
+        private static void Send(string cmd, string json)
+        {
+            byte[] data = json == null ? null : Encoding.UTF8.GetBytes(json);
+            var resp = s_engine.RequestManager.SendRequestAsync<ReqBytes, RespBytes>(s_role.Guid, new ReqBytes(cmd, data)).Result;
+            Console.WriteLine(resp?.Value == null ? "(no value)" : Encoding.UTF8.GetString(resp.Value));
+        }
+    }
+}
