@@ -4,18 +4,28 @@
  * see App.config), hands the role its database information, loads and starts SearchPlugin, then
  * reads lines from standard input and prints each answer:
  *   <cmd> [json]    a client request to the role, sent through the RequestManager as a client does
+ *   search <filter json>
+ *                   a Smart Search report query, as the report page sends it, over the metadata
+ *                   frames of search-frames.xml (recorded for the first camera at start, with a
+ *                   blank 1920x1080 video frame); prints each result row and the completion
  *   quit            disposes the plugin
  */
 using System;
 using System.Configuration;
+using System.Data;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Text;
+using System.Xml;
 using Genetec.Sdk;
 using Genetec.Sdk.Entities;
 using Genetec.Sdk.Plugin;
 using Genetec.Sdk.Plugin.Objects;
+using Genetec.Sdk.Queries;
 using SmartSearch.Plugin;
 using SmartSearch.Plugin.Common.Request;
 using SmartSearch.Plugin.Server;
@@ -28,6 +38,7 @@ namespace ServerHost
         private static Engine s_engine;
         private static Role s_role;
         private static Camera[] s_cameras;
+        private static DateTimeRange s_recorded;
 
         private static void Main()
         {
@@ -75,6 +86,7 @@ namespace ServerHost
             var plugin = new SearchPlugin();
             Plugin.Load(plugin, s_engine, s_role.Guid, new DatabaseConfiguration(settings["DatabaseConnection"]));
             plugin.DatabaseManager.OnDatabaseStateChanged(new DatabaseNotification(DatabaseState.Connected));
+            RecordSearchFrames();
             Console.WriteLine("ready");
 
             string line;
@@ -88,7 +100,8 @@ namespace ServerHost
                 string arg = space < 0 ? null : line.Substring(space + 1).Trim();
                 try
                 {
-                    Send(cmd, arg);
+                    if (cmd == "search") Search(arg);
+                    else Send(cmd, arg);
                 }
                 catch (Exception ex)
                 {
@@ -104,6 +117,56 @@ namespace ServerHost
             byte[] data = json == null ? null : Encoding.UTF8.GetBytes(json);
             var resp = s_engine.RequestManager.SendRequestAsync<ReqBytes, RespBytes>(s_role.Guid, new ReqBytes(cmd, data)).Result;
             Console.WriteLine(resp?.Value == null ? "(no value)" : Encoding.UTF8.GetString(resp.Value));
+        }
+
+        /// <summary>
+        /// Records each frame of search-frames.xml for the first camera at its UtcTime, and one blank
+        /// 1920x1080 JPEG as the camera's video at the first frame.
+        /// </summary>
+        private static void RecordSearchFrames()
+        {
+            var camera = s_cameras[0].Guid;
+            var document = new XmlDocument();
+            document.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "search-frames.xml"));
+            var times = document.DocumentElement.ChildNodes.OfType<XmlElement>().Select(frame =>
+            {
+                var time = DateTime.Parse(frame.GetElementsByTagName("Frame", "http://www.onvif.org/ver10/schema")[0].Attributes["UtcTime"].Value, null, System.Globalization.DateTimeStyles.AdjustToUniversal);
+                s_engine.RecordMetadata(camera, time, frame.OuterXml);
+                return time;
+            }).ToList();
+            using (var bitmap = new Bitmap(1920, 1080))
+            using (var jpeg = new MemoryStream())
+            {
+                bitmap.Save(jpeg, ImageFormat.Jpeg);
+                s_engine.RecordThumbnail(camera, times.Min(), jpeg.ToArray());
+            }
+            s_recorded = new DateTimeRange(times.Min().AddMinutes(-1), times.Max().AddMinutes(1));
+        }
+
+        /// <summary>
+        /// Sends the query for both cameras over the recorded minutes and waits for its completion.
+        /// </summary>
+        private static void Search(string filter)
+        {
+            var query = (CustomQuery)s_engine.ReportManager.CreateReportQuery(ReportType.Custom);
+            query.CustomReportId = Global.SearchReportId;
+            query.QueryEntities.AddRange(s_cameras.Select(c => c.Guid));
+            query.TimeRange = s_recorded;
+            query.FilterData = filter;
+            query.MaximumResultCount = 100;
+            int messageId = s_engine.ReportManager.SendQuery(query, Guid.NewGuid());
+            var completion = s_engine.ReportManager.WhenCompleted(messageId).Result;
+            foreach (var results in s_engine.ReportManager.GetResults(messageId))
+            {
+                foreach (DataRow row in ((DataSet)results.Results).Tables[0].Rows)
+                {
+                    var thumbnail = row["Thumbnail"] as byte[];
+                    Console.WriteLine($"row SourceId={row["SourceId"]} Start={row["StartTimeStamp"]:HH:mm:ss.fff} End={row["EndTimeStamp"]:HH:mm:ss.fff} " +
+                        $"Event={row["EventTimestamp"]:HH:mm:ss.fff} Thumbnail={(thumbnail == null ? "none" : thumbnail.Length + " bytes")} " +
+                        $"Attribute={((string)row["Attribute"]).Replace(Environment.NewLine, "; ")}");
+                }
+            }
+            Console.WriteLine($"completed successful={completion.Successful} error={completion.Error}");
         }
     }
 }

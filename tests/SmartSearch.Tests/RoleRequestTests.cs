@@ -11,6 +11,7 @@ namespace SmartSearch.Tests
     /// <summary>
     /// The role started on the stand-in engine, answering client requests through RequestManager.
     /// </summary>
+    [Collection("Role")]
     public class RoleRequestTests : IDisposable
     {
         private readonly RoleHost _host = new RoleHost();
