@@ -102,6 +102,9 @@ namespace SmartSearch.Plugin.Client.CustomConfig
             InitializeComponent();
 
             m_listBox.ItemsSource = m_items;
+            // Wired here: the markup compiler connects no handler to an event of a control from
+            // this assembly.
+            m_testCamsBox.ClearClicked += OnTestCamsClearClicked;
             m_nameBox.MaxLength = MaxNameLength;
             m_descBox.MaxLength = MaxDescriptionLength;
             m_ttsBox.MaxLength = MaxTtsLength;

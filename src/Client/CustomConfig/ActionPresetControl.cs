@@ -61,6 +61,9 @@ namespace SmartSearch.Plugin.Client.CustomConfig
 
             m_listBox.ItemsSource = m_items;
             m_actionBox.ItemsSource = m_actions;
+            // Wired here: the markup compiler connects no handler to an event of a control from
+            // this assembly.
+            m_camerasBox.ClearClicked += OnCamerasClearClicked;
             m_nameBox.MaxLength = MaxNameLength;
 
             UpdatePane();
