@@ -64,7 +64,7 @@ namespace ServerHost
                     CommandPort = ports[i],
                     ArchiverRole = archiver,
                 };
-                var camera = new Camera { Name = "Camera " + (i + 1), Unit = unit.Guid };
+                var camera = new Camera { Guid = new Guid("c0000000-0000-0000-0000-00000000000" + (i + 1)), Name = "Camera " + (i + 1), Unit = unit.Guid };
                 unit.Cameras.Add(camera.Guid);
                 s_engine.AddEntity(unit);
                 s_engine.AddEntity(camera);

@@ -13,6 +13,9 @@ using SmartSearch.Plugin.Common.Request;
 using SmartSearch.Plugin.Server;
 using Stubs.Camera;
 
+// The role keeps process-wide state (Global.EntityMonitor), so one role runs at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace SmartSearch.Tests
 {
     /// <summary>
