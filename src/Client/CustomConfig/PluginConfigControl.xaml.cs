@@ -110,6 +110,7 @@ namespace SmartSearch.Plugin.Client.CustomConfig
             m_loading = false;
 
             m_cameraModel.ItemsSource = Global.EntityMonitor?.GetValidCamerasOrdered()?.ToList() ?? [];
+            m_syncUnifiedAuthBtn.IsEnabled = false;
         }
 
         /// <summary>
