@@ -125,8 +125,8 @@ namespace SmartSearch.Plugin.Server.CustomAction
                         Description = action.desc,
                         SupportedActionUsage = (ActionUsage)0xFFFFFFF,
                         HandleByServer = true,
-                        Icon = TryLoadIcon(action.icon)
                     };
+                    TryLoadIcon(newDesc, action.icon);
                     cfg.AddOrUpdateCustomActionType(newDesc);
                     _lastSig[actionId] = sig;
                 }
@@ -154,8 +154,8 @@ namespace SmartSearch.Plugin.Server.CustomAction
                             Description = action.desc,
                             SupportedActionUsage = (ActionUsage)0xFFFFFFF,
                             HandleByServer = true,
-                            Icon = TryLoadIcon(action.icon)
                         };
+                        TryLoadIcon(newDesc, action.icon);
                         cfg.AddOrUpdateCustomActionType(newDesc);
                         _lastSig[presetId] = sig;
                     }
@@ -167,11 +167,19 @@ namespace SmartSearch.Plugin.Server.CustomAction
         /// A missing path or a load failure gives a type without an icon instead of failing the
         /// update.
         /// </summary>
-        private static System.Windows.Media.Imaging.BitmapSource TryLoadIcon(string path)
+        private static void TryLoadIcon(CustomActionTypeDescriptor desc, string path)
         {
-            if (string.IsNullOrEmpty(path)) return null;
-            try { return GlobalImage.GetIcon(path); }
-            catch (Exception ex) { GlobalLogger.Info(_logger, $"TryLoadIcon {path} failed: {ex.Message}"); return null; }
+            if (string.IsNullOrEmpty(path)) return;
+            try { SetIcon(desc, path); }
+            catch (Exception ex) { GlobalLogger.Info(_logger, $"TryLoadIcon {path} failed: {ex.Message}"); }
+        }
+
+        /// <summary>
+        /// Kept apart so that a missing WPF runtime fails only this call, inside the caller's try.
+        /// </summary>
+        private static void SetIcon(CustomActionTypeDescriptor desc, string path)
+        {
+            desc.Icon = GlobalImage.GetIcon(path);
         }
 
         private static readonly Logger _logger = Logger.CreateClassLogger(typeof(ActionDescriptorUpdater));
