@@ -4,6 +4,9 @@
  * see App.config), hands the role its database information, loads and starts SearchPlugin, then
  * reads lines from standard input and prints each answer:
  *   <cmd> [json]    a client request to the role, sent through the RequestManager as a client does
+ *   action <guid> [payload json]   the platform raises a custom action (an event of Camera 1 fired
+ *                   an event-to-action rule); prints what the camera stand-ins then received
+ *   remove <camera guid>   the platform removes the camera; prints the role's configuration text
  *   quit            disposes the plugin
  */
 using System;
@@ -13,7 +16,9 @@ using System.Net;
 using System.Net.NetworkInformation;
 using System.Text;
 using Genetec.Sdk;
+using Genetec.Sdk.Actions.CustomAction;
 using Genetec.Sdk.Entities;
+using Genetec.Sdk.Events;
 using Genetec.Sdk.Plugin;
 using Genetec.Sdk.Plugin.Objects;
 using SmartSearch.Plugin;
@@ -28,6 +33,7 @@ namespace ServerHost
         private static Engine s_engine;
         private static Role s_role;
         private static Camera[] s_cameras;
+        private static CameraStub[] s_stands;
 
         private static void Main()
         {
@@ -49,6 +55,7 @@ namespace ServerHost
                 FirmwareVersion = "1.0.0",
                 OnlineVersion = "1.1.0",
             }).ToArray();
+            s_stands = stands;
             s_cameras = new Camera[ports.Length];
             for (int i = 0; i < ports.Length; i++)
             {
@@ -88,7 +95,9 @@ namespace ServerHost
                 string arg = space < 0 ? null : line.Substring(space + 1).Trim();
                 try
                 {
-                    Send(cmd, arg);
+                    if (cmd == "action") RaiseAction(arg);
+                    else if (cmd == "remove") Remove(arg);
+                    else Send(cmd, arg);
                 }
                 catch (Exception ex)
                 {
@@ -104,6 +113,36 @@ namespace ServerHost
             byte[] data = json == null ? null : Encoding.UTF8.GetBytes(json);
             var resp = s_engine.RequestManager.SendRequestAsync<ReqBytes, RespBytes>(s_role.Guid, new ReqBytes(cmd, data)).Result;
             Console.WriteLine(resp?.Value == null ? "(no value)" : Encoding.UTF8.GetString(resp.Value));
+        }
+
+        /// <summary>
+        /// The role runs the action without waiting for it, so the camera stand-ins are read after
+        /// a second.
+        /// </summary>
+        private static void RaiseAction(string arg)
+        {
+            int space = arg.IndexOf(' ');
+            var before = s_stands.Select(s => s.Requests.Count).ToArray();
+            s_engine.RaiseAction(new CustomAction
+            {
+                ActionName = "Custom action",
+                CustomActionType = Guid.Parse(space < 0 ? arg : arg.Substring(0, space)),
+                Payload = space < 0 ? null : arg.Substring(space + 1).Trim(),
+                Recipient = s_role.Guid,
+                SourceEvent = new Event { Type = EventType.CustomEventOccurred, SourceEntity = s_cameras[0].Guid, EventName = "Custom event" },
+            });
+            System.Threading.Thread.Sleep(1000);
+            for (int i = 0; i < s_stands.Length; i++)
+            {
+                foreach (var r in s_stands[i].Requests.Skip(before[i]))
+                    Console.WriteLine($"{s_cameras[i].Name} received {r.Method} {r.Action} {r.Body}");
+            }
+        }
+
+        private static void Remove(string arg)
+        {
+            s_engine.RemoveEntity(Guid.Parse(arg));
+            Console.WriteLine(s_role.SpecificConfiguration);
         }
     }
 }
