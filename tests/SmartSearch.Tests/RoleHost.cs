@@ -13,6 +13,9 @@ using SmartSearch.Plugin.Common.Request;
 using SmartSearch.Plugin.Server;
 using Stubs.Camera;
 
+// The role keeps its EntityMonitor in the static Global, so two hosts must not run at once.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace SmartSearch.Tests
 {
     /// <summary>
