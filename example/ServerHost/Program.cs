@@ -8,6 +8,9 @@
  *                   a Smart Search report query, as the report page sends it, over the metadata
  *                   frames of search-frames.xml (recorded for the first camera at start, with a
  *                   blank 1920x1080 video frame); prints each result row and the completion
+ *   action <guid> [payload json]   the platform raises a custom action (an event of Camera 1 fired
+ *                   an event-to-action rule); prints what the camera stand-ins then received
+ *   remove <camera guid>   the platform removes the camera; prints the role's configuration text
  *   quit            disposes the plugin
  */
 using System;
@@ -22,7 +25,9 @@ using System.Net.NetworkInformation;
 using System.Text;
 using System.Xml;
 using Genetec.Sdk;
+using Genetec.Sdk.Actions.CustomAction;
 using Genetec.Sdk.Entities;
+using Genetec.Sdk.Events;
 using Genetec.Sdk.Plugin;
 using Genetec.Sdk.Plugin.Objects;
 using Genetec.Sdk.Queries;
@@ -39,6 +44,7 @@ namespace ServerHost
         private static Role s_role;
         private static Camera[] s_cameras;
         private static DateTimeRange s_recorded;
+        private static CameraStub[] s_stands;
 
         private static void Main()
         {
@@ -60,6 +66,7 @@ namespace ServerHost
                 FirmwareVersion = "1.0.0",
                 OnlineVersion = "1.1.0",
             }).ToArray();
+            s_stands = stands;
             s_cameras = new Camera[ports.Length];
             for (int i = 0; i < ports.Length; i++)
             {
@@ -75,7 +82,7 @@ namespace ServerHost
                     CommandPort = ports[i],
                     ArchiverRole = archiver,
                 };
-                var camera = new Camera { Name = "Camera " + (i + 1), Unit = unit.Guid };
+                var camera = new Camera { Guid = new Guid("c0000000-0000-0000-0000-00000000000" + (i + 1)), Name = "Camera " + (i + 1), Unit = unit.Guid };
                 unit.Cameras.Add(camera.Guid);
                 s_engine.AddEntity(unit);
                 s_engine.AddEntity(camera);
@@ -101,6 +108,8 @@ namespace ServerHost
                 try
                 {
                     if (cmd == "search") Search(arg);
+                    else if (cmd == "action") RaiseAction(arg);
+                    else if (cmd == "remove") Remove(arg);
                     else Send(cmd, arg);
                 }
                 catch (Exception ex)
@@ -167,6 +176,36 @@ namespace ServerHost
                 }
             }
             Console.WriteLine($"completed successful={completion.Successful} error={completion.Error}");
+        }
+
+        /// <summary>
+        /// The role runs the action without waiting for it, so the camera stand-ins are read after
+        /// a second.
+        /// </summary>
+        private static void RaiseAction(string arg)
+        {
+            int space = arg.IndexOf(' ');
+            var before = s_stands.Select(s => s.Requests.Count).ToArray();
+            s_engine.RaiseAction(new CustomAction
+            {
+                ActionName = "Custom action",
+                CustomActionType = Guid.Parse(space < 0 ? arg : arg.Substring(0, space)),
+                Payload = space < 0 ? null : arg.Substring(space + 1).Trim(),
+                Recipient = s_role.Guid,
+                SourceEvent = new Event { Type = EventType.CustomEventOccurred, SourceEntity = s_cameras[0].Guid, EventName = "Custom event" },
+            });
+            System.Threading.Thread.Sleep(1000);
+            for (int i = 0; i < s_stands.Length; i++)
+            {
+                foreach (var r in s_stands[i].Requests.Skip(before[i]))
+                    Console.WriteLine($"{s_cameras[i].Name} received {r.Method} {r.Action} {r.Body}");
+            }
+        }
+
+        private static void Remove(string arg)
+        {
+            s_engine.RemoveEntity(Guid.Parse(arg));
+            Console.WriteLine(s_role.SpecificConfiguration);
         }
     }
 }

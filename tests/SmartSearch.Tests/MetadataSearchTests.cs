@@ -22,10 +22,7 @@ namespace SmartSearch.Tests
     /// <summary>
     /// The Smart Search report query: the role started on the stand-in engine answers a custom
     /// query over metadata recorded for a camera; plus the filter, track, scenario and crop rules.
-    /// In the "Role" collection: two roles must not run at once in one process, as the built-in
-    /// action seed list (ActionDataService.s_builtinActions) is shared and changed by each role.
     /// </summary>
-    [Collection("Role")]
     public class MetadataSearchTests
     {
         private static readonly DateTime T0 = new DateTime(2026, 12, 18, 10, 0, 0, DateTimeKind.Utc);
