@@ -75,7 +75,6 @@ namespace Genetec.Sdk.Workspace.Pages
     public event EventHandler Modified;
 
     public virtual string FilterName => null;
-    public virtual bool IsStateValid => true;
     protected virtual string FilterData { get; set; }
 
     protected void OnModified()

@@ -26,11 +26,6 @@ namespace Genetec.Sdk.Workspace
       _services.TryGetValue(typeof(T), out var service);
       return service as T;
     }
-
-    public void Add<T>(T service) where T : class
-    {
-      _services[typeof(T)] = service;
-    }
   }
 }
 

@@ -17,13 +17,7 @@ namespace Genetec.Sdk.Diagnostics.Logging.Core
       return new Logger(type.Name);
     }
 
-    public void TraceDebug(string message) => Write("DEBUG", message);
-
-    public void TraceInformation(string message) => Write("INFO", message);
-
     public void TraceWarning(string message) => Write("WARN", message);
-
-    public void TraceError(string message) => Write("ERROR", message);
 
     public void TraceError(Exception exception, string message) => Write("ERROR", message);
 
