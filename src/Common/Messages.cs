@@ -102,6 +102,26 @@ namespace SmartSearch.Plugin.Common
     }
 
     /// <summary>
+    /// The camera of get.roi.status, set.roi.status and refresh.roi.data; status is read by
+    /// set.roi.status only.
+    /// </summary>
+    public class RoiStatusReq : JsonMessage<RoiStatusReq>
+    {
+        public Guid guid;
+        public RoiStatus status;
+    }
+
+    /// <summary>
+    /// One camera's ROI status on the role and the RoiOperations bits of its operations still
+    /// pending; the reply of the three ROI requests.
+    /// </summary>
+    public class GetRoiStatusResp : JsonMessage<GetRoiStatusResp>
+    {
+        public RoiStatus status;
+        public RoiOperations operation;
+    }
+
+    /// <summary>
     /// The result of an action on one camera.
     /// </summary>
     public class ActionTestResult

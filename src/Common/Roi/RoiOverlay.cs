@@ -212,7 +212,7 @@ namespace SmartSearch.Plugin.Common.Roi
                                 {
                                     layer.Clear();
                                     // Points are already in canvasWidth x canvasHeight coordinates (Web UI); skip Layer.DrawingSurfaceWidth, which has a SDK bug.
-                                    RoiDraw.Draw(layer, feat.Geometry, region, canvasWidth, canvasHeight, canvasWidthP, canvasHeightP);
+                                    Draw(layer, feat.Geometry, region, canvasWidth, canvasHeight, canvasWidthP, canvasHeightP);
                                     layer.IsDisplayedByDefault = (status != RoiStatus.Hide);
 
                                     await WaitLayerUpdate(layer, roiName);
@@ -247,6 +247,14 @@ namespace SmartSearch.Plugin.Common.Roi
             {
                 _logger.TraceError(ex,"RefreshData failed for " + camera.Name + ": " + ex.Message);
             }
+        }
+
+        /// <summary>
+        /// Kept apart so that a missing WPF runtime fails only this call, inside Refresh's try.
+        /// </summary>
+        private static void Draw(Layer layer, RoiGeometryKind kind, RoiRegion region, double width, double height, double pwidth, double pheight)
+        {
+            RoiDraw.Draw(layer, kind, region, width, height, pwidth, pheight);
         }
 
         static HashSet<string> GetCameraStream(Camera camera, bool checkGhost = false)

@@ -33,6 +33,7 @@ namespace SmartSearch.Plugin.Server.CustomRequst
         public CameraUpgradeService Upgrade { get; private set; }
         public ServerService Server { get; private set; }
         public ActionDescriptorUpdater Descriptors { get; private set; }
+        public RoiStatusService Roi { get; private set; }
 
         public RoleRequest(IEngine engine, DatabaseService db, Role role, RoleConfiguration cfg)
         {
@@ -55,6 +56,7 @@ namespace SmartSearch.Plugin.Server.CustomRequst
             Upgrade = new CameraUpgradeService(CameraAuth);
             Server = new ServerService(_cfg);
             Descriptors = new ActionDescriptorUpdater(_engine, ActionData, PresetData);
+            Roi = new RoiStatusService(_engine, _db.RoiStatusDao, CameraAuth, _cfg);
 
             _db.RoleDatabase.DatabaseStateChanged += OnDatabaseStateChanged;
             _engine.RequestManager.AddRequestHandler<ReqBytes, RespBytes>(_role.Guid, OnRequest);
@@ -76,6 +78,7 @@ namespace SmartSearch.Plugin.Server.CustomRequst
             AudioFile.Load();
             CameraAuth.Load();
             Descriptors.Update(load: true);
+            Roi.Load();
         }
 
         private async Task<RespBytes> OnRequest(ReqBytes request)
@@ -122,6 +125,9 @@ namespace SmartSearch.Plugin.Server.CustomRequst
                     case "get.upgrade.status": return Upgrade.GetList();
                     case "refresh.upgrade.status": return Upgrade.Refresh(data);
                     case "start.upgrade": return Upgrade.Upgrade(data);
+                    case "get.roi.status": return Roi.Get(data);
+                    case "set.roi.status": return Roi.SetStatus(data);
+                    case "refresh.roi.data": return Roi.Refresh(data);
                 }
                 GlobalLogger.Info(_logger, $"Dispatch unknown command {cmd}");
             }
@@ -142,6 +148,7 @@ namespace SmartSearch.Plugin.Server.CustomRequst
             _cfg.TsConfig = r.ts;
             if (r.tileShow.HasValue) _cfg.TileShow = r.tileShow.Value;
             if (r.refreshFrequency.HasValue) _cfg.RefreshFrequency = r.refreshFrequency.Value;
+            Roi.Schedule();
             if (r.lpr != null)
             {
                 _cfg.LprEnable = r.lpr.enable;
@@ -191,6 +198,7 @@ namespace SmartSearch.Plugin.Server.CustomRequst
             _engine.RequestManager.RemoveRequestHandler<ReqBytes, RespBytes>(_role.Guid);
             _db.RoleDatabase.DatabaseStateChanged -= OnDatabaseStateChanged;
             ActionData?.Dispose();
+            Roi?.Dispose();
             CameraAuth?.Dispose();
         }
     }
