@@ -4,6 +4,7 @@
  * see App.config), hands the role its database information, loads and starts SearchPlugin, then
  * reads lines from standard input and prints each answer:
  *   <cmd> [json]    a client request to the role, sent through the RequestManager as a client does
+ *   overlays <n>    what the ROI overlays of camera n (1, 2) hold
  *   quit            disposes the plugin
  */
 using System;
@@ -14,6 +15,7 @@ using System.Net.NetworkInformation;
 using System.Text;
 using Genetec.Sdk;
 using Genetec.Sdk.Entities;
+using Genetec.Sdk.Media.Overlay;
 using Genetec.Sdk.Plugin;
 using Genetec.Sdk.Plugin.Objects;
 using SmartSearch.Plugin;
@@ -71,6 +73,11 @@ namespace ServerHost
                 s_cameras[i] = camera;
                 Console.WriteLine($"camera {camera.Name} {camera.Guid} at {stands[i].Address}");
             }
+            // The first camera holds two intrusion regions and a crossing line.
+            foreach (var setting in settings.AllKeys.Where(k => k.StartsWith("Camera1.")))
+            {
+                stands[0].Settings[setting.Substring("Camera1.".Length)] = settings[setting];
+            }
 
             var plugin = new SearchPlugin();
             Plugin.Load(plugin, s_engine, s_role.Guid, new DatabaseConfiguration(settings["DatabaseConnection"]));
@@ -83,6 +90,11 @@ namespace ServerHost
                 line = line.Trim();
                 if (line.Length == 0) continue;
                 if (line == "quit") break;
+                if (line.StartsWith("overlays "))
+                {
+                    Overlays(s_cameras[int.Parse(line.Substring(9)) - 1]);
+                    continue;
+                }
                 int space = line.IndexOf(' ');
                 string cmd = space < 0 ? line : line.Substring(0, space);
                 string arg = space < 0 ? null : line.Substring(space + 1).Trim();
@@ -97,6 +109,16 @@ namespace ServerHost
             }
             plugin.Dispose();
             foreach (var stand in stands) stand.Stop();
+        }
+
+        private static void Overlays(Camera camera)
+        {
+            Console.WriteLine($"{camera.Name} streams: {string.Join(", ", camera.MetadataStreams.Select(s => s.Name))}");
+            foreach (var overlay in OverlayFactory.Of(camera.Guid).OrderBy(o => o.Name))
+                foreach (var layer in overlay.Layers)
+                    Console.WriteLine($"  {overlay.Name} {overlay.DrawingSurfaceWidth}x{overlay.DrawingSurfaceHeight} layer '{layer.Name}' shown:{layer.IsDisplayedByDefault} updates:{layer.UpdateCount} "
+                        + $"lines:[{string.Join(" ", layer.Lines.Select(l => $"({l.From.X:F0},{l.From.Y:F0})-({l.To.X:F0},{l.To.Y:F0})"))}] "
+                        + $"images:[{string.Join(" ", layer.Images)}] texts:[{string.Join(" ", layer.Texts.Select(t => $"{t.Text}@({t.X:F0},{t.Y:F0})"))}]");
         }
 
         private static void Send(string cmd, string json)

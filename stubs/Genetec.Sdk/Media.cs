@@ -108,6 +108,12 @@ namespace Genetec.Sdk.Media.Overlay
       lock (camera.MetadataStreams) camera.MetadataStreams.RemoveAll(s => s.Name == name);
     }
 
+    /// <summary>Host side: the overlays kept for a camera, to look at what was drawn.</summary>
+    public static List<Overlay> Of(Guid camera)
+    {
+      lock (_overlays) return _overlays.Where(o => o.Key.Item1 == camera).Select(o => o.Value).ToList();
+    }
+
     internal static void Forget(Overlay overlay)
     {
       lock (_overlays)

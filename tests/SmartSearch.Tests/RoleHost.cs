@@ -13,6 +13,9 @@ using SmartSearch.Plugin.Common.Request;
 using SmartSearch.Plugin.Server;
 using Stubs.Camera;
 
+// One role at a time: the plugin keeps its EntityMonitor in a static (Global.EntityMonitor).
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace SmartSearch.Tests
 {
     /// <summary>
