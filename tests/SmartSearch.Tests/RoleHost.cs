@@ -13,7 +13,7 @@ using SmartSearch.Plugin.Common.Request;
 using SmartSearch.Plugin.Server;
 using Stubs.Camera;
 
-// One role at a time: the plugin keeps its EntityMonitor in a static (Global.EntityMonitor).
+// The role keeps process-wide state (Global.EntityMonitor), so one role runs at a time.
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 namespace SmartSearch.Tests
