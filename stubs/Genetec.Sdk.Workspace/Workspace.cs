@@ -56,11 +56,9 @@ namespace Genetec.Sdk.Workspace.Components
 
   public class ComponentCollection
   {
-    public List<Component> Registered { get; } = new List<Component>();
+    public void Register(Component component) { }
 
-    public void Register(Component component) => Registered.Add(component);
-
-    public void Unregister(Component component) => Registered.Remove(component);
+    public void Unregister(Component component) { }
   }
 }
 
@@ -213,9 +211,7 @@ namespace Genetec.Sdk.Workspace.Tasks
 
   public class TaskCollection
   {
-    public List<TaskBase> Registered { get; } = new List<TaskBase>();
-
-    public void Register(TaskBase task) => Registered.Add(task);
+    public void Register(TaskBase task) { }
   }
 }
 

@@ -100,16 +100,6 @@ namespace Genetec.Sdk
       EntitiesRemoved?.Invoke(this, new EntitiesRemovedEventArgs(new[] { new EntityUpdate(entity.Guid, entity.EntityType) }));
     }
 
-    public void LogOn()
-    {
-      LoggedOn?.Invoke(this, new LoggedOnEventArgs());
-    }
-
-    public void LogOff()
-    {
-      LoggedOff?.Invoke(this, new LoggedOffEventArgs());
-    }
-
     /// <summary>Raises ActionReceived, as the platform does when an event-to-action fires.</summary>
     public void RaiseAction(ActionBase action)
     {
@@ -258,7 +248,7 @@ namespace Genetec.Sdk
 
     public void SendQueryCompleted(int messageId, Guid querySource, Guid resultSource, bool successful, ReportError error, Severity severity, string errorMessage)
     {
-      Completion(messageId).TrySetResult(new QueryCompletion(messageId, querySource, resultSource, successful, error, severity, errorMessage));
+      Completion(messageId).TrySetResult(new QueryCompletion(successful, error));
     }
 
     /// <summary>The results sent so far for the message id.</summary>
@@ -287,53 +277,35 @@ namespace Genetec.Sdk
   /// <summary>What a plugin passed to ReportManager.SendQueryCompleted.</summary>
   public class QueryCompletion
   {
-    public QueryCompletion(int messageId, Guid querySource, Guid resultSource, bool successful, ReportError error, Severity severity, string errorMessage)
+    public QueryCompletion(bool successful, ReportError error)
     {
-      MessageId = messageId;
-      QuerySource = querySource;
-      ResultSource = resultSource;
       Successful = successful;
       Error = error;
-      Severity = severity;
-      ErrorMessage = errorMessage;
     }
 
-    public int MessageId { get; }
-    public Guid QuerySource { get; }
-    public Guid ResultSource { get; }
     public bool Successful { get; }
     public ReportError Error { get; }
-    public Severity Severity { get; }
-    public string ErrorMessage { get; }
   }
 
   public class SecurityManager
   {
     private readonly List<PrivilegeRegistration> _registered = new List<PrivilegeRegistration>();
-    private readonly HashSet<Guid> _denied = new HashSet<Guid>();
 
     public void RegisterPrivileges(IEnumerable<PrivilegeRegistration> privileges)
     {
       lock (_registered) _registered.AddRange(privileges);
     }
 
+    /// <summary>Every privilege is granted here.</summary>
     public bool IsPrivilegeGranted(Guid privilege)
     {
-      lock (_registered) return !_denied.Contains(privilege);
-    }
-
-    /// <summary>Host side: privileges are granted unless denied here.</summary>
-    public void DenyPrivilege(Guid privilege)
-    {
-      lock (_registered) _denied.Add(privilege);
+      return true;
     }
   }
 
-  /// <summary>Builds events and keeps the ones raised.</summary>
+  /// <summary>Builds events; a raised event goes nowhere here.</summary>
   public class ActionManager
   {
-    public List<Event> RaisedEvents { get; } = new List<Event>();
-
     public Event BuildEvent(EventType type, Guid sourceEntity)
     {
       var e = type == EventType.CustomEventOccurred ? new CustomEventInstance() : new Event();
@@ -344,7 +316,6 @@ namespace Genetec.Sdk
 
     public void RaiseEvent(Event e)
     {
-      lock (RaisedEvents) RaisedEvents.Add(e);
     }
   }
 

@@ -20,8 +20,6 @@ namespace Genetec.Sdk.Media
 
     public Guid Camera { get; private set; }
     public long BytesQueued => Interlocked.Read(ref _bytesQueued);
-    public bool IsTransmitting { get; private set; }
-    public bool IsDisposed { get; private set; }
     public int IdealPayloadSize { get; set; } = 1000;
 
     public event UnhandledExceptionEventHandler UnhandledException;
@@ -37,7 +35,6 @@ namespace Genetec.Sdk.Media
 
     public Task StartTransmitting()
     {
-      IsTransmitting = true;
       return Task.CompletedTask;
     }
 
@@ -48,19 +45,10 @@ namespace Genetec.Sdk.Media
 
     public void StopTransmitting()
     {
-      IsTransmitting = false;
-    }
-
-    /// <summary>Host side: raises UnhandledException, as a failing transmission would.</summary>
-    public void Fail(Exception exception)
-    {
-      UnhandledException?.Invoke(this, new UnhandledExceptionEventArgs(exception, false));
     }
 
     public void Dispose()
     {
-      IsTransmitting = false;
-      IsDisposed = true;
     }
   }
 

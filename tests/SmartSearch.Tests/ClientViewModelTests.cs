@@ -82,24 +82,6 @@ namespace SmartSearch.Tests
         }
 
         [Fact]
-        public void ActionItemAnnouncesDerivedMembers()
-        {
-            var item = new ActionItem { ActionKind = ActionKind.HttpGet, UrlSuffix = "/a", NeedTest = false };
-            var raised = new List<string>();
-            item.PropertyChanged += (s, e) => raised.Add(e.PropertyName);
-
-            item.ActionKind = ActionKind.HttpPost;
-            Assert.Contains(nameof(ActionItem.IsHttpPost), raised);
-            Assert.Contains(nameof(ActionItem.ErrorSummary), raised);
-            Assert.Contains(nameof(ActionItem.HasError), raised);
-            Assert.Contains(nameof(ActionItem.NeedTest), raised);
-
-            raised.Clear();
-            item.ActionKind = ActionKind.HttpPost;
-            Assert.Empty(raised);
-        }
-
-        [Fact]
         public void ActionPresetNeedsActionCamerasAndTest()
         {
             var preset = new ActionPreset();

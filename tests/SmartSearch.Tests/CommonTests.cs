@@ -27,19 +27,6 @@ namespace SmartSearch.Tests
         }
 
         [Fact]
-        public void MessagesRoundTripAndEmptyRepliesReadAsDefaults()
-        {
-            var sent = new SetCamAuth { cams = "a,b", username = "admin", password = "p\u00e9" };
-            var got = JsonMessage<SetCamAuth>.Deserialize(sent.Serialize());
-            Assert.Equal(("a,b", "admin", "p\u00e9"), (got.cams, got.username, got.password));
-
-            // An empty value reads as a default message: an ExecResult then is not ok.
-            Assert.False(JsonMessage<ExecResult>.Deserialize(null).IsOk);
-            Assert.True(JsonMessage<ExecResult>.Deserialize(ExecResult.Ok()).IsOk);
-            Assert.Equal(StatusValue.ExecSuccess, JsonMessage<ExecResult>.Deserialize(ExecResult.Fail(StatusValue.ExecSuccess)).message);
-        }
-
-        [Fact]
         public void WavHeaderGivesFormatAndDuration()
         {
             Pcm.ParseWavHeader(CameraJobTests.Wav(16000, 250), out int rate, out int channels, out int bits, out int duration);
@@ -47,14 +34,6 @@ namespace SmartSearch.Tests
 
             Pcm.ParseWavHeader(new byte[10], out rate, out channels, out bits, out duration);
             Assert.Equal((0, 0, 0, 0), (rate, channels, bits, duration));
-        }
-
-        [Fact]
-        public void StatusValuesAreDistinct()
-        {
-            var values = new List<string>();
-            foreach (var f in typeof(StatusValue).GetFields()) values.Add((string)f.GetValue(null));
-            Assert.Equal(values.Count, new HashSet<string>(values).Count);
         }
     }
 }

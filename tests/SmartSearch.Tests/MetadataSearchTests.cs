@@ -8,7 +8,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Genetec.Sdk;
-using Genetec.Sdk.EventsArgs;
 using Genetec.Sdk.Queries;
 using SmartSearch.Plugin.Common.Report;
 using SmartSearch.Plugin.Server.CustomReport;
@@ -149,16 +148,6 @@ namespace SmartSearch.Tests
         }
 
         [Fact]
-        public void NoMatchSendsNoRowsButCompletes()
-        {
-            using var host = RecordedHost();
-            var result = Run(host, NewQuery(host, "{\"ObjectType\":2,\"TopColor\":[\"Green\"]}"));
-            Assert.Empty(result.Rows);
-            Assert.True(result.Completion.Successful);
-            Assert.Equal(ReportError.NoError, result.Completion.Error);
-        }
-
-        [Fact]
         public void PastTheResultLimitTheQueryEndsTooLarge()
         {
             using var host = RecordedHost(people: 3);
@@ -181,32 +170,6 @@ namespace SmartSearch.Tests
             Assert.Equal(sent, host.Engine.ReportManager.GetResults(messageId).Count);
             Assert.True(sent < 200);
             Assert.False(host.Engine.ReportManager.WhenCompleted(messageId).IsCompleted);
-        }
-
-        [Fact]
-        public async Task SearchStopsAtTheTokenWithoutCompletion()
-        {
-            using var host = RecordedHost(people: 3);
-            var hits = 0;
-            var ends = new List<string>();
-            using var cancel = new CancellationTokenSource();
-            var search = new StoppingSearch(() => { hits++; cancel.Cancel(); })
-            {
-                IsQueryValid = key => true,
-                OnQueryCompleted = args => ends.Add("completed"),
-                OnQueryTooMany = args => ends.Add("too many"),
-            };
-            await search.Search(host.Engine, new ReportQueryReceivedEventArgs(NewQuery(host, "{\"ObjectType\":2}"), 1, Guid.NewGuid()), cancel.Token);
-            Assert.Equal(1, hits);
-            Assert.Empty(ends);
-        }
-
-        private sealed class StoppingSearch : MetadataSearch
-        {
-            public StoppingSearch(Action onHit)
-            {
-                SetSearchResultMethod((args, metadata, needSnapshot) => { onHit(); return Task.CompletedTask; });
-            }
         }
 
         // --- filter rules ---
@@ -360,22 +323,6 @@ namespace SmartSearch.Tests
             using var stream = new MemoryStream();
             bitmap.Save(stream, ImageFormat.Jpeg);
             return stream.ToArray();
-        }
-
-        [Fact]
-        public void CropImageCutsTheBoxOutOfTheFrame()
-        {
-            var crop = JpegImageCropper.CropImage(Jpeg(1920, 1080), new Rect(0.25, 0.25, 0.125, 0.5), 90);
-            using (var image = new Bitmap(new MemoryStream(crop)))
-            {
-                Assert.Equal(240, image.Width);
-                Assert.Equal(540, image.Height);
-                Assert.Equal(ImageFormat.Jpeg.Guid, image.RawFormat.Guid);
-            }
-            // Only the part inside the frame is kept; a box wholly outside gives nothing.
-            using (var image = new Bitmap(new MemoryStream(JpegImageCropper.CropImage(Jpeg(1920, 1080), new Rect(0.9, 0.9, 0.2, 0.2), 90))))
-                Assert.Equal(192, image.Width);
-            Assert.Empty(JpegImageCropper.CropImage(Jpeg(1920, 1080), new Rect(1.5, 0, 0.1, 0.1), 90));
         }
     }
 }

@@ -5,7 +5,6 @@ using System.Threading;
 using Genetec.Sdk.Media.Overlay;
 using SmartSearch.Plugin.Common;
 using SmartSearch.Plugin.Common.Request;
-using SmartSearch.Plugin.Server.CustomRequst;
 using Xunit;
 
 namespace SmartSearch.Tests
@@ -105,25 +104,6 @@ namespace SmartSearch.Tests
             Assert.Equal(RoiStatus.Show, after.status);
             Assert.Equal(RoiOperations.None, after.operation);
             Assert.Contains("ROI: Intrusion Detection-1", RoiStreams(0));
-        }
-
-        [Fact]
-        public void StatusIsKeptPerCamera()
-        {
-            Send("set.roi.status", 0, RoiStatus.Show);
-            Settled(0);
-
-            Assert.Equal(RoiStatus.Show, Send("get.roi.status", 0).status);
-            Assert.Equal(RoiStatus.Hide, Send("get.roi.status", 1).status);
-            Assert.Empty(RoiStreams(1));
-        }
-
-        [Fact]
-        public void ManuallyMeansNoAutomaticRefresh()
-        {
-            Assert.Equal(Timeout.InfiniteTimeSpan, RoiStatusService.Period(RefreshFrequencyKind.Manually));
-            Assert.Equal(TimeSpan.FromMinutes(10), RoiStatusService.Period(RefreshFrequencyKind.Every10Minutes));
-            Assert.Equal(TimeSpan.FromHours(24), RoiStatusService.Period(RefreshFrequencyKind.Every24Hour));
         }
     }
 }

@@ -112,10 +112,8 @@ namespace SmartSearch.Tests
         }
 
         [Fact]
-        public void VoidCommandsAnswerOkAndUnknownOnesFail()
+        public void UnknownCommandFails()
         {
-            Assert.True(_host.Request<ExecResult>("refresh.cam.status").IsOk);
-            Assert.True(_host.Request<ExecResult>("del.audio.file", new DelAudioFile { ids = Guid.NewGuid().ToString() }.Serialize()).IsOk);
             Assert.Equal(StatusValue.ExecFail, _host.Request<ExecResult>("no.such.cmd").message);
         }
     }

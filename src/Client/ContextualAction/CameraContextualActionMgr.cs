@@ -52,7 +52,7 @@ namespace SmartSearch.Plugin.Client.ContextualAction
                 var hash = new HashSet<Guid>();
                 // cams is a semicolon list of camera Guids; entries that do not parse are skipped,
                 // and duplicates are dropped.
-                var assList = info.cams.Split(';');
+                var assList = (info.cams ?? "").Split(';');
                 foreach (var s in assList)
                 {
                     if (Guid.TryParse(s, out var id) && !hash.Contains(id))

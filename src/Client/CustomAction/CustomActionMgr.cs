@@ -96,7 +96,7 @@ namespace SmartSearch.Plugin.Client.CustomAction
             }
             foreach (var act in lstDel)
             {
-                GlobalLogger.Info(CustomActionControl._logger, "del action " + act.ActionName);
+                GlobalLogger.Info(CustomActionControl._logger, "del action " + act.Name);
                 Global.Workspace.Components.Unregister(act);
                 _actions.Remove(act.ActionId);
             }

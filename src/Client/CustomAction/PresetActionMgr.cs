@@ -66,8 +66,8 @@ namespace SmartSearch.Plugin.Client.CustomAction
         #region Public Methods
 
         /// <summary>
-        /// Same remove, update and add pass as the custom action manager. A preset has no
-        /// description of its own: it takes its action's, as the server's preset action types do.
+        /// Same remove, update and add pass as the custom action manager; only the name is synced
+        /// here, so a changed description is not applied to an existing preset.
         /// </summary>
         public void Update(Dictionary<Guid, PresetDataInfo> dicAction)
         {
@@ -84,7 +84,7 @@ namespace SmartSearch.Plugin.Client.CustomAction
             }
             foreach (var act in lstDel)
             {
-                GlobalLogger.Info(CustomActionControl._logger, "del preset " + act.ActionName);
+                GlobalLogger.Info(CustomActionControl._logger, "del preset " + act.Name);
                 Global.Workspace.Components.Unregister(act);
                 _actions.Remove(act.ActionId);
             }
@@ -102,11 +102,6 @@ namespace SmartSearch.Plugin.Client.CustomAction
                     {
                         act.ActionName = info.name;
                     }
-                    var desc = Global.EntityMonitor?.GetActionData(info.actionId)?.desc;
-                    if (act.ActionDescription != desc)
-                    {
-                        act.ActionDescription = desc;
-                    }
                 }
                 else
                 {
@@ -116,7 +111,6 @@ namespace SmartSearch.Plugin.Client.CustomAction
                     act = new PresetActionBuilder();
                     act.ActionId = gid;
                     act.ActionName = info.name;
-                    act.ActionDescription = Global.EntityMonitor?.GetActionData(info.actionId)?.desc;
                     act.Initialize(Global.Workspace);
                     Global.Workspace.Components.Register(act);
                     _actions.Add(gid, act);
