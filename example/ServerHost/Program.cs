@@ -7,7 +7,8 @@
  *   search <filter json>
  *                   a Smart Search report query, as the report page sends it, over the metadata
  *                   frames of search-frames.xml (recorded for the first camera at start, with a
- *                   blank 1920x1080 video frame); prints each result row and the completion
+ *                   blank 1920x1080 video frame at each frame's time); prints each result row and
+ *                   the completion
  *   action <guid> [payload json]   the platform raises a custom action (an event of Camera 1 fired
  *                   an event-to-action rule); prints what the camera stand-ins then received
  *   remove <camera guid>   the platform removes the camera; prints the role's configuration text
@@ -151,8 +152,8 @@ namespace ServerHost
         }
 
         /// <summary>
-        /// Records each frame of search-frames.xml for the first camera at its UtcTime, and one blank
-        /// 1920x1080 JPEG as the camera's video at the first frame.
+        /// Records each frame of search-frames.xml for the first camera at its UtcTime, and a blank
+        /// 1920x1080 JPEG as the camera's video at each frame's time.
         /// </summary>
         private static void RecordSearchFrames()
         {
@@ -169,7 +170,8 @@ namespace ServerHost
             using (var jpeg = new MemoryStream())
             {
                 bitmap.Save(jpeg, ImageFormat.Jpeg);
-                s_engine.RecordThumbnail(camera, times.Min(), jpeg.ToArray());
+                foreach (var time in times)
+                    s_engine.RecordThumbnail(camera, time, jpeg.ToArray());
             }
             s_recorded = new DateTimeRange(times.Min().AddMinutes(-1), times.Max().AddMinutes(1));
         }

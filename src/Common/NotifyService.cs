@@ -12,12 +12,13 @@ namespace SmartSearch.Plugin.Common
     {
         public static void Notify(string text)
         {
-            Global.Workspace?.Services.Get<INotificationService>()?.Notify(Global.SearchPluginName, text, null, BackgroundProcessResult.Failure);
+            Global.Workspace?.Services.Get<IBackgroundProcessNotificationService>()?.Notify(text);
         }
 
         public static void Result(string title, string text, BitmapImage image, BackgroundProcessResult result)
         {
-            Global.Workspace?.Services.Get<INotificationService>()?.Notify(title, text, image, result);
+            var service = Global.Workspace?.Services.Get<IBackgroundProcessNotificationService>();
+            service?.EndProcess(service.AddProcess(title, image), result, text);
         }
     }
 }

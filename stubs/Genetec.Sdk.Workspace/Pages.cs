@@ -74,7 +74,7 @@ namespace Genetec.Sdk.Workspace.Pages
   {
     public event EventHandler Modified;
 
-    public virtual string FilterName => null;
+    protected virtual string FilterName => null;
     protected virtual string FilterData { get; set; }
 
     protected void OnModified()

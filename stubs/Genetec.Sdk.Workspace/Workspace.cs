@@ -180,9 +180,11 @@ namespace Genetec.Sdk.Workspace.Services
     void Register(Pages.ConfigPage page);
   }
 
-  public interface INotificationService
+  public interface IBackgroundProcessNotificationService
   {
-    void Notify(string title, string text, System.Windows.Media.ImageSource image, BackgroundProcessResult result);
+    void Notify(string message);
+    Guid AddProcess(string name, System.Windows.Media.ImageSource image);
+    void EndProcess(Guid id, BackgroundProcessResult result, string message);
   }
 
   public interface IContextualActionsService

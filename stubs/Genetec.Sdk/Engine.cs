@@ -38,7 +38,7 @@ namespace Genetec.Sdk
     private readonly object _lock = new object();
     private readonly Dictionary<Guid, Entity> _entities = new Dictionary<Guid, Entity>();
     private readonly List<(Guid Camera, DateTime Timestamp, byte[] Jpeg)> _thumbnails = new List<(Guid, DateTime, byte[])>();
-    private readonly List<(Guid Camera, DateTime Timestamp, string Xml)> _metadata = new List<(Guid, DateTime, string)>();
+    private readonly List<(Guid Stream, DateTime Timestamp, string Xml)> _metadata = new List<(Guid, DateTime, string)>();
     private readonly List<AudioTransmitter> _audioTransmitters = new List<AudioTransmitter>();
     internal readonly List<Plugin.Plugin> Plugins = new List<Plugin.Plugin>();
 
@@ -112,10 +112,22 @@ namespace Genetec.Sdk
       lock (_lock) _thumbnails.Add((camera, timestamp, jpeg));
     }
 
-    /// <summary>Records one ONVIF metadata frame (XML text) of the camera at the given time.</summary>
+    /// <summary>
+    /// Records one ONVIF metadata frame (XML text) of the camera at the given time, into the
+    /// camera's analytics metadata stream (added to its MetadataStreams on the first record).
+    /// </summary>
     public void RecordMetadata(Guid camera, DateTime timestamp, string xml)
     {
-      lock (_lock) _metadata.Add((camera, timestamp, xml));
+      if (!(GetEntity(camera) is Camera cam))
+        throw new ArgumentException($"No camera {camera}", nameof(camera));
+      MetadataStream stream;
+      lock (cam.MetadataStreams)
+      {
+        stream = cam.MetadataStreams.FirstOrDefault(s => s.MediaType == MediaTypes.OnvifAnalyticsStream);
+        if (stream == null)
+          cam.MetadataStreams.Add(stream = new MetadataStream { Name = "Analytics", MediaType = MediaTypes.OnvifAnalyticsStream });
+      }
+      lock (_lock) _metadata.Add((stream.StreamId, timestamp, xml));
     }
 
     internal List<(DateTime Timestamp, byte[] Jpeg)> GetThumbnails(Guid camera)
@@ -123,9 +135,9 @@ namespace Genetec.Sdk
       lock (_lock) return _thumbnails.Where(t => t.Camera == camera).OrderBy(t => t.Timestamp).Select(t => (t.Timestamp, t.Jpeg)).ToList();
     }
 
-    internal List<(DateTime Timestamp, string Xml)> GetMetadata(Guid camera)
+    internal List<(DateTime Timestamp, string Xml)> GetMetadata(Guid stream)
     {
-      lock (_lock) return _metadata.Where(t => t.Camera == camera).OrderBy(t => t.Timestamp).Select(t => (t.Timestamp, t.Xml)).ToList();
+      lock (_lock) return _metadata.Where(t => t.Stream == stream).OrderBy(t => t.Timestamp).Select(t => (t.Timestamp, t.Xml)).ToList();
     }
 
     internal void AddAudioTransmitter(AudioTransmitter transmitter)
@@ -147,30 +159,48 @@ namespace Genetec.Sdk
   }
 
   /// <summary>
-  /// Routes requests to the handler registered for the recipient (a role's guid).
+  /// Keeps one handler per request and response type: a request sent to a role is handed to it,
+  /// and the sender gets what the handler gives to SetResponse.
   /// </summary>
   public class RequestManager
   {
-    private readonly Dictionary<(Guid, Type, Type), Delegate> _handlers = new Dictionary<(Guid, Type, Type), Delegate>();
+    private readonly Dictionary<(Type, Type), Delegate> _handlers = new Dictionary<(Type, Type), Delegate>();
 
-    public void AddRequestHandler<TRequest, TResponse>(Guid recipient, Func<TRequest, Task<TResponse>> handler)
+    public void AddRequestHandler<TRequest, TResponse>(Action<TRequest, RequestCompletion<TResponse>> handler)
     {
-      lock (_handlers) _handlers[(recipient, typeof(TRequest), typeof(TResponse))] = handler;
+      lock (_handlers) _handlers[(typeof(TRequest), typeof(TResponse))] = handler;
     }
 
-    public void RemoveRequestHandler<TRequest, TResponse>(Guid recipient)
+    public void RemoveRequestHandler<TRequest, TResponse>(Action<TRequest, RequestCompletion<TResponse>> handler)
     {
-      lock (_handlers) _handlers.Remove((recipient, typeof(TRequest), typeof(TResponse)));
+      lock (_handlers)
+      {
+        if (_handlers.TryGetValue((typeof(TRequest), typeof(TResponse)), out var current) && Equals(current, handler))
+          _handlers.Remove((typeof(TRequest), typeof(TResponse)));
+      }
     }
 
-    /// <summary>Runs the recipient's handler on the thread pool; fails with SdkException when none is registered.</summary>
+    /// <summary>Runs the handler on the thread pool; fails with SdkException when none is registered.</summary>
     public Task<TResponse> SendRequestAsync<TRequest, TResponse>(Guid recipient, TRequest request)
     {
       Delegate handler;
-      lock (_handlers) _handlers.TryGetValue((recipient, typeof(TRequest), typeof(TResponse)), out handler);
+      lock (_handlers) _handlers.TryGetValue((typeof(TRequest), typeof(TResponse)), out handler);
       if (handler == null)
         return Task.FromException<TResponse>(new SdkException($"No request handler for {typeof(TRequest).Name} on {recipient}"));
-      return Task.Run(() => ((Func<TRequest, Task<TResponse>>)handler)(request));
+      var completion = new RequestCompletion<TResponse>();
+      Task.Run(() => ((Action<TRequest, RequestCompletion<TResponse>>)handler)(request, completion));
+      return completion.Response.Task;
+    }
+  }
+
+  /// <summary>How a request handler answers.</summary>
+  public class RequestCompletion<TResponse>
+  {
+    internal readonly TaskCompletionSource<TResponse> Response = new TaskCompletionSource<TResponse>(TaskCreationOptions.RunContinuationsAsynchronously);
+
+    public void SetResponse(TResponse response)
+    {
+      Response.TrySetResult(response);
     }
   }
 

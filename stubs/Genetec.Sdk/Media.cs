@@ -52,6 +52,11 @@ namespace Genetec.Sdk.Media
     }
   }
 
+  public static class MediaTypes
+  {
+    public static readonly Guid OnvifAnalyticsStream = new Guid("6a1c3b8e-2f47-4d1a-9c55-0e8b7f3d2a61");
+  }
+
   public class NoAudioOnCameraException : Exception
   {
     public NoAudioOnCameraException(string message) : base(message) { }
@@ -210,55 +215,31 @@ namespace Genetec.Sdk.Media.Overlay
 namespace Genetec.Sdk.Media.Reader
 {
   /// <summary>
-  /// Reads what a host recorded for a camera on the engine: the video querier gives a sequence
-  /// per recorded frame (thumbnail), the metadata querier a sequence per metadata frame and the
-  /// frames themselves.
+  /// Gives the time a host recorded a frame (thumbnail) of the camera's video as a sequence.
   /// </summary>
   public class PlaybackSequenceQuerier
   {
     private readonly Engine _engine;
     private readonly Guid _camera;
-    private readonly bool _metadata;
 
-    private PlaybackSequenceQuerier(IEngine engine, Guid camera, bool metadata)
+    private PlaybackSequenceQuerier(IEngine engine, Guid camera)
     {
       _engine = (Engine)engine;
       _camera = camera;
-      _metadata = metadata;
     }
 
     public static PlaybackSequenceQuerier CreateVideoQuerier(IEngine engine, Guid camera)
     {
-      return new PlaybackSequenceQuerier(engine, camera, false);
-    }
-
-    public static PlaybackSequenceQuerier CreateMetadataQuerier(IEngine engine, Guid camera)
-    {
-      return new PlaybackSequenceQuerier(engine, camera, true);
+      return new PlaybackSequenceQuerier(engine, camera);
     }
 
     public Task<IList<PlaybackSequence>> QuerySequencesAsync(DateTimeRange range, CancellationToken token)
     {
-      var times = _metadata
-        ? _engine.GetMetadata(_camera).Select(f => f.Timestamp)
-        : _engine.GetThumbnails(_camera).Select(f => f.Timestamp);
-      IList<PlaybackSequence> sequences = times
+      IList<PlaybackSequence> sequences = _engine.GetThumbnails(_camera).Select(f => f.Timestamp)
         .Where(t => t >= range.StartTime && t <= range.EndTime)
         .Select(t => new PlaybackSequence(new DateTimeRange(t, t)))
         .ToList();
       return Task.FromResult(sequences);
-    }
-
-    /// <summary>The recorded metadata frames in the range, oldest first (empty for a video querier).</summary>
-    public Task<IList<MetadataFrame>> QueryFramesAsync(DateTimeRange range, CancellationToken token)
-    {
-      IList<MetadataFrame> frames = _metadata
-        ? _engine.GetMetadata(_camera)
-            .Where(f => f.Timestamp >= range.StartTime && f.Timestamp <= range.EndTime)
-            .Select(f => new MetadataFrame(f.Timestamp, f.Xml))
-            .ToList()
-        : new List<MetadataFrame>();
-      return Task.FromResult(frames);
     }
   }
 
@@ -268,15 +249,67 @@ namespace Genetec.Sdk.Media.Reader
     public DateTimeRange Range { get; }
   }
 
-  public class MetadataFrame
+  /// <summary>
+  /// Reads the frames a host recorded into one metadata stream of a camera: from the seek time
+  /// on, oldest first, then null.
+  /// </summary>
+  public class PlaybackStreamReader
   {
-    public MetadataFrame(DateTime timestamp, string xml)
+    private readonly Engine _engine;
+    private readonly Guid _stream;
+    private Queue<(DateTime Timestamp, string Xml)> _frames;
+
+    private PlaybackStreamReader(IEngine engine, Guid stream)
     {
-      Timestamp = timestamp;
-      Xml = xml;
+      _engine = (Engine)engine;
+      _stream = stream;
     }
 
-    public DateTime Timestamp { get; }
-    public string Xml { get; }
+    public static PlaybackStreamReader CreateReader(IEngine engine, Guid camera, Guid streamId)
+    {
+      return new PlaybackStreamReader(engine, streamId);
+    }
+
+    public Task ConnectAsync()
+    {
+      return SeekAsync(DateTime.MinValue);
+    }
+
+    public Task SeekAsync(DateTime time)
+    {
+      _frames = new Queue<(DateTime, string)>(_engine.GetMetadata(_stream).Where(f => f.Timestamp >= time));
+      return Task.CompletedTask;
+    }
+
+    public Task<RawDataContent> ReadAsync()
+    {
+      if (_frames == null || _frames.Count == 0)
+        return Task.FromResult<RawDataContent>(null);
+      var frame = _frames.Dequeue();
+      return Task.FromResult(new RawDataContent(frame.Timestamp, new ArraySegment<byte>(System.Text.Encoding.UTF8.GetBytes(frame.Xml))));
+    }
+
+    public Task DisposeAsync()
+    {
+      _frames = null;
+      return Task.CompletedTask;
+    }
+  }
+
+  /// <summary>One frame read from a stream: here the bytes of an ONVIF metadata frame.</summary>
+  public class RawDataContent : IDisposable
+  {
+    internal RawDataContent(DateTime frameTime, ArraySegment<byte> data)
+    {
+      FrameTime = frameTime;
+      Data = data;
+    }
+
+    public DateTime FrameTime { get; }
+    public ArraySegment<byte> Data { get; }
+
+    public void Dispose()
+    {
+    }
   }
 }

@@ -136,7 +136,7 @@ namespace Genetec.Sdk.Queries
 
 namespace Genetec.Sdk.Queries.Video
 {
-  /// <summary>Finds, per requested range, the latest frame a host recorded for the camera at or before the range's end.</summary>
+  /// <summary>Finds, per requested range, the latest frame a host recorded for the camera inside the range; none outside it.</summary>
   public class VideoThumbnailQuery : ReportQuery
   {
     private readonly List<(Guid Camera, DateTime Start, DateTime End, int Count, int Width)> _ranges = new List<(Guid, DateTime, DateTime, int, int)>();
@@ -157,7 +157,7 @@ namespace Genetec.Sdk.Queries.Video
       table.Columns.Add("Thumbnail", typeof(byte[]));
       foreach (var range in _ranges)
       {
-        var frames = Engine.GetThumbnails(range.Camera).Where(f => f.Timestamp <= range.End).ToList();
+        var frames = Engine.GetThumbnails(range.Camera).Where(f => f.Timestamp >= range.Start && f.Timestamp <= range.End).ToList();
         if (frames.Count == 0) continue;
         var frame = frames.Last();
         table.Rows.Add(range.Camera, frame.Timestamp, frame.Timestamp, frame.Jpeg);

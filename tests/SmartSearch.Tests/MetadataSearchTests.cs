@@ -55,6 +55,7 @@ namespace SmartSearch.Tests
         private static Engine Recorded(Guid camera, params (int second, string xml)[] frames)
         {
             var engine = new Engine();
+            engine.AddEntity(new Genetec.Sdk.Entities.Camera { Guid = camera });
             foreach (var (second, xml) in frames) engine.RecordMetadata(camera, T0.AddSeconds(second), xml);
             return engine;
         }
@@ -77,13 +78,14 @@ namespace SmartSearch.Tests
         {
             var host = new RoleHost();
             var camera = host.Cameras[0].Guid;
+            var jpeg = Jpeg(1920, 1080);
             for (var i = 0; i < 3; i++)
             {
                 var objects = Enumerable.Range(0, people).Select(p => Person("person" + p, 240 * i, 270)).ToList();
                 if (i > 0) objects.Add(Vehicle("car", 960 - 240 * i, 540));
                 host.Engine.RecordMetadata(camera, T0.AddSeconds(i), Frame(T0.AddSeconds(i), objects.ToArray()));
+                host.Engine.RecordThumbnail(camera, T0.AddSeconds(i), jpeg);
             }
-            host.Engine.RecordThumbnail(camera, T0, Jpeg(1920, 1080));
             return host;
         }
 

@@ -68,7 +68,7 @@ namespace SmartSearch.Plugin.Client.CustomReport
             Loaded += OnLoaded;
         }
 
-        public override string FilterName => string.Format(UIStrings.SearchPage.NameFormat, Global.ManufacturerName);
+        protected override string FilterName => string.Format(UIStrings.SearchPage.NameFormat, Global.ManufacturerName);
 
         /// <summary>
         /// Setting it shows a saved filter's attributes; the drawn scenarios stay as they are,

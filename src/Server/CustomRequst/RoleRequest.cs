@@ -59,7 +59,7 @@ namespace SmartSearch.Plugin.Server.CustomRequst
             Roi = new RoiStatusService(_engine, _db.RoiStatusDao, CameraAuth, _cfg);
 
             _db.RoleDatabase.DatabaseStateChanged += OnDatabaseStateChanged;
-            _engine.RequestManager.AddRequestHandler<ReqBytes, RespBytes>(_role.Guid, OnRequest);
+            _engine.RequestManager.AddRequestHandler<ReqBytes, RespBytes>(OnRequest);
         }
 
         /// <summary>
@@ -81,9 +81,9 @@ namespace SmartSearch.Plugin.Server.CustomRequst
             Roi.Load();
         }
 
-        private async Task<RespBytes> OnRequest(ReqBytes request)
+        private async void OnRequest(ReqBytes request, RequestCompletion<RespBytes> completion)
         {
-            return new RespBytes(await Dispatch(request.Cmd, request.Value));
+            completion.SetResponse(new RespBytes(await Dispatch(request.Cmd, request.Value)));
         }
 
         /// <summary>
@@ -195,7 +195,7 @@ namespace SmartSearch.Plugin.Server.CustomRequst
 
         public void Dispose()
         {
-            _engine.RequestManager.RemoveRequestHandler<ReqBytes, RespBytes>(_role.Guid);
+            _engine.RequestManager.RemoveRequestHandler<ReqBytes, RespBytes>(OnRequest);
             _db.RoleDatabase.DatabaseStateChanged -= OnDatabaseStateChanged;
             ActionData?.Dispose();
             Roi?.Dispose();
