@@ -35,6 +35,8 @@ namespace Genetec.Sdk
   /// </summary>
   public class Engine : IEngine
   {
+    // The media type the stand-in gives a camera's ONVIF analytics metadata stream.
+    private static readonly Guid OnvifAnalyticsStream = new Guid("B23F13AA-1F1D-4D87-865A-D1D706584504");
     private readonly object _lock = new object();
     private readonly Dictionary<Guid, Entity> _entities = new Dictionary<Guid, Entity>();
     private readonly List<(Guid Camera, DateTime Timestamp, byte[] Jpeg)> _thumbnails = new List<(Guid, DateTime, byte[])>();
@@ -120,12 +122,12 @@ namespace Genetec.Sdk
     {
       if (!(GetEntity(camera) is Camera cam))
         throw new ArgumentException($"No camera {camera}", nameof(camera));
-      MetadataStream stream;
+      MetadataStreamInfo stream;
       lock (cam.MetadataStreams)
       {
-        stream = cam.MetadataStreams.FirstOrDefault(s => s.MediaType == MediaTypes.OnvifAnalyticsStream);
+        stream = cam.MetadataStreams.FirstOrDefault(s => s.MediaType == OnvifAnalyticsStream);
         if (stream == null)
-          cam.MetadataStreams.Add(stream = new MetadataStream { Name = "Analytics", MediaType = MediaTypes.OnvifAnalyticsStream });
+          cam.MetadataStreams.Add(stream = new MetadataStreamInfo { Name = "Analytics", MediaType = OnvifAnalyticsStream });
       }
       lock (_lock) _metadata.Add((stream.StreamId, timestamp, xml));
     }

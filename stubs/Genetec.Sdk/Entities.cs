@@ -84,7 +84,7 @@ namespace Genetec.Sdk.Entities
     public bool Online => IsOnline;
     /// <summary>Host side: false makes AudioTransmitter.Initialize throw NoAudioOnCameraException.</summary>
     public bool HasAudioOut { get; set; } = true;
-    public List<MetadataStream> MetadataStreams { get; } = new List<MetadataStream>();
+    public List<MetadataStreamInfo> MetadataStreams { get; } = new List<MetadataStreamInfo>();
     public List<StreamUsage> StreamUsages { get; } = new List<StreamUsage>();
   }
 
@@ -169,7 +169,7 @@ namespace Genetec.Sdk.Entities
     public string CustomCondition { get; }
   }
 
-  public class MetadataStream
+  public class MetadataStreamInfo
   {
     public string Name { get; set; }
     public Guid StreamId { get; set; } = Guid.NewGuid();

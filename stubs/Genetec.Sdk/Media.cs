@@ -52,11 +52,6 @@ namespace Genetec.Sdk.Media
     }
   }
 
-  public static class MediaTypes
-  {
-    public static readonly Guid OnvifAnalyticsStream = new Guid("6a1c3b8e-2f47-4d1a-9c55-0e8b7f3d2a61");
-  }
-
   public class NoAudioOnCameraException : Exception
   {
     public NoAudioOnCameraException(string message) : base(message) { }
@@ -89,7 +84,7 @@ namespace Genetec.Sdk.Media.Overlay
         lock (camera.MetadataStreams)
         {
           if (!camera.MetadataStreams.Any(s => s.Name == name))
-            camera.MetadataStreams.Add(new MetadataStream { Name = name });
+            camera.MetadataStreams.Add(new MetadataStreamInfo { Name = name });
         }
         return overlay;
       }
@@ -270,19 +265,20 @@ namespace Genetec.Sdk.Media.Reader
       return new PlaybackStreamReader(engine, streamId);
     }
 
-    public Task ConnectAsync()
+    public Task ConnectAsync(CancellationToken token)
     {
-      return SeekAsync(DateTime.MinValue);
+      return SeekAsync(DateTime.MinValue, token);
     }
 
-    public Task SeekAsync(DateTime time)
+    public Task SeekAsync(DateTime time, CancellationToken token)
     {
       _frames = new Queue<(DateTime, string)>(_engine.GetMetadata(_stream).Where(f => f.Timestamp >= time));
       return Task.CompletedTask;
     }
 
-    public Task<RawDataContent> ReadAsync()
+    public Task<RawDataContent> ReadAsync(CancellationToken token)
     {
+      token.ThrowIfCancellationRequested();
       if (_frames == null || _frames.Count == 0)
         return Task.FromResult<RawDataContent>(null);
       var frame = _frames.Dequeue();
