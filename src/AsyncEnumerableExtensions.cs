@@ -28,7 +28,8 @@ namespace SmartSearch.Plugin
           // is yielded before advancing.
           yield return enumerator.Current;
 
-          if (!await enumerator.MoveNextAsync())
+          // The last item of a chunk is not advanced past: the outer loop moves on to the next.
+          if (i == bufferSize - 1 || !await enumerator.MoveNextAsync())
           {
             yield break;
           }

@@ -221,10 +221,10 @@ namespace SmartSearch.Plugin.Common
                 await Task.Factory.FromAsync(rc.BeginQuery, rc.EndQuery, null);
                 Debug.Print($">>> GetCameras final step 2: cameral count = {cameras.Count}");
 
-                foreach (var id in excludedEntities)
+                // Every accepted camera is a candidate, so the lookup finds it; an offline one is
+                // removed.
+                foreach (var id in cameras.Select(c => c.Guid).ToList())
                 {
-                    // When the lookup fails, cam is null and Remove(null) leaves the list
-                    // unchanged.
                     if (!candidates.TryGetValue(id, out var cam) || !cam.Online)
                     {
                         Debug.Print($">>> GetCameras remove: {id}");

@@ -225,14 +225,13 @@ namespace SmartSearch.Plugin.Common
                 }
             }
 
-            // A null response (role offline or send failed) is passed on unchecked, as is the
-            // result of Deserialize.
+            // A null response (role offline or send failed) is reported as ExecFail.
             var response = await this.SendRequestAsync(role, "exec.action", new ExecActionData
             {
                 actionId = action.guid,
                 cameraId = cameraId,
             }.Serialize());
-            var r = JsonMessage<ExecResult>.Deserialize(response.Value);
+            var r = JsonMessage<ExecResult>.Deserialize(response?.Value ?? ExecResult.Fail(StatusValue.ExecFail));
 
             // The title reads "action(camera)", for example "Siren(Gate 1)".
             var title = action.name + "(" + camera!.Name + ")";
@@ -282,7 +281,7 @@ namespace SmartSearch.Plugin.Common
                 actionId = action.guid,
                 cameraId = cameraId,
             }.Serialize());
-            var r = JsonMessage<ExecResult>.Deserialize(response.Value);
+            var r = JsonMessage<ExecResult>.Deserialize(response?.Value ?? ExecResult.Fail(StatusValue.ExecFail));
 
             var title = preset.name + "(" + camera!.Name + ")";
             var text = title + ", " + UIStrings.LocalizeStatus(r.message);

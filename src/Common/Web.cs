@@ -113,7 +113,7 @@ namespace SmartSearch.Plugin.Common
                                 webReq.ContentType = $"multipart/form-data; boundary={boundary}";
 
                                 using (var requestStream = await webReq.GetRequestStreamAsync())
-                                using (var writer = new System.IO.StreamWriter(requestStream, System.Text.Encoding.UTF8))
+                                using (var writer = new System.IO.StreamWriter(requestStream, new UTF8Encoding(false)))
                                 {
                                     writer.Write($"--{boundary}\r\n");
                                     writer.Write($"Content-Disposition: form-data; name=\"{call.FileFieldName}\"; filename=\"{call.FileName ?? "file.txt"}\"\r\n");
@@ -151,9 +151,10 @@ namespace SmartSearch.Plugin.Common
                         // 判断是否超时
                         if (completedTask == timeoutTask)
                         {
-                            // On timeout the upload task is not cancelled. It keeps running in the
-                            // background and its result is discarded.
+                            // On timeout the request is aborted, which ends the upload task; its
+                            // result is discarded.
                             GlobalLogger.Info(_logger, $"ExecWebCall Timeout for file upload {validatedUri}");
+                            webReq.Abort();
                             return StatusValue.Unreachable;
                         }
 
@@ -200,6 +201,7 @@ namespace SmartSearch.Plugin.Common
                         if (await Task.WhenAny(reqWriteTask, rawTask) == rawTask)
                         {
                             GlobalLogger.Info(_logger, $"ExecWebCall {validatedUri} timeout for post");
+                            webReq.Abort();
                             return StatusValue.Unreachable;
                         }
                         // 请求写入失败直接返回
@@ -239,6 +241,9 @@ namespace SmartSearch.Plugin.Common
                 if (await Task.WhenAny(respTask, timeoutResp) == timeoutResp)
                 {
                     GlobalLogger.Info(_logger, $"ExecWebCall {validatedUri} timeout for response");
+                    // The async calls ignore Timeout, so the request is aborted to close the
+                    // connection and end the response task.
+                    webReq.Abort();
                     return StatusValue.Unreachable;
                 }
                 string result = await respTask;

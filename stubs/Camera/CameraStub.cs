@@ -106,7 +106,8 @@ namespace Stubs.Camera
         {
             HttpListenerRequest req = ctx.Request;
             string body;
-            using (var reader = new StreamReader(req.InputStream, Encoding.UTF8))
+            // Read as the bytes came, a byte order mark included.
+            using (var reader = new StreamReader(req.InputStream, new UTF8Encoding(false), false))
                 body = reader.ReadToEnd();
 
             if (!Authorized(req.Headers["Authorization"]))

@@ -1,14 +1,21 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
+using SmartSearch.Plugin;
 using SmartSearch.Plugin.Common;
 using SmartSearch.Plugin.Common.Audio;
 using SmartSearch.Plugin.Common.Request;
+using Stubs.Camera;
 using Xunit;
 
 namespace SmartSearch.Tests
 {
     /// <summary>
-    /// The shared rules both sides rest on: configuration change flags, the wire format, WAV headers.
+    /// The shared rules both sides rest on: configuration change flags, the wire format, WAV headers,
+    /// the camera calls, the chunked reading of async streams.
     /// </summary>
     public class CommonTests
     {
@@ -34,6 +41,68 @@ namespace SmartSearch.Tests
 
             Pcm.ParseWavHeader(new byte[10], out rate, out channels, out bits, out duration);
             Assert.Equal((0, 0, 0, 0), (rate, channels, bits, duration));
+        }
+
+        [Fact]
+        public async Task FileUploadBodyStartsWithTheBoundary()
+        {
+            var camera = new CameraStub(RoleHost.FreePort()) { Username = RoleHost.User, Password = RoleHost.Password };
+            camera.Start();
+            try
+            {
+                await Web.ExecWebCall(new WebCall { Address = camera.Address, Url = "/cgi-bin/admin/admin.cgi?action=upload", Username = RoleHost.User, Password = RoleHost.Password, Method = "POST", FileContent = new byte[] { 1, 2, 3 }, FileFieldName = "file", Timeout = 5000 });
+                Assert.StartsWith("--", camera.Requests.Single().Body, StringComparison.Ordinal);
+            }
+            finally
+            {
+                camera.Stop();
+            }
+        }
+
+        [Fact]
+        public async Task UnansweredCallIsAbortedAtTheTimeout()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            try
+            {
+                var accepted = listener.AcceptTcpClientAsync();
+                var address = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
+                Assert.Equal(StatusValue.Unreachable, await Web.ExecWebCall(new WebCall { Address = address, Url = "/", Timeout = 500 }));
+
+                // The request was aborted: the connection is closed, so reading it comes to its end
+                // instead of waiting out the read timeout.
+                using var client = await accepted;
+                var stream = client.GetStream();
+                stream.ReadTimeout = 5000;
+                while (stream.Read(new byte[1024], 0, 1024) > 0) { }
+            }
+            finally
+            {
+                listener.Stop();
+            }
+        }
+
+        [Fact]
+        public async Task BufferKeepsEveryItemAcrossChunks()
+        {
+            async IAsyncEnumerable<int> Numbers()
+            {
+                for (int i = 1; i <= 7; i++)
+                {
+                    await Task.Yield();
+                    yield return i;
+                }
+            }
+
+            var chunks = new List<string>();
+            await foreach (var chunk in Numbers().Buffer(3))
+            {
+                var items = new List<int>();
+                await foreach (var item in chunk) items.Add(item);
+                chunks.Add(string.Join(",", items));
+            }
+            Assert.Equal(new[] { "1,2,3", "4,5,6", "7" }, chunks);
         }
     }
 }

@@ -87,7 +87,7 @@ namespace SmartSearch.Tests
             return value == null ? null : Encoding.UTF8.GetString(value);
         }
 
-        private static int FreePort()
+        internal static int FreePort()
         {
             var l = new TcpListener(IPAddress.Loopback, 0);
             l.Start();

@@ -36,8 +36,8 @@ namespace SmartSearch.Plugin.Common.Controls
     public class MsColor
     {
         /// <summary>
-        /// Its RGB part matches the hex value of BlueBrush.
+        /// Opaque, and its RGB part matches the hex value of BlueBrush.
         /// </summary>
-        public static readonly System.Drawing.Color Blue = System.Drawing.Color.FromArgb(0x0099FF);
+        public static readonly System.Drawing.Color Blue = System.Drawing.Color.FromArgb(255, 0x00, 0x99, 0xFF);
     };
 }

@@ -172,7 +172,12 @@ namespace SmartSearch.Plugin.Common.Resources
                 {
                     if (stream != null)
                     {
-                        return new Bitmap(stream);
+                        // GDI+ reads from its source stream for the bitmap's lifetime, so a copy
+                        // that does not need the stream is returned.
+                        using (var bitmap = new Bitmap(stream))
+                        {
+                            return new Bitmap(bitmap);
+                        }
                     }
                 }
             }
