@@ -227,6 +227,17 @@ namespace SmartSearch.Tests
             Assert.False(MetadataSearch.IsMatch(vehicle, Filter("{\"ObjectType\":1,\"Region\":[\"1\"]}")));
         }
 
+        [Fact]
+        public void BoxesKeepTheScaleAndMissingEdgesStillGiveABox()
+        {
+            // Each appearance repeats the scale without x, so the frame's x factor stands.
+            var frame = Frame(T0, Person("p1", 0, 0), Person("p2", 480, 0)).Replace("<tt:Appearance>", "<tt:Appearance><tt:Transformation><tt:Scale y=\"-0.001851851852\"/></tt:Transformation>");
+            Assert.All(new MetadataParser().ParseMetadata(frame), p => Assert.Equal(0.125, Math.Round(ObjectData.GetBoundingBox(p).Width, 6)));
+
+            var open = Parse(Frame(T0, Person("p", 0, 270).Replace(" right=\"240\"", "")));
+            Assert.Equal(0.5, Math.Round(ObjectData.GetBoundingBox(open).Height, 6));
+        }
+
         // --- folding detections into tracks ---
 
         [Fact]

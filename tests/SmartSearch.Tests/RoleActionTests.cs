@@ -86,6 +86,11 @@ namespace SmartSearch.Tests
             Assert.Equal("POST", Received(_host.Stands[1], "set.strobeled.flash")[0].Method);
             Assert.Equal("{\"flashTime\": 10}", Received(_host.Stands[1], "set.strobeled.flash")[0].Body);
             Assert.Empty(Received(_host.Stands[0], "set.strobeled.flash"));
+
+            // An action run by hand or by a schedule comes with no source event.
+            var payload = new ActionPayload { applySource = true, cams = Cam1.ToString() }.Serialize();
+            _host.Engine.RaiseAction(new CustomAction { ActionName = "Custom action", CustomActionType = Action("Warning Light Off").guid, Payload = Encoding.UTF8.GetString(payload), Recipient = _host.Role.Guid });
+            Assert.True(WaitFor(() => Received(_host.Stands[0], "set.strobeled.flash").Count == 1));
         }
 
         [Fact]

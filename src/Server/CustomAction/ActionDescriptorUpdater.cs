@@ -94,7 +94,7 @@ namespace SmartSearch.Plugin.Server.CustomAction
                 if (desc.Name.StartsWith(prefix))
                 {
                     if (dicAction.ContainsKey(desc.Id)) { dicType.Add(desc.Id, desc); }
-                    else if (dicPreset.ContainsKey(desc.Id)) { dicType.Add(desc.Id, desc); }
+                    else if (dicPreset.TryGetValue(desc.Id, out var preset) && dicAction.ContainsKey(preset.actionId)) { dicType.Add(desc.Id, desc); }
                     else
                     {
                         GlobalLogger.Info(_logger, $"remove action desc {desc.Name}");

@@ -40,16 +40,16 @@ namespace SmartSearch.Plugin.Server.CustomAction
         }
         private void OnActionReceived(object sender, ActionReceivedEventArgs e)
         {
-            // Read before the try block, so a failure to resolve the source entity is not caught
-            // by the handler below.
+            // An action run by hand or by a schedule has no source event, and then no source
+            // entity.
             Event srcEvent = e.Action.SourceEvent;
-            Entity srcEntity = _engine.GetEntity(srcEvent.SourceEntity);
+            Entity srcEntity = srcEvent == null ? null : _engine.GetEntity(srcEvent.SourceEntity);
             try
             {
                 // Only custom actions are executed; any other action type is logged and dropped.
                 if (e.ActionType != Genetec.Sdk.ActionType.CustomAction || !(e.Action is Genetec.Sdk.Actions.CustomAction.CustomAction action))
                 {
-                    GlobalLogger.Info(_logger, $"OnActionReceived {e.ActionType}: {e.Action.ActionName} for EntityName: {srcEntity?.Name} EntityType:{srcEntity?.EntityType} with EventName:{srcEvent.EventName} EventType:{srcEvent.Type}");
+                    GlobalLogger.Info(_logger, $"OnActionReceived {e.ActionType}: {e.Action.ActionName} for EntityName: {srcEntity?.Name} EntityType:{srcEntity?.EntityType} with EventName:{srcEvent?.EventName} EventType:{srcEvent?.Type}");
                     return;
                 }
                 Guid actionId = action.CustomActionType;
@@ -67,7 +67,7 @@ namespace SmartSearch.Plugin.Server.CustomAction
                         actionData = _roleRequst.ActionData.Get(presetData.actionId);
                         if (actionData == null)
                         {
-                            GlobalLogger.Info(_logger, $"OnActionReceived action invalid actionId:{actionId} payload:{action.Payload} for EntityName: {srcEntity?.Name} EntityType:{srcEntity?.EntityType} with EventName:{srcEvent.EventName} EventType:{srcEvent.Type}");
+                            GlobalLogger.Info(_logger, $"OnActionReceived action invalid actionId:{actionId} payload:{action.Payload} for EntityName: {srcEntity?.Name} EntityType:{srcEntity?.EntityType} with EventName:{srcEvent?.EventName} EventType:{srcEvent?.Type}");
                             return;
                         }
                         // Preset cameras are added after payload cameras, so the combined list may
@@ -76,20 +76,20 @@ namespace SmartSearch.Plugin.Server.CustomAction
                     }
                     else
                     {
-                        GlobalLogger.Info(_logger, $"OnActionReceived action not found actionId:{actionId} payload:{action.Payload} for EntityName: {srcEntity?.Name} EntityType:{srcEntity?.EntityType} with EventName:{srcEvent.EventName} EventType:{srcEvent.Type}");
+                        GlobalLogger.Info(_logger, $"OnActionReceived action not found actionId:{actionId} payload:{action.Payload} for EntityName: {srcEntity?.Name} EntityType:{srcEntity?.EntityType} with EventName:{srcEvent?.EventName} EventType:{srcEvent?.Type}");
                         return;
                     }
                 }
                 // An action resolved with no cameras is not executed.
                 if (camIds.Count == 0)
                 {
-                    GlobalLogger.Info(_logger, $"OnActionReceived no camera resolved actionId:{actionId} payload:{action.Payload} for EntityName: {srcEntity?.Name} EntityType:{srcEntity?.EntityType} with EventName:{srcEvent.EventName} EventType:{srcEvent.Type}");
+                    GlobalLogger.Info(_logger, $"OnActionReceived no camera resolved actionId:{actionId} payload:{action.Payload} for EntityName: {srcEntity?.Name} EntityType:{srcEntity?.EntityType} with EventName:{srcEvent?.EventName} EventType:{srcEvent?.Type}");
                     return;
                 }
                 // Removes ids listed both in the payload and the preset, or the source camera also
                 // named in cams, keeping first-seen order.
                 camIds = camIds.Distinct().ToList();
-                GlobalLogger.Info(_logger, $"OnActionReceived execute actionId:{actionId} actionName:{actionData.name} cams:{string.Join(";", camIds)} for EntityName: {srcEntity?.Name} EntityType:{srcEntity?.EntityType} with EventName:{srcEvent.EventName} EventType:{srcEvent.Type}");
+                GlobalLogger.Info(_logger, $"OnActionReceived execute actionId:{actionId} actionName:{actionData.name} cams:{string.Join(";", camIds)} for EntityName: {srcEntity?.Name} EntityType:{srcEntity?.EntityType} with EventName:{srcEvent?.EventName} EventType:{srcEvent?.Type}");
                 // ExecuteAsync is not awaited, so its failures are not caught by this handler's
                 // catch block.
                 _roleRequst.ActionExecutor.ExecuteAsync(actionData, camIds);

@@ -86,7 +86,7 @@ namespace SmartSearch.Plugin.Server.CustomReport
                 // box is the fallback and needs both a non-empty frame and a box.
                 if (img != null && img != string.Empty)
                 {
-                    thumnailImage = Common.Base64.FromBase64String(img);
+                    thumnailImage = Common.Base64.FromBase64String(img) ?? thumnailImage;
                 }
                 else if(background.Length != 0 && metadata.box != Rect.Empty)
                 {
@@ -97,7 +97,8 @@ namespace SmartSearch.Plugin.Server.CustomReport
 
                 if (metadata.objData.objType == ObjType.ObjType_Vehicle)
                 {
-                    row["AdrPlate"] = Common.Base64.FromBase64String(metadata.objData.vehicle.adrImage);
+                    // A missing or undecodable plate image is stored as DBNull; null is refused.
+                    row["AdrPlate"] = (object)Common.Base64.FromBase64String(metadata.objData.vehicle?.adrImage) ?? DBNull.Value;
                 }
             }
         }

@@ -84,6 +84,7 @@ namespace SmartSearch.Plugin.Server.CustomReport
                 catch (Exception e)
                 {
                     _logger.TraceError(e, $"OnQueryReceived Exception: {e.Message}");
+                    SendQueryCompleted(args, false, errorMessage: e.Message);
                 }
             }
             else
@@ -157,6 +158,9 @@ namespace SmartSearch.Plugin.Server.CustomReport
             {
                 return;
             }
+            // The search has ended when it completes, so its handler and token are released.
+            queryParams.reportHandler.Close();
+            queryParams.cancelToken.Dispose();
 
             _engine.ReportManager.SendQueryCompleted(args.MessageId, args.QuerySource, _pluginGuid, 
                 successful, reportError, severity, errorMessage);

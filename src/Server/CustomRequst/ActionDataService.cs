@@ -20,6 +20,7 @@ namespace SmartSearch.Plugin.Server.CustomRequst
         private readonly PresetDataService _presetData;
         private readonly Action _onConfigChanged;
         private bool _loaded;
+        private readonly object _loadLock = new object();
         private bool _disposed;
 
         // Action built-in seed list
@@ -50,15 +51,18 @@ namespace SmartSearch.Plugin.Server.CustomRequst
 
         public void Load()
         {
-            // The flag is set before loading, so a call made while loading, or after a failed
-            // load, does not load again; Clear resets it so the next call reloads from the
-            // database.
-            if (_loaded)
-                return;
-            _loaded = true;
-            foreach (var a in _dao.LoadAll())
-                _cache[a.guid] = a;
-            LoadBuiltinFiles();
+            // A call made while loading waits for that load, and the flag is set only once the
+            // load is done, so a failed load is tried again; Clear resets it so the next call
+            // reloads from the database.
+            lock (_loadLock)
+            {
+                if (_loaded)
+                    return;
+                foreach (var a in _dao.LoadAll())
+                    _cache[a.guid] = a;
+                LoadBuiltinFiles();
+                _loaded = true;
+            }
             GlobalLogger.Info(_logger, $"Loaded {_cache.Count} actions");
         }
 
@@ -80,10 +84,12 @@ namespace SmartSearch.Plugin.Server.CustomRequst
                 // the old row stays in the dictionary to be deleted below.
                 if (buildin.TryGetValue(b.name, out ActionDataInfo exist))
                 {
-                    buildin.Remove(b.name);
                     if (b.icon == exist.icon && b.url == exist.url && b.body == exist.body &&
                         b.buildin == exist.buildin && b.actionType == exist.actionType && b.expected == exist.expected)
+                    {
+                        buildin.Remove(b.name);
                         continue;
+                    }
                 }
                 //add
                 b.guid = Guid.NewGuid();
@@ -228,8 +234,7 @@ namespace SmartSearch.Plugin.Server.CustomRequst
         public async Task<byte[]> Exec(byte[] data)
         {
             ExecActionData req = JsonMessage<ExecActionData>.Deserialize(data);
-            // Exec reads the cache without calling Load, so before the first load every action id
-            // is reported as missing.
+            Load();
             if (!_cache.TryGetValue(req.actionId, out ActionDataInfo action))
             {
                 GlobalLogger.Info(_logger, $"actionId:{req.actionId} not exist");

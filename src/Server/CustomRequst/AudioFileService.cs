@@ -28,6 +28,7 @@ namespace SmartSearch.Plugin.Server.CustomRequst
         private readonly AudioFileDao _dao;
         private ConcurrentDictionary<Guid, AudioFileInfo> _cache = new ConcurrentDictionary<Guid, AudioFileInfo>();
         private bool _loaded;
+        private readonly object _loadLock = new object();
 
         public AudioFileService(AudioFileDao dao)
         {
@@ -35,16 +36,19 @@ namespace SmartSearch.Plugin.Server.CustomRequst
         }
 
         /// <summary>
-        /// Runs once until Clear; stored rows load first so a built-in already in the database is
-        /// kept, not rebuilt.
+        /// Runs once until Clear, and a call made while loading waits for it; stored rows load
+        /// first so a built-in already in the database is kept, not rebuilt.
         /// </summary>
         public void Load()
         {
-            if (_loaded) return;
-            _loaded = true;
-            foreach (var item in _dao.LoadAll())
-                _cache[item.guid] = item;
-            LoadBuiltinFiles();
+            lock (_loadLock)
+            {
+                if (_loaded) return;
+                foreach (var item in _dao.LoadAll())
+                    _cache[item.guid] = item;
+                LoadBuiltinFiles();
+                _loaded = true;
+            }
             GlobalLogger.Info(_logger, $"Loaded {_cache.Count} audio files");
         }
 
@@ -97,6 +101,7 @@ namespace SmartSearch.Plugin.Server.CustomRequst
             var resource = System.Windows.Application.GetResourceStream(
                 new Uri(Global.GetResourcePath(relativePath), UriKind.Absolute));
             if (resource?.Stream == null) return null;
+            using (resource.Stream)
             using (var ms = new System.IO.MemoryStream())
             {
                 resource.Stream.CopyTo(ms);

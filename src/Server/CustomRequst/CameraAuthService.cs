@@ -153,7 +153,7 @@ namespace SmartSearch.Plugin.Server.CustomRequst
 		public void SetAuth(byte[] data)
 		{
 			SetCamAuth request = JsonMessage<SetCamAuth>.Deserialize(data);
-			if (string.IsNullOrEmpty(request.cams))
+			if (string.IsNullOrEmpty(request?.cams))
 			{
 				return;
 			}

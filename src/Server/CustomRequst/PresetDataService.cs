@@ -22,10 +22,10 @@ namespace SmartSearch.Plugin.Server.CustomRequst
         private readonly ConcurrentDictionary<Guid, PresetDataInfo> _cache = new ConcurrentDictionary<Guid, PresetDataInfo>();
         private readonly PresetDataDao _dao;
         /// <summary>
-        /// Not synchronized; concurrent first calls to Load can both load from the database, and
-        /// they write the same keys.
+        /// Set under _loadLock once a load is done; a call made while loading waits for it.
         /// </summary>
         private bool _loaded;
+        private readonly object _loadLock = new object();
 
         public PresetDataService(PresetDataDao dao)
         {
@@ -39,10 +39,13 @@ namespace SmartSearch.Plugin.Server.CustomRequst
         {
             // Load is lazy and runs at most once until Clear resets the flag, so public readers
             // call it first.
-            if (_loaded) return;
-            _loaded = true;
-            foreach (var p in _dao.LoadAll())
-                _cache[p.guid] = p;
+            lock (_loadLock)
+            {
+                if (_loaded) return;
+                foreach (var p in _dao.LoadAll())
+                    _cache[p.guid] = p;
+                _loaded = true;
+            }
             GlobalLogger.Info(_logger, string.Format("Loaded {0} presets", _cache.Count));
         }
 

@@ -7,7 +7,7 @@ namespace SmartSearch.Plugin.Server.Database
 {
     public class RoleDatabase : DatabaseManager, IDisposable
     {
-        private static readonly Genetec.Sdk.Diagnostics.Logging.Core.Logger _logger = Genetec.Sdk.Diagnostics.Logging.Core.Logger.CreateClassLogger(typeof(RoleDatabase));
+        private readonly Genetec.Sdk.Diagnostics.Logging.Core.Logger _logger = Genetec.Sdk.Diagnostics.Logging.Core.Logger.CreateClassLogger(typeof(RoleDatabase));
         private DatabaseConfiguration _dbConfiguration;
         internal DatabaseConfiguration DbConfiguration => _dbConfiguration;
         private DatabaseState _dbState;
@@ -19,8 +19,7 @@ namespace SmartSearch.Plugin.Server.Database
         }
 
         /// <summary>
-        /// Disposes the static class logger shared by every instance, so logging from other
-        /// instances after this call goes through a disposed logger.
+        /// Disposes this instance's own logger; other instances keep theirs.
         /// </summary>
         public void Dispose()
         {

@@ -46,20 +46,19 @@ internal class BoundBoxHelper
 
         // If x is present but cannot be parsed, TryParse writes 0, which gives every box a zero X
         // and Width.
+        // Example: x="-2" becomes 2 through Math.Abs and 1 once halved. A missing attribute keeps
+        // the factor as it was.
         if ((xStr != null) && double.TryParse(xStr, NumberStyles.Float, CultureInfo.InvariantCulture, out _scaleXdb))
         {
-            _scaleXdb = Math.Abs(_scaleXdb);
+            _scaleXdb = Math.Abs(_scaleXdb) / 2;
         }
 
 
         if ((yStr != null) && double.TryParse(yStr, NumberStyles.Float, CultureInfo.InvariantCulture, out _scaleYdb))
         {
-            _scaleYdb = Math.Abs(_scaleYdb);
+            _scaleYdb = Math.Abs(_scaleYdb) / 2;
         }
 
-        // Example: x="-2" becomes 2 through Math.Abs and 1 here.
-        _scaleXdb /= 2;
-        _scaleYdb /= 2;
         _scaleAvailable = true;
     }
 
@@ -107,16 +106,12 @@ internal class BoundBoxHelper
             // returned.
             if (_scaleAvailable == true)
             {
-                // Rect throws ArgumentException on a negative Width or Height, so right must not
-                // be below left. Example with factors of 1: left -0.453125 and right -0.125 give X
-                // -0.453125 and Width 0.328125.
-                result = new Rect
-                {
-                    X = x1 * _scaleXdb,
-                    Y = y1 * _scaleYdb,
-                    Width = (x2 - x1) * _scaleXdb,
-                    Height = (y2 - y1) * _scaleYdb
-                };
+                // The box spans the two corners whichever way round they are, so a missing edge
+                // (-1) still gives a box. Example with factors of 1: left -0.453125 and right
+                // -0.125 give X -0.453125 and Width 0.328125.
+                result = new Rect(
+                    new Point(x1 * _scaleXdb, y1 * _scaleYdb),
+                    new Point(x2 * _scaleXdb, y2 * _scaleYdb));
             }
         }
 
