@@ -272,9 +272,16 @@ namespace SmartSearch.Plugin.Client
             this.m_webView.CoreWebView2.BasicAuthenticationRequested += this.OnBasicAuthenticationRequested;
         }
 
-        /// <summary>Answers the camera's HTTP Basic authentication challenge with the stored credentials.</summary>
+        /// <summary>Answers the camera's HTTP Basic authentication challenge with the stored credentials;
+        /// a challenge from any other host is left to the browser's own prompt.</summary>
         private void OnBasicAuthenticationRequested(object sender, CoreWebView2BasicAuthenticationRequestedEventArgs e)
         {
+            if (!Uri.TryCreate(e.Uri, UriKind.Absolute, out var challenger) || !Uri.TryCreate(this.m_host, UriKind.Absolute, out var camera)
+                || !string.Equals(challenger.Host, camera.Host, StringComparison.OrdinalIgnoreCase))
+            {
+                return;
+            }
+
             e.Response.UserName = this.m_authUser ?? StrKey.Empty;
             e.Response.Password = this.m_authPw ?? StrKey.Empty;
         }
@@ -384,6 +391,12 @@ namespace SmartSearch.Plugin.Client
             // Always re-probe (no cache), so users always see freshly-fetched capabilities and navigation.
             CameraCaps caps = await CameraCapabilities.FetchAsync(url, username, password, getMsType: true);
 
+            if (url != this.m_host)
+            {
+                // Camera switched mid-fetch; UI has moved on, drop this stale result.
+                return;
+            }
+
             if (caps.Status == StatusValue.AuthFailed)
             {
                 await this.Dispatcher.InvokeAsync(() =>
@@ -411,12 +424,6 @@ namespace SmartSearch.Plugin.Client
             bool isTrafficSensing = string.Equals(caps.DeviceClass, "Traffic Sensing Camera", StringComparison.Ordinal);
 
             List<CameraConfigPage> tree = BuildTreeFrom(table, filterCaps);
-            if (url != this.m_host)
-            {
-                // Camera switched mid-fetch; UI has moved on, drop this stale result.
-                return;
-            }
-
             await this.Dispatcher.InvokeAsync(() =>
             {
                 this.m_isLpr = isLpr;

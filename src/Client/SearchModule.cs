@@ -2,6 +2,7 @@ namespace SmartSearch.Plugin.Client
 {
     using System;
     using System.Net;
+    using System.Net.Security;
     using System.Security.Cryptography.X509Certificates;
     using Genetec.Sdk;
     using Genetec.Sdk.Workspace.Components;
@@ -29,6 +30,9 @@ namespace SmartSearch.Plugin.Client
         private RoiContextualAction _roiHideAction;
         private RoiContextualAction _roiRefreshAction;
 
+        // Added to the process-wide certificate check on Load and taken off again on Unload.
+        private static readonly RemoteCertificateValidationCallback s_acceptCertificate = (s, cert, chain, sslPolicyErrors) => true;
+
         public override void Load()
         {
             try
@@ -36,7 +40,7 @@ namespace SmartSearch.Plugin.Client
                 Common.LogBuildInfo();
 
                 // 防止ssl出错
-                ServicePointManager.ServerCertificateValidationCallback += (s, cert, chain, sslPolicyErrors) => true;
+                ServicePointManager.ServerCertificateValidationCallback += s_acceptCertificate;
                 // Opt in to the newer TLS protocols explicitly.
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
@@ -134,6 +138,8 @@ namespace SmartSearch.Plugin.Client
         {
             try
             {
+                ServicePointManager.ServerCertificateValidationCallback -= s_acceptCertificate;
+
                 if (Global.EntityMonitor != null)
                 {
                     Global.EntityMonitor.Dispose();

@@ -254,6 +254,7 @@ namespace SmartSearch.Plugin.Client.CustomConfig
                     : (x.AudioKind == AudioKind.AudioFile ? ActionType.AudioFile : ActionType.AudioSpeech)),
                 url = x.ActionKind == ActionKind.HttpPost ? x.UrlSuffix
                     : x.ActionKind == ActionKind.AudioBroadcast && x.AudioKind == AudioKind.AudioFile ? (x.AudioFileGuid == Guid.Empty ? null : x.AudioFileGuid.ToString())
+                    : x.ActionKind == ActionKind.AudioBroadcast ? null
                     : x.UrlSuffix,
                 body = x.ActionKind == ActionKind.HttpPost ? x.RequestBody
                     : x.ActionKind == ActionKind.AudioBroadcast && x.AudioKind == AudioKind.TextToSpeech ? x.TtsText
@@ -599,7 +600,8 @@ namespace SmartSearch.Plugin.Client.CustomConfig
             var original = btn.Content;
             btn.IsEnabled = false;
             btn.Content = UIStrings.Common.Button.Testing;
-            var item = ToActionDataInfo(m_selected);
+            var tested = m_selected;
+            var item = ToActionDataInfo(tested);
             // Before the test is sent, cams is converted through the entity monitor, which differs
             // from the stored cams string.
             item.cams = Global.EntityMonitor.GetCamGuids(item.cams);
@@ -607,16 +609,17 @@ namespace SmartSearch.Plugin.Client.CustomConfig
             {
                 item = item,
             };
-            TestActionRequested?.Invoke(data, m_selected.Icon, (result) =>
+            TestActionRequested?.Invoke(data, tested.Icon, (result) =>
             {
                 btn.Content = original;
                 // ClearValue is used instead of setting true, so the CanTest style trigger can
                 // disable the button again.
                 btn.ClearValue(IsEnabledProperty);
-                // One camera reporting success is enough to clear NeedTest.
+                // One camera reporting success is enough to clear NeedTest of the action that was
+                // tested, even when another one is selected by now.
                 if (result?.results?.Any(x => (x.status == StatusValue.ExecSuccess)) == true)
                 {
-                    m_selected.NeedTest = false;
+                    tested.NeedTest = false;
                 }
             });
         }

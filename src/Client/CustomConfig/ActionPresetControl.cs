@@ -499,11 +499,12 @@ namespace SmartSearch.Plugin.Client.CustomConfig
                     break;
             }
 
-            if (sender is ActionPreset item && e.PropertyName == nameof(ActionPreset.Name))
+            if (sender is ActionPreset && e.PropertyName == nameof(ActionPreset.Name))
             {
-                // Only the edited item is revalidated. Another preset that had the same name keeps
-                // its duplicate error until it is edited itself.
-                ValidateName(item);
+                // Every preset is revalidated, so one that shared the old name loses its duplicate
+                // error.
+                foreach (var preset in m_items)
+                    ValidateName(preset);
             }
             RaiseChanged();
         }
@@ -567,14 +568,16 @@ namespace SmartSearch.Plugin.Client.CustomConfig
         private string MakeUniqueName(string baseName)
         {
             var existing = new HashSet<string>(m_items.Select(x => x.Name), StringComparer.Ordinal);
-            // A base name longer than 128 characters is cut down, and two cut names can end up the
-            // same. Example: "Door" taken gives "Door(2)".
-            if (!existing.Contains(baseName)) return Truncate(baseName, MaxNameLength);
+            // Names are cut to 128 characters before they are checked, and the base is cut so the
+            // suffix fits. Example: "Door" taken gives "Door(2)".
+            var name = Truncate(baseName, MaxNameLength);
+            if (!existing.Contains(name)) return name;
 
             for (int i = 2; ; i++)
             {
-                var candidate = $"{baseName}({i})";
-                if (!existing.Contains(candidate)) return Truncate(candidate, MaxNameLength);
+                var suffix = $"({i})";
+                var candidate = Truncate(baseName, MaxNameLength - suffix.Length) + suffix;
+                if (!existing.Contains(candidate)) return candidate;
             }
         }
 

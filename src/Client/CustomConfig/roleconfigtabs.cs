@@ -190,12 +190,22 @@ namespace SmartSearch.Plugin.Client.CustomConfig
 
             // update.role.config is always sent, even when only actions or presets changed,
             // because it carries the timestamp the echo filter compares against.
-            var resp = await SendRequestAsync("update.role.config", payload.Serialize());
+            RespBytes resp;
+            try
+            {
+                resp = await SendRequestAsync("update.role.config", payload.Serialize());
+            }
+            catch (Exception ex)
+            {
+                _logger.TraceError(ex, "SaveAsync update.role.config failed: " + ex.Message);
+                NotifyService.Notify("Save upload failed: " + ex.Message);
+                resp = null;
+            }
             if (resp == null)
             {
-                // A null response, for example when the role is offline, rolls the echo filter
-                // back so later server changes are not hidden behind a timestamp that was never
-                // applied.
+                // A null response, for example when the role is offline, or a failed send rolls
+                // the echo filter back so later server changes are not hidden behind a timestamp
+                // that was never applied.
                 m_lastRoleConfigUploadTs = previousUploadTs;
                 return;
             }
@@ -373,7 +383,9 @@ namespace SmartSearch.Plugin.Client.CustomConfig
                 return;
             }
 
-            // Clean up when leaving the page
+            // Clean up when leaving the page. The active tab is forgotten, so the tab shown on return
+            // starts its polling again.
+            m_activeTab = ConfigTab.None;
             m_pollTimer.Stop();
             m_cameraAuthControl.Reset();
             m_cameraUpgradeControl.Reset();
@@ -749,14 +761,14 @@ namespace SmartSearch.Plugin.Client.CustomConfig
                                             var camStatus = Global.EntityMonitor.GetCameraStatus(item.guid, true);
                                             if (camStatus != null)
                                             {
-                                                sb.AppendLine($"{camStatus.camera},{camStatus.netAddr},{camStatus.macAddr},{camStatus.archiver},{UIStrings.LocalizeStatus(item.status)}");
+                                                sb.AppendLine($"{CsvField(camStatus.camera)},{CsvField(camStatus.netAddr)},{CsvField(camStatus.macAddr)},{CsvField(camStatus.archiver)},{CsvField(UIStrings.LocalizeStatus(item.status))}");
                                             }
                                             else
                                             {
                                                 // If the camera is unknown, its guid goes in the
                                                 // name column and the other columns stay empty, so
                                                 // every row keeps five fields.
-                                                sb.AppendLine($"{item.guid},,,,{UIStrings.LocalizeStatus(item.status)}");
+                                                sb.AppendLine($"{item.guid},,,,{CsvField(UIStrings.LocalizeStatus(item.status))}");
                                             }
                                         }
 
@@ -856,13 +868,13 @@ namespace SmartSearch.Plugin.Client.CustomConfig
                                         var camStatus = Global.EntityMonitor.GetCameraStatus(item.guid, true);
                                         if (camStatus != null)
                                         {
-                                            sb.AppendLine($"{camStatus.camera},{camStatus.netAddr},{camStatus.macAddr},{camStatus.archiver},{UIStrings.LocalizeStatus(item.status)}");
+                                            sb.AppendLine($"{CsvField(camStatus.camera)},{CsvField(camStatus.netAddr)},{CsvField(camStatus.macAddr)},{CsvField(camStatus.archiver)},{CsvField(UIStrings.LocalizeStatus(item.status))}");
                                         }
                                         else
                                         {
                                             // An unknown camera falls back to its guid with empty
                                             // columns, as in the test export.
-                                            sb.AppendLine($"{item.guid},,,,{UIStrings.LocalizeStatus(item.status)}");
+                                            sb.AppendLine($"{item.guid},,,,{CsvField(UIStrings.LocalizeStatus(item.status))}");
                                         }
                                     }
 
@@ -896,6 +908,17 @@ namespace SmartSearch.Plugin.Client.CustomConfig
             // DataContext is not a RoleConfig.
             var config = DataContext as RoleConfig;
             config?.MarkDirty();
+        }
+
+        /// <summary>
+        /// A field of the exported CSV: quoted, with its quotes doubled, when it holds a comma, a
+        /// quote or a line break, so a name like "Gate 1, North" stays in its column.
+        /// </summary>
+        private static string CsvField(string value)
+        {
+            return value != null && value.IndexOfAny(new[] { ',', '"', '\r', '\n' }) >= 0
+                ? "\"" + value.Replace("\"", "\"\"") + "\""
+                : value;
         }
 
         /// <summary>

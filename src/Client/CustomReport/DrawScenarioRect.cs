@@ -87,8 +87,9 @@ namespace SmartSearch.Plugin.Client.CustomReport
             if (e.LeftButton == MouseButtonState.Pressed)
                 return false;
 
-            // A click without moving gives a preview with unset Width/Height (NaN), which is
-            // stored as is.
+            // A click without moving leaves the preview's Width/Height unset (NaN): nothing is
+            // stored or counted as drawn.
+            bool drawn = _previewRect.Width > 0 && _previewRect.Height > 0;
             Rect rect = ToNormalizedRect(
                 Canvas.GetLeft(_previewRect),
                 Canvas.GetTop(_previewRect),
@@ -100,7 +101,8 @@ namespace SmartSearch.Plugin.Client.CustomReport
             if (!_rects.ContainsKey(CurrentCameraId))
                 _rects[CurrentCameraId] = new List<Rect>();
 
-            _rects[CurrentCameraId].Add(rect);
+            if (drawn)
+                _rects[CurrentCameraId].Add(rect);
 
             _startPoint = null;
             _previewRect = null;
@@ -108,7 +110,7 @@ namespace SmartSearch.Plugin.Client.CustomReport
 
             // Redraw replaces the preview with the stored rectangles.
             RestoreOverlay(CurrentCameraId);
-            return true;
+            return drawn;
         }
 
         public override void OnRemove(Guid cameraId)

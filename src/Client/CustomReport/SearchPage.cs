@@ -39,7 +39,7 @@ namespace SmartSearch.Plugin.Client.CustomReport
                 Type = ReportFieldType.DateTime,
                 Name = "EventTimestamp",
                 DisplayName = "Event Time",
-                IsSource = true,
+                IsSource = false,
                 InitialWidth = 140,
                 IsVisible = true
             },

@@ -92,9 +92,12 @@ namespace SmartSearch.Plugin.Client.CustomWidget
             }
 
 
-            // A view with no VideoContent has no mode to poll, so the timer stays off.
+            // A view with no VideoContent has no mode to poll, so the timer stays off. The mode
+            // handler taken off on unload is put back, once.
             if (_videoContent != null)
             {
+                s_videoModeDescriptor?.RemoveValueChanged(_videoContent, OnVideoModeChanged);
+                s_videoModeDescriptor?.AddValueChanged(_videoContent, OnVideoModeChanged);
                 _videoModeTimer.Start();
             }
         }
@@ -262,9 +265,12 @@ namespace SmartSearch.Plugin.Client.CustomWidget
         {
             RoiStatusCache.StatusChanged -= OnStatusChanged;
             // The timer and the descriptor handler both hold a reference to this view, so both are
-            // released here.
+            // released here. The content itself is kept for OnLoaded to attach again.
             _videoModeTimer.Stop();
-            DetachVideoContent();
+            if (_videoContent != null)
+            {
+                s_videoModeDescriptor?.RemoveValueChanged(_videoContent, OnVideoModeChanged);
+            }
         }
 
         /// <summary>
