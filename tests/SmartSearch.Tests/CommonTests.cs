@@ -68,7 +68,7 @@ namespace SmartSearch.Tests
             {
                 var accepted = listener.AcceptTcpClientAsync();
                 var address = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
-                Assert.Equal(StatusValue.Unreachable, await Web.ExecWebCall(new WebCall { Address = address, Url = "/", Timeout = 500 }));
+                Assert.Equal(StatusValue.Unreachable, await Web.ExecWebCall(new WebCall { Address = address, Url = "/", Timeout = 2000 }));
 
                 // The request was aborted: the connection is closed, so reading it comes to its end
                 // instead of waiting out the read timeout.
