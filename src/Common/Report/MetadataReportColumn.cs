@@ -4,7 +4,7 @@ namespace SmartSearch.Plugin.Common.Report
     /// Column name constants for the metadata report. The timestamp constants differ in casing from
     /// their values, so use the constants rather than literals.
     /// </summary>
-    public static class MeatadataReportColumn
+    public static class MetadataReportColumn
     {
         public const string SourceId = "SourceId";
         public const string StartTimestamp = "StartTimeStamp";
