@@ -24,7 +24,7 @@ namespace SmartSearch.Plugin.Common.Roi
         private const double ArrowLen = 24.0;   // 中线方向箭头长度（px）
         private const double HeadLen = 10.0;    // 箭头头部两条翼边长度（px）
         private const double HeadAngleDeg = 30.0;
-        private const string LableColorHex = "#FFFF0000";
+        private const string LabelColorHex = "#FFFF0000";
         private const double LabelFontSize = 24;
         private const double LabelOffset = 40;
         private const string LabelTypeface = "Arial";
@@ -216,8 +216,8 @@ namespace SmartSearch.Plugin.Common.Roi
             double bx = mx - ux * LabelOffset - approxChar;
             double by = my - uy * LabelOffset - approxChar;
 
-            layer.DrawText("A", LabelTypeface, LabelFontSize, LableColorHex, ax, ay);
-            layer.DrawText("B", LabelTypeface, LabelFontSize, LableColorHex, bx, by);
+            layer.DrawText("A", LabelTypeface, LabelFontSize, LabelColorHex, ax, ay);
+            layer.DrawText("B", LabelTypeface, LabelFontSize, LabelColorHex, bx, by);
         }
 
         // 实线主线 + 末端箭头。
