@@ -76,13 +76,13 @@ namespace SmartSearch.Plugin.Common
         /// </summary>
         public static async Task<string> ExecWebCall(WebCall call)
         {
-            string getModelUrl = call.Address + call.Url;
+            string requestUrl = call.Address + call.Url;
             try
             {
                 // URI 格式验证
-                if (!Uri.TryCreate(getModelUrl, UriKind.Absolute, out Uri validatedUri))
+                if (!Uri.TryCreate(requestUrl, UriKind.Absolute, out Uri validatedUri))
                 {
-                    GlobalLogger.Info(_logger, $"ExecWebCall Invalid URI format: {getModelUrl}");
+                    GlobalLogger.Info(_logger, $"ExecWebCall Invalid URI format: {requestUrl}");
                     return null;
                 }
 
@@ -197,8 +197,8 @@ namespace SmartSearch.Plugin.Common
                             }
                         });
 
-                        var rawTask = Task.Delay(webReq.Timeout);
-                        if (await Task.WhenAny(reqWriteTask, rawTask) == rawTask)
+                        var timeoutTask = Task.Delay(webReq.Timeout);
+                        if (await Task.WhenAny(reqWriteTask, timeoutTask) == timeoutTask)
                         {
                             GlobalLogger.Info(_logger, $"ExecWebCall {validatedUri} timeout for post");
                             webReq.Abort();
@@ -258,7 +258,7 @@ namespace SmartSearch.Plugin.Common
                 // URI and write failures are handled inside the method. This catch only sees
                 // unexpected exceptions, and LogErr only controls whether they are logged.
                 if (call.LogErr)
-                    GlobalLogger.Info(_logger, "ExecWebCall "+ getModelUrl + " request error: "+ ex.Message);
+                    GlobalLogger.Info(_logger, "ExecWebCall "+ requestUrl + " request error: "+ ex.Message);
             }
 
             return null;
