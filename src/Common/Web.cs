@@ -27,7 +27,7 @@ namespace SmartSearch.Plugin.Common
         /// Returns the raw response body, or null when the call throws. The sentinel strings from
         /// ExecWebCall pass through unchanged, so callers should still check with IsInvalidBody.
         /// </summary>
-        public static async Task<string> SafeWebGetJson(string address, string username, string password, string cgiAction, int timeoutMs = 10000, bool admin = false)
+        public static async Task<string> SafeWebGetJson(string address, string username, string password, string cgiAction, int timeoutMs = ApiTimeout, bool admin = false)
         {
             try
             {

@@ -19,8 +19,8 @@ namespace SmartSearch.Plugin.Common.Audio
             {
                 // Both requests run at once with a 10-second timeout each; the current rate is
                 // read as an index, and the capability reply maps that index to a label.
-                var audioTask = Web.SafeWebGetJson(netAddr, username, password, "get.audio", 10000, false);
-                var capTask = Web.SafeWebGetJson(netAddr, username, password, "get.cap.camera.audio", 10000, false);
+                var audioTask = Web.SafeWebGetJson(netAddr, username, password, "get.audio", Web.ApiTimeout, false);
+                var capTask = Web.SafeWebGetJson(netAddr, username, password, "get.cap.camera.audio", Web.ApiTimeout, false);
                 await Task.WhenAll(audioTask, capTask);
                 var audioBody = audioTask.Result;
                 if (Web.IsInvalidBody(audioBody)) return FallbackHz;

@@ -431,9 +431,9 @@ namespace SmartSearch.Plugin.Common.Roi
         {
             try
             {
-                // The timeout argument 10000 is passed as given to SafeWebGetJson.
+                // The timeout argument Web.ApiTimeout is passed as given to SafeWebGetJson.
                 var json = await Web.SafeWebGetJson(
-                       netAddr, username, password, feat.CgiAction, 10000);
+                       netAddr, username, password, feat.CgiAction, Web.ApiTimeout);
                 if (Web.IsInvalidBody(json))
                     return null;
 
