@@ -219,7 +219,7 @@ namespace SmartSearch.Plugin.Common.Audio
             result[36] = (byte)'d'; result[37] = (byte)'a'; result[38] = (byte)'t'; result[39] = (byte)'a';
             Buffer.BlockCopy(BitConverter.GetBytes(truncatedLength), 0, result, 40, 4);
             // PCM audio
-            Buffer.BlockCopy(data, dataOffset, result, 44, truncatedLength);
+            Buffer.BlockCopy(data, dataOffset, result, headerSize, truncatedLength);
 
             return result;
         }
