@@ -140,7 +140,7 @@ namespace SmartSearch.Plugin.Common
 
             lock (_lock)
             {
-                var nameList = ids.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries)
+                var idList = ids.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries)
                     .Select(id =>
                     {
                         Guid guid;
@@ -154,9 +154,9 @@ namespace SmartSearch.Plugin.Common
                         }
                         return id;
                     })
-                    .Where(name => !string.IsNullOrWhiteSpace(name))
+                    .Where(id => !string.IsNullOrWhiteSpace(id))
                     .ToList();
-                return string.Join(";", nameList); // Join
+                return string.Join(";", idList); // Join
             }
         }
 
@@ -316,22 +316,22 @@ namespace SmartSearch.Plugin.Common
         {
             lock (_lock)
             {
-                _ = _camStatus.TryGetValue(guid, out var t);
-                if (t == null && notNull && _speakerCameras.TryGetValue(guid, out var camera))
+                _ = _camStatus.TryGetValue(guid, out var status);
+                if (status == null && notNull && _speakerCameras.TryGetValue(guid, out var camera))
                 {
-                    t = new CamStatus();
-                    t.guid = guid;
-                    t.camera = camera.Name;
+                    status = new CamStatus();
+                    status.guid = guid;
+                    status.camera = camera.Name;
                     var unit = _engine.GetEntity(camera.Unit) as VideoUnit;
                     if (unit != null)
                     {
-                        t.macAddr = unit.MacAddress.ToString();
-                        t.archiver = unit.ArchiverRole.Name;
+                        status.macAddr = unit.MacAddress.ToString();
+                        status.archiver = unit.ArchiverRole.Name;
                         // ArchiverRole is dereferenced without a null check here.
-                        t.netAddr = Common.GetNetAddr(unit);
+                        status.netAddr = Common.GetNetAddr(unit);
                     }
                 }
-                return t;
+                return status;
             }
         }
 
@@ -363,8 +363,8 @@ namespace SmartSearch.Plugin.Common
         {
             lock (_lock)
             {
-                _ = _actionList.TryGetValue(guid, out var t);
-                return t;
+                _ = _actionList.TryGetValue(guid, out var action);
+                return action;
             }
         }
 
@@ -380,8 +380,8 @@ namespace SmartSearch.Plugin.Common
         {
             lock (_lock)
             {
-                _ = _presetList.TryGetValue(guid, out var t);
-                return t;
+                _ = _presetList.TryGetValue(guid, out var preset);
+                return preset;
             }
         }
 
@@ -473,7 +473,7 @@ namespace SmartSearch.Plugin.Common
         {
             var cameras = new List<Camera>();
             // Only the last matching role in a batch gets its config loaded.
-            Role newRoles = null;
+            Role newRole = null;
             lock (this._lock)
             {
                 foreach (var info in e.Entities)
@@ -510,7 +510,7 @@ namespace SmartSearch.Plugin.Common
                         }
                         role.FieldsChanged += this.OnRoleFieldsChanged;
                         this._roles[role.Guid] = role;
-                        newRoles = role;
+                        newRole = role;
                     }
                 }
             }
@@ -522,9 +522,9 @@ namespace SmartSearch.Plugin.Common
                 this.ValidCameraAdded?.Invoke(this, new EntityMonitorCameraAddedEventArgs(camera));
             }
 
-            if (newRoles != null)
+            if (newRole != null)
             {
-                LoadRoleConfig(newRoles);
+                LoadRoleConfig(newRole);
             }
         }
 
@@ -538,7 +538,6 @@ namespace SmartSearch.Plugin.Common
                     if (info.EntityType == EntityType.Camera)
                     {
                         Camera? camera = null;
-                        Camera? camera2;
                         // The camera is looked up before removal, so the event can carry it even
                         // if it was only a speaker.
                         if (!this._validCameras.TryGetValue(info.EntityGuid, out camera))
@@ -547,7 +546,7 @@ namespace SmartSearch.Plugin.Common
                         }
                         // A speaker-only camera still raises ValidCameraRemoved, because camera is
                         // non-null in that case.
-                        if (!this.RemoveCameraInternal(info.EntityGuid, out camera2) && camera == null)
+                        if (!this.RemoveCameraInternal(info.EntityGuid, out _) && camera == null)
                         {
                             continue;
                         }
