@@ -679,9 +679,9 @@ namespace SmartSearch.Plugin.Common
                 return;
             }
 
-            // Despite its name, this value is read after Load, so it holds the config that was
+            // This value is read after Load, so it holds the config that was
             // just loaded.
-            var oldTs = _roleConfiguration.TsConfig;
+            var tsConfig = _roleConfiguration.TsConfig;
             if ((changes & RoleConfigurationChange.TsCamAuth) != 0)
             {
                 await RefreshCamStatusAsync(role);
@@ -710,7 +710,7 @@ namespace SmartSearch.Plugin.Common
             // Raised with the merged mask, after the refreshes have finished.
             if (RoleConfigChange != null)
             {
-                RoleConfigChange(this, new EntityMonitorRoleConfigurationChangeEventArgs(changes, oldTs));
+                RoleConfigChange(this, new EntityMonitorRoleConfigurationChangeEventArgs(changes, tsConfig));
             }
         }
 
