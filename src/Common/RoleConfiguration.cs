@@ -19,7 +19,7 @@ namespace SmartSearch.Plugin.Common
         /// <summary>
         /// Shared by Deserialize; Serialize builds its own serializer on every call.
         /// </summary>
-        private static readonly DataContractJsonSerializer SSerializer = new DataContractJsonSerializer(typeof(RoleConfiguration));
+        private static readonly DataContractJsonSerializer s_serializer = new DataContractJsonSerializer(typeof(RoleConfiguration));
 
         public long TsConfig;
 
@@ -71,7 +71,7 @@ namespace SmartSearch.Plugin.Common
 
             using (MemoryStream ms = new MemoryStream(Encoding.UTF8.GetBytes(value)))
             {
-                return (RoleConfiguration)SSerializer.ReadObject(ms);
+                return (RoleConfiguration)s_serializer.ReadObject(ms);
             }
         }
 

@@ -43,7 +43,7 @@ namespace SmartSearch.Plugin.Common.Report
         /// Only Deserialize uses this shared instance; Serialize creates a fresh serializer on each
         /// call.
         /// </summary>
-        private static readonly DataContractJsonSerializer SSerializer = new(typeof(SearchReportFilter));
+        private static readonly DataContractJsonSerializer s_serializer = new(typeof(SearchReportFilter));
 
         public ObjType ObjectType = ObjType.ObjType_Human;
 
@@ -108,7 +108,7 @@ namespace SmartSearch.Plugin.Common.Report
                 return new SearchReportFilter();
             }
             using MemoryStream stream = new(Encoding.UTF8.GetBytes(value));
-            return (SearchReportFilter)SSerializer.ReadObject(stream);
+            return (SearchReportFilter)s_serializer.ReadObject(stream);
         }
 
         public string Serialize()
