@@ -30,8 +30,7 @@ namespace SmartSearch.Plugin.Common.Controls.CheckedComboBox
                 // handling.
                 return null;
             }
-            var b = (bool)value;
-            return b ? TrueValue : FalseValue;
+            return (bool)value ? TrueValue : FalseValue;
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
