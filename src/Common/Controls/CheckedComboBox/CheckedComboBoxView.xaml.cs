@@ -94,7 +94,7 @@ namespace SmartSearch.Plugin.Common.Controls.CheckedComboBox
 
 			// The event is re-raised on the parent so an enclosing scroll viewer scrolls the page
 			// while the list is closed. Source stays the combo box.
-			var comboBoxParent = ((Control)sender).Parent as UIElement;
+			var comboBoxParent = comboBox.Parent as UIElement;
 
 			comboBoxParent?.RaiseEvent(new MouseWheelEventArgs(e.MouseDevice, e.Timestamp, e.Delta)
 			{
