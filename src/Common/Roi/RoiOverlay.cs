@@ -92,9 +92,7 @@ namespace SmartSearch.Plugin.Common.Roi
                 var mediaCam = liveUsage != null ? engine.GetEntity(liveUsage.Stream) as VideoStream : null;
                 if (mediaCam != null)
                 {
-                    var cfgs      = mediaCam.VideoCompressions;
-                    var firstCfg  = cfgs?.FirstOrDefault();
-                    var hiStreamConfig = firstCfg;
+                    var hiStreamConfig = mediaCam.VideoCompressions?.FirstOrDefault();
                     if (hiStreamConfig != null && hiStreamConfig.ResolutionX > 0 && hiStreamConfig.ResolutionY > 0)
                     {
                         res_width = hiStreamConfig.ResolutionX;
