@@ -240,19 +240,19 @@ namespace SmartSearch.Plugin.Common
         /// 获取 IP HOST PORT
         /// </summary>
         /// <returns></returns>
-        public static string GetNetAddr(VideoUnit Unit)
+        public static string GetNetAddr(VideoUnit unit)
         {
-            var type = Unit.GetType();
+            var type = unit.GetType();
             // The secure settings are read through reflection. A missing SecureConnection property
             // counts as false and a missing SecureCommandPort as 443.
-            var secure = (bool?)type.GetProperty("SecureConnection")?.GetValue(Unit) ?? false;
-            var port = (int?)type.GetProperty("SecureCommandPort")?.GetValue(Unit) ?? 443;
+            var secure = (bool?)type.GetProperty("SecureConnection")?.GetValue(unit) ?? false;
+            var port = (int?)type.GetProperty("SecureCommandPort")?.GetValue(unit) ?? 443;
 
             if (secure)
-                return $"https://{Unit.IPAddress}:{port}";
+                return $"https://{unit.IPAddress}:{port}";
 
             // The plain-HTTP address always uses CommandPort, whatever secure port was read.
-            return $"http://{Unit.IPAddress}:{Unit.CommandPort}";
+            return $"http://{unit.IPAddress}:{unit.CommandPort}";
         }
 
         /// <summary>
