@@ -85,9 +85,9 @@ namespace SmartSearch.Plugin.Server.Metadata
             string dt = xmlNode.Attributes?.GetNamedItem("UtcTime")?.Value;
             // A timestamp without an offset is read as UTC. A missing or invalid timestamp leaves
             // DateTime.MinValue.
-            if (dt != null && DateTimeOffset.TryParse(dt, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeUniversal, out var res2))
+            if (dt != null && DateTimeOffset.TryParse(dt, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeUniversal, out var frameTime))
             {
-                utcTime = res2.UtcDateTime;
+                utcTime = frameTime.UtcDateTime;
             }
             // A missing or unparsable value leaves the deviation at 0, which enables the
             // per-appearance fallback below.
@@ -111,53 +111,53 @@ namespace SmartSearch.Plugin.Server.Metadata
                     if (!string.IsNullOrEmpty(guid))
                     {
                         metadata.guid = guid;
-                        XmlNode xmlNode2 = item.SelectSingleNode("./tt:Appearance", namespaceManager);
-                        if (xmlNode2 != null)
+                        XmlNode appearance = item.SelectSingleNode("./tt:Appearance", namespaceManager);
+                        if (appearance != null)
                         {
                             // The scale is extracted again for each appearance before any of its
                             // plate, vehicle or shape boxes are read. Keep this call ahead of
                             // those parsers.
-                            boundBoxHelper.ExtractBoundingBoxScale(xmlNode2, namespaceManager);
-                            metadata.likelihood = GetLikelihood(xmlNode2, namespaceManager, ref metadata);
+                            boundBoxHelper.ExtractBoundingBoxScale(appearance, namespaceManager);
+                            metadata.likelihood = GetLikelihood(appearance, namespaceManager, ref metadata);
                             // The frame-level DeviationTime takes priority. The Data item under
                             // Appearance is consulted only when the frame value is missing,
                             // unparsable or 0.
                             if (metadata.analyticsTime == 0)
                             {
-                                metadata.analyticsTime = GetDeviationTime(xmlNode2, namespaceManager);
+                                metadata.analyticsTime = GetDeviationTime(appearance, namespaceManager);
                             }
                             // The plate, vehicle, face and body sections each set objType when
                             // present, so a later section overrides an earlier one. Face is parsed
                             // before body, so a hat found on the face is kept by ParseHumanBody.
-                            XmlNode xmlNode3 = xmlNode2.SelectSingleNode("./tt:LicensePlateInfo", namespaceManager);
-                            if (xmlNode3 != null)
+                            XmlNode plateInfo = appearance.SelectSingleNode("./tt:LicensePlateInfo", namespaceManager);
+                            if (plateInfo != null)
                             {
-                                ParseLicensePlateInfo(xmlNode3, namespaceManager, boundBoxHelper, ref metadata);
+                                ParseLicensePlateInfo(plateInfo, namespaceManager, boundBoxHelper, ref metadata);
                             }
-                            XmlNode xmlNode4 = xmlNode2.SelectSingleNode("./tt:VehicleInfo", namespaceManager);
-                            if (xmlNode4 != null)
+                            XmlNode vehicleInfo = appearance.SelectSingleNode("./tt:VehicleInfo", namespaceManager);
+                            if (vehicleInfo != null)
                             {
-                                ParseVehicleInfo(xmlNode4, xmlNode2, item, namespaceManager, boundBoxHelper, ref metadata);
+                                ParseVehicleInfo(vehicleInfo, appearance, item, namespaceManager, boundBoxHelper, ref metadata);
                             }
-                            XmlNode xmlNode5 = xmlNode2.SelectSingleNode("./tt:HumanFace", namespaceManager);
-                            if (xmlNode5 != null)
+                            XmlNode humanFace = appearance.SelectSingleNode("./tt:HumanFace", namespaceManager);
+                            if (humanFace != null)
                             {
-                                ParseHumanFace(xmlNode5, namespaceManager, ref metadata);
+                                ParseHumanFace(humanFace, namespaceManager, ref metadata);
                             }
-                            XmlNode xmlNode6 = xmlNode2.SelectSingleNode("./tt:HumanBody", namespaceManager);
-                            if (xmlNode6 != null)
+                            XmlNode humanBody = appearance.SelectSingleNode("./tt:HumanBody", namespaceManager);
+                            if (humanBody != null)
                             {
-                                ParseHumanBody(xmlNode6, namespaceManager, ref metadata);
+                                ParseHumanBody(humanBody, namespaceManager, ref metadata);
                             }
-                            var (objectImageUrl, objectImage) = GetImageReferenceUrl(xmlNode2, namespaceManager);
+                            var (objectImageUrl, objectImage) = GetImageReferenceUrl(appearance, namespaceManager);
                             metadata.imageUrl = objectImageUrl;
                             metadata.image = objectImage;
                             // Shape runs last. For vehicles and humans its bounding box replaces
                             // any box set earlier, such as the vehicleBox from VehicleInfo.
-                            XmlNode xmlNode7 = xmlNode2.SelectSingleNode("./tt:Shape", namespaceManager);
-                            if (xmlNode7 != null)
+                            XmlNode shape = appearance.SelectSingleNode("./tt:Shape", namespaceManager);
+                            if (shape != null)
                             {
-                                ParseShapeInfo(xmlNode7, namespaceManager, boundBoxHelper, ref metadata);
+                                ParseShapeInfo(shape, namespaceManager, boundBoxHelper, ref metadata);
                             }
                             // The callback receives the record before it is added to the returned
                             // list. Only objects with ObjectId, GUID and Appearance reach this
@@ -239,22 +239,22 @@ namespace SmartSearch.Plugin.Server.Metadata
         private double GetLikelihood(XmlNode child, XmlNamespaceManager namespaceManager, ref ObjectData metadata)
         {
             double result = 0.0;
-            XmlNode xmlNode = child.SelectSingleNode("./tt:Class", namespaceManager);
-            if (xmlNode == null)
+            XmlNode classNode = child.SelectSingleNode("./tt:Class", namespaceManager);
+            if (classNode == null)
             {
                 return result;
             }
-            XmlNode xmlNode2 = xmlNode.SelectSingleNode("./tt:ClassCandidate", namespaceManager);
-            if (xmlNode2 == null)
+            XmlNode candidate = classNode.SelectSingleNode("./tt:ClassCandidate", namespaceManager);
+            if (candidate == null)
             {
-                xmlNode2 = xmlNode;
+                candidate = classNode;
             }
-            XmlNode xmlNode3 = xmlNode2.SelectSingleNode("./tt:Type", namespaceManager);
-            if (xmlNode3 == null)
+            XmlNode typeNode = candidate.SelectSingleNode("./tt:Type", namespaceManager);
+            if (typeNode == null)
             {
                 return result;
             }
-            string text = xmlNode3.InnerText;
+            string text = typeNode.InnerText;
             if (IsValid(text))
             {
                 // TryGetValue writes the default value into objType when the text is not in the
@@ -262,14 +262,14 @@ namespace SmartSearch.Plugin.Server.Metadata
                 ObjectData.DicObjType.TryGetValue(text, out var value);
                 metadata.objType = value;
             }
-            string text2 = xmlNode3.Attributes?.GetNamedItem("Likelihood")?.Value;
-            if (text2 == null)
+            string likelihoodText = typeNode.Attributes?.GetNamedItem("Likelihood")?.Value;
+            if (likelihoodText == null)
             {
                 return result;
             }
             // Values of 1 or more are taken as percentages. For example, 85 becomes 0.85 and 1
             // becomes 0.01, while 0.85 is kept as is. If parsing fails, the result is 0.
-            if (double.TryParse(text2, out result) && result >= 1.0)
+            if (double.TryParse(likelihoodText, out result) && result >= 1.0)
             {
                 result /= 100.0;
             }
@@ -290,48 +290,48 @@ namespace SmartSearch.Plugin.Server.Metadata
                     metadata.vehicle.plateNumber = text;
                 }
             }
-            XmlNode xmlNode2 = plateInfo.SelectSingleNode("./tt:PlateType", namespaceManager);
-            string text2;
-            if (xmlNode2 != null)
+            XmlNode plateTypeNode = plateInfo.SelectSingleNode("./tt:PlateType", namespaceManager);
+            string plateType;
+            if (plateTypeNode != null)
             {
-                text2 = xmlNode2.InnerText;
-                if (IsValid(text2))
+                plateType = plateTypeNode.InnerText;
+                if (IsValid(plateType))
                 {
                     // Checks run by substring in a fixed order, so a value containing both "Black"
                     // and "White" becomes Black. Anything else leaves plateType unchanged.
-                    if (text2.IndexOf("Black", StringComparison.Ordinal) >= 0)
+                    if (plateType.IndexOf("Black", StringComparison.Ordinal) >= 0)
                     {
                         metadata.vehicle.plateType = PlateType.Black;
                     }
-                    else if (text2.IndexOf("White", StringComparison.Ordinal) >= 0)
+                    else if (plateType.IndexOf("White", StringComparison.Ordinal) >= 0)
                     {
                         metadata.vehicle.plateType = PlateType.White;
                     }
-                    else if (text2.IndexOf("Visitor", StringComparison.Ordinal) >= 0)
+                    else if (plateType.IndexOf("Visitor", StringComparison.Ordinal) >= 0)
                     {
                         metadata.vehicle.plateType = PlateType.Visitor;
                     }
                 }
             }
-            XmlNode xmlNode3 = plateInfo.SelectSingleNode("./tt:CountryCode", namespaceManager);
-            string text3;
-            if (xmlNode3 != null)
+            XmlNode countryCodeNode = plateInfo.SelectSingleNode("./tt:CountryCode", namespaceManager);
+            string countryCode;
+            if (countryCodeNode != null)
             {
-                text3 = xmlNode3.InnerText;
-                if (IsValid(text3))
+                countryCode = countryCodeNode.InnerText;
+                if (IsValid(countryCode))
                 {
-                    metadata.vehicle.countryCode = text3;
+                    metadata.vehicle.countryCode = countryCode;
                 }
             }
-            XmlNode xmlNode4 = plateInfo.SelectSingleNode("./tt:Color", namespaceManager);
-            if (xmlNode4 != null)
+            XmlNode color = plateInfo.SelectSingleNode("./tt:Color", namespaceManager);
+            if (color != null)
             {
                 // The XPath selects an attribute literally named "__anyAttribute". When that
                 // attribute is present, ColorCluster is not consulted at all.
-                XmlNode xmlNode5 = xmlNode4.SelectSingleNode("./@__anyAttribute", namespaceManager);
-                if (xmlNode5 != null)
+                XmlNode anyAttribute = color.SelectSingleNode("./@__anyAttribute", namespaceManager);
+                if (anyAttribute != null)
                 {
-                    string value = xmlNode5.Value;
+                    string value = anyAttribute.Value;
                     if (IsValid(value))
                     {
                         metadata.vehicle.plateColor = value;
@@ -339,16 +339,16 @@ namespace SmartSearch.Plugin.Server.Metadata
                 }
                 else
                 {
-                    XmlNode xmlNode6 = xmlNode4.SelectSingleNode("./tt:ColorCluster/tt:Color", namespaceManager);
-                    if (xmlNode6 != null)
+                    XmlNode clusterColor = color.SelectSingleNode("./tt:ColorCluster/tt:Color", namespaceManager);
+                    if (clusterColor != null)
                     {
-                        XmlAttributeCollection attributes = xmlNode6.Attributes;
+                        XmlAttributeCollection attributes = clusterColor.Attributes;
                         if (attributes != null)
                         {
-                            string text4 = attributes.GetNamedItem("ColorName")?.Value;
-                            if (IsValid(text4))
+                            string colorName = attributes.GetNamedItem("ColorName")?.Value;
+                            if (IsValid(colorName))
                             {
-                                metadata.vehicle.plateColor = text4;
+                                metadata.vehicle.plateColor = colorName;
                             }
                         }
                     }
@@ -357,9 +357,9 @@ namespace SmartSearch.Plugin.Server.Metadata
             // The plate box is read with the scale extracted from the current appearance.
             Rect boundingBox = boxHelper.GetBoundingBox(plateInfo, namespaceManager);
             metadata.vehicle.plateBox = boundingBox;
-            var (Item1, Item2) = GetImageReferenceUrl(plateInfo, namespaceManager);
-            metadata.vehicle.plateImageUrl = Item1;
-            metadata.vehicle.plateImage = Item2;
+            var (imageUrl, image) = GetImageReferenceUrl(plateInfo, namespaceManager);
+            metadata.vehicle.plateImageUrl = imageUrl;
+            metadata.vehicle.plateImage = image;
         }
 
         private void ParseVehicleInfo(XmlNode vehicleInfo, XmlNode appearance, XmlNode obj, XmlNamespaceManager namespaceManager, BoundBoxHelper boxHelper, ref ObjectData metadata)
@@ -388,15 +388,15 @@ namespace SmartSearch.Plugin.Server.Metadata
                     metadata.vehicle.brand = text;
                 }
             }
-            XmlNode xmlNode2 = vehicleInfo.SelectSingleNode("./tt:Color", namespaceManager);
-            if (xmlNode2 != null)
+            XmlNode color = vehicleInfo.SelectSingleNode("./tt:Color", namespaceManager);
+            if (color != null)
             {
                 // Same rule as for the plate colour: the "__anyAttribute" attribute takes
                 // precedence over ColorCluster.
-                XmlNode xmlNode3 = xmlNode2.SelectSingleNode("./@__anyAttribute", namespaceManager);
-                if (xmlNode3 != null)
+                XmlNode anyAttribute = color.SelectSingleNode("./@__anyAttribute", namespaceManager);
+                if (anyAttribute != null)
                 {
-                    string value = xmlNode3.Value;
+                    string value = anyAttribute.Value;
                     if (IsValid(value))
                     {
                         metadata.vehicle.vehicleColor = value;
@@ -404,23 +404,23 @@ namespace SmartSearch.Plugin.Server.Metadata
                 }
                 else
                 {
-                    XmlNode xmlNode4 = xmlNode2.SelectSingleNode("./tt:ColorCluster/tt:Color", namespaceManager);
-                    if (xmlNode4 != null)
+                    XmlNode clusterColor = color.SelectSingleNode("./tt:ColorCluster/tt:Color", namespaceManager);
+                    if (clusterColor != null)
                     {
-                        XmlAttributeCollection attributes = xmlNode4.Attributes;
+                        XmlAttributeCollection attributes = clusterColor.Attributes;
                         if (attributes != null)
                         {
-                            string text2 = attributes.GetNamedItem("ColorName")?.Value;
-                            if (IsValid(text2))
+                            string colorName = attributes.GetNamedItem("ColorName")?.Value;
+                            if (IsValid(colorName))
                             {
-                                metadata.vehicle.vehicleColor = text2;
+                                metadata.vehicle.vehicleColor = colorName;
                             }
-                            string text3 = attributes.GetNamedItem("Likelihood")?.Value;
-                            if (text3 != null)
+                            string likelihood = attributes.GetNamedItem("Likelihood")?.Value;
+                            if (likelihood != null)
                             {
                                 // A failed parse writes 0 into the likelihood, because the out
                                 // argument is always assigned.
-                                double.TryParse(text3, out metadata.vehicle.vehicleColorLikelihood);
+                                double.TryParse(likelihood, out metadata.vehicle.vehicleColorLikelihood);
                             }
                         }
                     }
@@ -428,55 +428,55 @@ namespace SmartSearch.Plugin.Server.Metadata
             }
             Rect boundingBox = boxHelper.GetBoundingBox(vehicleInfo, namespaceManager);
             metadata.vehicle.vehicleBox = boundingBox;
-            XmlNode xmlNode5 = appearance.SelectSingleNode("./tt:Data", namespaceManager);
-            if (xmlNode5 != null)
+            XmlNode data = appearance.SelectSingleNode("./tt:Data", namespaceManager);
+            if (data != null)
             {
-                foreach (XmlNode item in xmlNode5.SelectNodes("./tt:SimpleItem", namespaceManager))
+                foreach (XmlNode item in data.SelectNodes("./tt:SimpleItem", namespaceManager))
                 {
-                    XmlAttributeCollection attributes2 = item.Attributes;
-                    if (attributes2 == null)
+                    XmlAttributeCollection itemAttributes = item.Attributes;
+                    if (itemAttributes == null)
                     {
                         continue;
                     }
-                    string text4 = attributes2.GetNamedItem("Name")?.Value;
-                    if (text4 == "VehicleDirection")
+                    string itemName = itemAttributes.GetNamedItem("Name")?.Value;
+                    if (itemName == "VehicleDirection")
                     {
-                        string text5 = attributes2.GetNamedItem("Value")?.Value;
-                        if (IsValid(text5))
+                        string direction = itemAttributes.GetNamedItem("Value")?.Value;
+                        if (IsValid(direction))
                         {
-                            if (text5 == "Approach")
+                            if (direction == "Approach")
                             {
                                 metadata.vehicle.direction = VehicleDirection.Approach;
                             }
-                            else if (text5 == "Away")
+                            else if (direction == "Away")
                             {
                                 metadata.vehicle.direction = VehicleDirection.Away;
                             }
                         }
                     }
-                    else if (text4 == "VehicleSpeed")
+                    else if (itemName == "VehicleSpeed")
                     {
-                        string value2 = attributes2.GetNamedItem("Value")?.Value;
-                        if (IsValid(value2))
+                        string speed = itemAttributes.GetNamedItem("Value")?.Value;
+                        if (IsValid(speed))
                         {
-                            metadata.vehicle.speed = value2;
+                            metadata.vehicle.speed = speed;
                         }
                     }
-                    else if (text4 == "AdrPlate")
+                    else if (itemName == "AdrPlate")
                     {
-                        string value3 = attributes2.GetNamedItem("Value")?.Value;
-                        if (IsValid(value3))
+                        string adrPlate = itemAttributes.GetNamedItem("Value")?.Value;
+                        if (IsValid(adrPlate))
                         {
-                            metadata.vehicle.plateAdr = value3;
+                            metadata.vehicle.plateAdr = adrPlate;
                         }
                     }
-                    else if (text4 == "DetectionRegion")
+                    else if (itemName == "DetectionRegion")
                     {
-                        string value4 = attributes2.GetNamedItem("Value")?.Value;
+                        string region = itemAttributes.GetNamedItem("Value")?.Value;
                         // A region of "-1" is treated as no region and leaves the field unset.
-                        if (IsValid(value4) && !(value4 == "-1"))
+                        if (IsValid(region) && !(region == "-1"))
                         {
-                            metadata.vehicle.region = value4;
+                            metadata.vehicle.region = region;
                         }
                     }
 
@@ -484,56 +484,56 @@ namespace SmartSearch.Plugin.Server.Metadata
             }
             // The Extension properties are read after the Data items, so an AdrPlate here
             // overrides one found in Data.
-            XmlNode xmlNode6 = obj.SelectSingleNode("./tt:Extension", namespaceManager);
-            if (xmlNode6 != null)
+            XmlNode extension = obj.SelectSingleNode("./tt:Extension", namespaceManager);
+            if (extension != null)
             {
                 // These paths carry no prefix, so they match only Properties and Property elements
                 // that are in no namespace.
-                XmlNode xmlNode7 = xmlNode6.SelectSingleNode("./Properties", namespaceManager);
-                if (xmlNode7 != null)
+                XmlNode properties = extension.SelectSingleNode("./Properties", namespaceManager);
+                if (properties != null)
                 {
-                    foreach (XmlNode item2 in xmlNode7.SelectNodes("./Property", namespaceManager))
+                    foreach (XmlNode property in properties.SelectNodes("./Property", namespaceManager))
                     {
-                        string text6 = item2.Attributes?.GetNamedItem("name")?.Value;
-                        if (text6 == "AdrPlate")
+                        string propertyName = property.Attributes?.GetNamedItem("name")?.Value;
+                        if (propertyName == "AdrPlate")
                         {
-                            string text7 = item2.InnerText;
-                            if (IsValid(text7))
+                            string propertyValue = property.InnerText;
+                            if (IsValid(propertyValue))
                             {
-                                metadata.vehicle.plateAdr = text7;
+                                metadata.vehicle.plateAdr = propertyValue;
                             }
                         }
-                        else if (text6 == "AdrPlateImageRef")
+                        else if (propertyName == "AdrPlateImageRef")
                         {
-                            string text8 = item2.InnerText;
-                            if (IsValid(text8))
+                            string propertyValue = property.InnerText;
+                            if (IsValid(propertyValue))
                             {
-                                metadata.vehicle.adrImageUrl = text8;
+                                metadata.vehicle.adrImageUrl = propertyValue;
                             }
                         }
-                        else if (text6 == "AdrPlateImage")
+                        else if (propertyName == "AdrPlateImage")
                         {
-                            string text9 = item2.InnerText;
-                            if (IsValid(text9))
+                            string propertyValue = property.InnerText;
+                            if (IsValid(propertyValue))
                             {
-                                metadata.vehicle.adrImage = text9;
+                                metadata.vehicle.adrImage = propertyValue;
                             }
                         }
                     }
                 }
             }
-            var (Item1, Item2) = GetImageReferenceUrl(vehicleInfo, namespaceManager);
-            metadata.vehicle.vehicleImageUrl = Item1;
-            metadata.vehicle.vehicleImage = Item2;
+            var (imageUrl, image) = GetImageReferenceUrl(vehicleInfo, namespaceManager);
+            metadata.vehicle.vehicleImageUrl = imageUrl;
+            metadata.vehicle.vehicleImage = image;
         }
 
         private void ParseHumanFace(XmlNode child, XmlNamespaceManager namespaceManager, ref ObjectData metadata)
         {
             metadata.objType = ObjType.ObjType_Human;
             ParseFaceAttributes(child, namespaceManager, ref metadata);
-            var (Item1, Item2) = GetImageReferenceUrl(child, namespaceManager);
-            metadata.human.faceImageUrl = Item1;
-            metadata.human.faceImage = Item2;
+            var (imageUrl, image) = GetImageReferenceUrl(child, namespaceManager);
+            metadata.human.faceImageUrl = imageUrl;
+            metadata.human.faceImage = image;
         }
 
         private void ParseHumanBody(XmlNode child, XmlNamespaceManager namespaceManager, ref ObjectData metadata)
@@ -541,13 +541,13 @@ namespace SmartSearch.Plugin.Server.Metadata
             metadata.objType = ObjType.ObjType_Human;
             // Without Clothing, this method returns early, and neither accessories nor images are
             // read for the body.
-            XmlNode xmlNode2 = child.SelectSingleNode("./bd:Clothing", namespaceManager);
-            if (xmlNode2 == null)
+            XmlNode clothing = child.SelectSingleNode("./bd:Clothing", namespaceManager);
+            if (clothing == null)
             {
                 return;
             }
-            ParseBodyColor(xmlNode2, namespaceManager, "./bd:Tops", ref metadata.human.topColorLikelihood, ref metadata.human.topColorName);
-            ParseBodyColor(xmlNode2, namespaceManager, "./bd:Bottoms", ref metadata.human.bottomColorLikelihood, ref metadata.human.bottomColorName);
+            ParseBodyColor(clothing, namespaceManager, "./bd:Tops", ref metadata.human.topColorLikelihood, ref metadata.human.topColorName);
+            ParseBodyColor(clothing, namespaceManager, "./bd:Bottoms", ref metadata.human.bottomColorLikelihood, ref metadata.human.bottomColorName);
             // Body accessories may be in the tt or the humanface namespace.
             XmlNode accessory = child.SelectSingleNode("./tt:Accessory", namespaceManager) ?? child.SelectSingleNode("./fc:Accessory", namespaceManager);
             if (accessory != null)
@@ -555,13 +555,13 @@ namespace SmartSearch.Plugin.Server.Metadata
                 string parseWearFieldClosure(string xpath)
                 {
                     string wearFieldValue = null;
-                    XmlNode xmlNode3 = accessory.SelectSingleNode("./tt:" + xpath, namespaceManager) ?? accessory.SelectSingleNode("./fc:" + xpath, namespaceManager);
-                    if (xmlNode3 != null)
+                    XmlNode field = accessory.SelectSingleNode("./tt:" + xpath, namespaceManager) ?? accessory.SelectSingleNode("./fc:" + xpath, namespaceManager);
+                    if (field != null)
                     {
-                        XmlNode xmlNode4 = xmlNode3.SelectSingleNode("./tt:Wear", namespaceManager) ?? xmlNode3.SelectSingleNode("./fc:Wear", namespaceManager);
-                        if (xmlNode4 != null)
+                        XmlNode wear = field.SelectSingleNode("./tt:Wear", namespaceManager) ?? field.SelectSingleNode("./fc:Wear", namespaceManager);
+                        if (wear != null)
                         {
-                            string text = xmlNode4.InnerText;
+                            string text = wear.InnerText;
                             if (IsValid(text))
                             {
                                 text = text.ToLower();
@@ -587,18 +587,18 @@ namespace SmartSearch.Plugin.Server.Metadata
                     {
                         break;
                     }
-                    string value3 = parseWearFieldClosure("Hat");
-                    if (value3 == null)
+                    string hat = parseWearFieldClosure("Hat");
+                    if (hat == null)
                     {
                         break;
                     }
-                    metadata.human.hat = value3;
+                    metadata.human.hat = hat;
                     break;
                 }
             }
-            var (Item1, Item2) = GetImageReferenceUrl(child, namespaceManager);
-            metadata.human.humanImageUrl = Item1;
-            metadata.human.humanImage = Item2;
+            var (imageUrl, image) = GetImageReferenceUrl(child, namespaceManager);
+            metadata.human.humanImageUrl = imageUrl;
+            metadata.human.humanImage = image;
         }
 
         private void ParseShapeInfo(XmlNode shape, XmlNamespaceManager namespaceManager, BoundBoxHelper boxHelper, ref ObjectData metadata)
@@ -648,11 +648,11 @@ namespace SmartSearch.Plugin.Server.Metadata
         /// </summary>
         private (string url, string image) GetImageReferenceUrl(XmlNode child, XmlNamespaceManager namespaceManager)
         {
-            string item = null;
-            string item2 = string.Empty;
+            string resultUrl = null;
+            string resultImage = string.Empty;
             if (child == null)
             {
-                return (item, item2);
+                return (resultUrl, resultImage);
             }
             XmlNode xmlNode = child.SelectSingleNode("./tt:ImageRef", namespaceManager);
             if (xmlNode != null)
@@ -660,7 +660,7 @@ namespace SmartSearch.Plugin.Server.Metadata
                 string url = xmlNode.InnerText;
                 if (IsValid(url))
                 {
-                    item = url;
+                    resultUrl = url;
                 }
             }
             XmlNode xmlNode2 = child.SelectSingleNode("./tt:Image", namespaceManager);
@@ -669,27 +669,27 @@ namespace SmartSearch.Plugin.Server.Metadata
                 string image = xmlNode2.InnerText;
                 if (IsValid(image))
                 {
-                    item2 = image;
+                    resultImage = image;
                 }
             }
-            return (item, item2);
+            return (resultUrl, resultImage);
         }
 
         private void ParseFaceAttributes(XmlNode child, XmlNamespaceManager namespaceManager, ref ObjectData metadata)
         {
             // Face elements may use either the tt or the humanface namespace, and tt is tried
             // first.
-            XmlNode xmlNode = child.SelectSingleNode("./tt:Age", namespaceManager) ?? child.SelectSingleNode("./fc:Age", namespaceManager);
-            if (xmlNode != null)
+            XmlNode ageNode = child.SelectSingleNode("./tt:Age", namespaceManager) ?? child.SelectSingleNode("./fc:Age", namespaceManager);
+            if (ageNode != null)
             {
                 // "Other" is the default when Age exists but Min is missing, not an integer, or
                 // negative. The bands are 0–12 Child, 13–17 Teenager, 18–39 Adult, 40–59
                 // Middle-aged and 60+ Senior; for example, Min 45 gives "Middle-aged".
                 metadata.human.age = "Other";
-                XmlNode xmlNode2 = xmlNode.SelectSingleNode("./tt:Min", namespaceManager);
-                if (xmlNode2 != null)
+                XmlNode min = ageNode.SelectSingleNode("./tt:Min", namespaceManager);
+                if (min != null)
                 {
-                    string text = xmlNode2.InnerText;
+                    string text = min.InnerText;
                     if (IsValid(text) && int.TryParse(text, out var result) && result >= 0)
                     {
                         if (result <= 12)
@@ -715,13 +715,13 @@ namespace SmartSearch.Plugin.Server.Metadata
                     }
                 }
             }
-            XmlNode xmlNode3 = child.SelectSingleNode("./tt:Gender", namespaceManager) ?? child.SelectSingleNode("./fc:Gender", namespaceManager);
-            if (xmlNode3 != null)
+            XmlNode genderNode = child.SelectSingleNode("./tt:Gender", namespaceManager) ?? child.SelectSingleNode("./fc:Gender", namespaceManager);
+            if (genderNode != null)
             {
-                string text2 = xmlNode3.InnerText;
-                if (IsValid(text2))
+                string gender = genderNode.InnerText;
+                if (IsValid(gender))
                 {
-                    metadata.human.gender = text2;
+                    metadata.human.gender = gender;
                 }
             }
             XmlNode accessory = child.SelectSingleNode("./tt:Accessory", namespaceManager) ?? child.SelectSingleNode("./fc:Accessory", namespaceManager);
@@ -730,21 +730,21 @@ namespace SmartSearch.Plugin.Server.Metadata
                 Func<string, string> parseWearField = delegate (string xpath)
                 {
                     string wearFieldValue = null;
-                    XmlNode xmlNode4 = accessory.SelectSingleNode("./tt:" + xpath, namespaceManager) ?? accessory.SelectSingleNode("./fc:" + xpath, namespaceManager);
-                    if (xmlNode4 != null)
+                    XmlNode field = accessory.SelectSingleNode("./tt:" + xpath, namespaceManager) ?? accessory.SelectSingleNode("./fc:" + xpath, namespaceManager);
+                    if (field != null)
                     {
-                        XmlNode xmlNode5 = xmlNode4.SelectSingleNode("./tt:Wear", namespaceManager) ?? xmlNode4.SelectSingleNode("./fc:Wear", namespaceManager);
-                        if (xmlNode5 != null)
+                        XmlNode wear = field.SelectSingleNode("./tt:Wear", namespaceManager) ?? field.SelectSingleNode("./fc:Wear", namespaceManager);
+                        if (wear != null)
                         {
-                            string text3 = xmlNode5.InnerText;
-                            if (IsValid(text3))
+                            string text = wear.InnerText;
+                            if (IsValid(text))
                             {
-                                text3 = text3.ToLower();
-                                if (text3 == "true")
+                                text = text.ToLower();
+                                if (text == "true")
                                 {
                                     wearFieldValue = WearType.Present;
                                 }
-                                else if (text3 == "false")
+                                else if (text == "false")
                                 {
                                     wearFieldValue = WearType.Absent;
                                 }
@@ -780,10 +780,10 @@ namespace SmartSearch.Plugin.Server.Metadata
                     // TryParse always assigns its out argument.
                     double.TryParse(text, out likelihood);
                 }
-                string text2 = attributes.GetNamedItem("ColorName")?.Value;
-                if (IsValid(text2))
+                string colorName = attributes.GetNamedItem("ColorName")?.Value;
+                if (IsValid(colorName))
                 {
-                    name = text2;
+                    name = colorName;
                 }
             }
         }
