@@ -45,7 +45,7 @@ namespace SmartSearch.Plugin.Server.Metadata
         {
             // Seeds all 13 slots with this detection's likelihood; any ObjAttr value of 13 or more
             // would index out of range.
-            attrLikelihood = attrLikelihood = Enumerable.Repeat(likelihood, 13).ToList();
+            attrLikelihood = Enumerable.Repeat(likelihood, (int)ObjAttr.AttrMax).ToList();
         }
         private delegate void FnMerge(ref string origin, string value);
         private delegate bool FnSet(ref string origin, string value);
@@ -63,20 +63,20 @@ namespace SmartSearch.Plugin.Server.Metadata
           FnSet fnSet,
           FnMerge fnMerge)
         {
-            double num = this.attrLikelihood[(int)attrIdx];
+            double storedLikelihood = this.attrLikelihood[(int)attrIdx];
             // A blank origin takes any acceptable value whatever its likelihood, so the first
             // usable image always lands.
-            if ((origin == null || origin == string.Empty || origin == "-"))
+            if (origin == null || origin == string.Empty || origin == InvalidValue)
             {
-                if ((fnSet(ref origin, value)))
+                if (fnSet(ref origin, value))
                     this.attrLikelihood[(int)attrIdx] = next.likelihood;
             }
-            else if ((num < next.likelihood))
+            else if (storedLikelihood < next.likelihood)
             {
-                if ((fnSet(ref origin, value)))
+                if (fnSet(ref origin, value))
                     this.attrLikelihood[(int)attrIdx] = next.likelihood;
             }
-            else if ((Math.Abs(num - next.likelihood) < MIN_LIKE && fnMerge != null))
+            else if (Math.Abs(storedLikelihood - next.likelihood) < MIN_LIKE && fnMerge != null)
             {
                 fnMerge(ref origin, value);
             }
@@ -88,7 +88,7 @@ namespace SmartSearch.Plugin.Server.Metadata
         /// </summary>
         private static bool SetValue(ref string origin, string value)
         {
-            if ((value == null || value == string.Empty || value == "-"))
+            if (value == null || value == string.Empty || value == InvalidValue)
                 return false;
             origin = value;
             return true;
@@ -100,9 +100,9 @@ namespace SmartSearch.Plugin.Server.Metadata
         /// </summary>
         private static void MergeValue(ref string origin, string value)
         {
-            if ((value == null || value == string.Empty || value == "-"))
+            if (value == null || value == string.Empty || value == InvalidValue)
                 return;
-            if ((origin == null || origin == string.Empty || origin == "-"))
+            if (origin == null || origin == string.Empty || origin == InvalidValue)
             {
                 origin = value;
                 return;
@@ -111,7 +111,7 @@ namespace SmartSearch.Plugin.Server.Metadata
             // so repeats of one value stay unwrapped.
             if (string.IsNullOrEmpty(origin) || origin[0] != ',')
             {
-                if ((origin == value))
+                if (origin == value)
                     return;
                 origin = $",{origin},{value},";
             }
@@ -131,7 +131,7 @@ namespace SmartSearch.Plugin.Server.Metadata
         /// </summary>
         private static bool SetPlate(ref string origin, string value)
         {
-            if ((value == null || value == string.Empty || value == "-" || value == "No Plates"))
+            if (value == null || value == string.Empty || value == InvalidValue || value == InvalidPlate)
                 return false;
             origin = value;
             return true;
@@ -143,16 +143,16 @@ namespace SmartSearch.Plugin.Server.Metadata
         /// </summary>
         private static void MergePlate(ref string origin, string value)
         {
-            if ((value == null || value == string.Empty || value == "-" || value == "No Plates"))
+            if (value == null || value == string.Empty || value == InvalidValue || value == InvalidPlate)
                 return;
-            if ((origin == null || origin == string.Empty || origin == "-" || origin == "No Plates"))
+            if (origin == null || origin == string.Empty || origin == InvalidValue || origin == InvalidPlate)
             {
                 origin = value;
                 return;
             }
             if (string.IsNullOrEmpty(origin) || origin[0] != ',')
             {
-                if ((origin == value))
+                if (origin == value)
                     return;
                 origin = $",{origin},{value},";
             }
@@ -170,7 +170,7 @@ namespace SmartSearch.Plugin.Server.Metadata
         /// </summary>
         private static bool SetAdr(ref string origin, string value)
         {
-            if ((value == null || value == string.Empty || value == "-" || value == "Unknown"))
+            if (value == null || value == string.Empty || value == InvalidValue || value == InvalidAdr)
                 return false;
             origin = value;
             return true;
@@ -181,16 +181,16 @@ namespace SmartSearch.Plugin.Server.Metadata
         /// </summary>
         private static void MergeAdr(ref string origin, string value)
         {
-            if ((value == null || value == string.Empty || value == "-" || value == "Unknown"))
+            if (value == null || value == string.Empty || value == InvalidValue || value == InvalidAdr)
                 return;
-            if ((origin == null || origin == string.Empty || origin == "-" || origin == "Unknown"))
+            if (origin == null || origin == string.Empty || origin == InvalidValue || origin == InvalidAdr)
             {
                 origin = value;
                 return;
             }
             if (string.IsNullOrEmpty(origin) || origin[0] != ',')
             {
-                if ((origin == value))
+                if (origin == value)
                     return;
                 origin = $",{origin},{value},";
             }
@@ -214,79 +214,79 @@ namespace SmartSearch.Plugin.Server.Metadata
             objectData.objType = next.objType;
             if (next.objType == ObjType.ObjType_Vehicle)
             {
-                if ((next.vehicle.plateNumber != null))
+                if (next.vehicle.plateNumber != null)
                     ObjectData.MergePlate(ref objectData.vehicle.plateNumber, next.vehicle.plateNumber);
-                if ((next.vehicle.plateAdr != null))
+                if (next.vehicle.plateAdr != null)
                     ObjectData.MergeAdr(ref objectData.vehicle.plateAdr, next.vehicle.plateAdr);
-                if ((next.vehicle.plateType != null))
+                if (next.vehicle.plateType != null)
                     ObjectData.MergeValue(ref objectData.vehicle.plateType, next.vehicle.plateType);
-                if ((next.vehicle.countryCode != null))
+                if (next.vehicle.countryCode != null)
                     ObjectData.MergeValue(ref objectData.vehicle.countryCode, next.vehicle.countryCode);
-                if ((next.vehicle.plateColor != null))
+                if (next.vehicle.plateColor != null)
                     ObjectData.MergeValue(ref objectData.vehicle.plateColor, next.vehicle.plateColor);
-                if ((next.vehicle.region != null))
+                if (next.vehicle.region != null)
                     ObjectData.MergeValue(ref objectData.vehicle.region, next.vehicle.region);
-                if ((next.vehicle.brand != null))
+                if (next.vehicle.brand != null)
                     ObjectData.MergeValue(ref objectData.vehicle.brand, next.vehicle.brand);
-                if ((next.vehicle.vehicleType != null))
+                if (next.vehicle.vehicleType != null)
                     ObjectData.MergeValue(ref objectData.vehicle.vehicleType, next.vehicle.vehicleType);
-                if ((next.vehicle.direction != null))
+                if (next.vehicle.direction != null)
                     ObjectData.MergeValue(ref objectData.vehicle.direction, next.vehicle.direction);
-                if ((next.vehicle.speed != null))
+                if (next.vehicle.speed != null)
                     ObjectData.MergeValue(ref objectData.vehicle.speed, next.vehicle.speed);
-                if ((next.vehicle.vehicleColor != null))
+                if (next.vehicle.vehicleColor != null)
                     ObjectData.MergeValue(ref objectData.vehicle.vehicleColor, next.vehicle.vehicleColor);
-                if ((next.vehicle.plateImageUrl != null))
-                    objectData.setValue(ref objectData.vehicle.plateImageUrl, next.vehicle.plateImageUrl, ObjAttr.PlateImageUrl, next, new FnSet(ObjectData.SetValue), (FnMerge)null);
+                if (next.vehicle.plateImageUrl != null)
+                    objectData.setValue(ref objectData.vehicle.plateImageUrl, next.vehicle.plateImageUrl, ObjAttr.PlateImageUrl, next, SetValue, null);
                 // Image fields default to string.Empty, so that, not null, means nothing was sent.
-                if ((next.vehicle.plateImage != string.Empty))
-                    objectData.setValue(ref objectData.vehicle.plateImage, next.vehicle.plateImage, ObjAttr.PlateImage, next, new FnSet(ObjectData.SetValue), (FnMerge)null);
-                if ((next.vehicle.adrImageUrl != null))
-                    objectData.setValue(ref objectData.vehicle.adrImageUrl, next.vehicle.adrImageUrl, ObjAttr.AdrImageUrl, next, new FnSet(ObjectData.SetValue), (FnMerge)null);
-                if ((next.vehicle.adrImage != string.Empty))
-                    objectData.setValue(ref objectData.vehicle.adrImage, next.vehicle.adrImage, ObjAttr.AdrImage, next, new FnSet(ObjectData.SetValue), (FnMerge)null);
-                if ((next.vehicle.vehicleImageUrl != null))
-                    objectData.setValue(ref objectData.vehicle.vehicleImageUrl, next.vehicle.vehicleImageUrl, ObjAttr.VehicleImageUrl, next, new FnSet(ObjectData.SetValue), (FnMerge)null);
-                if ((next.vehicle.vehicleImage != string.Empty))
-                    objectData.setValue(ref objectData.vehicle.vehicleImage, next.vehicle.vehicleImage, ObjAttr.VehicleImage, next, new FnSet(ObjectData.SetValue), (FnMerge)null);
+                if (next.vehicle.plateImage != string.Empty)
+                    objectData.setValue(ref objectData.vehicle.plateImage, next.vehicle.plateImage, ObjAttr.PlateImage, next, SetValue, null);
+                if (next.vehicle.adrImageUrl != null)
+                    objectData.setValue(ref objectData.vehicle.adrImageUrl, next.vehicle.adrImageUrl, ObjAttr.AdrImageUrl, next, SetValue, null);
+                if (next.vehicle.adrImage != string.Empty)
+                    objectData.setValue(ref objectData.vehicle.adrImage, next.vehicle.adrImage, ObjAttr.AdrImage, next, SetValue, null);
+                if (next.vehicle.vehicleImageUrl != null)
+                    objectData.setValue(ref objectData.vehicle.vehicleImageUrl, next.vehicle.vehicleImageUrl, ObjAttr.VehicleImageUrl, next, SetValue, null);
+                if (next.vehicle.vehicleImage != string.Empty)
+                    objectData.setValue(ref objectData.vehicle.vehicleImage, next.vehicle.vehicleImage, ObjAttr.VehicleImage, next, SetValue, null);
 
             }
             else if (next.objType == ObjType.ObjType_Human)
             {
 
-                if ((next.human.age != null))
+                if (next.human.age != null)
                     ObjectData.MergeValue(ref objectData.human.age, next.human.age);
-                if ((next.human.gender != null))
+                if (next.human.gender != null)
                     ObjectData.MergeValue(ref objectData.human.gender, next.human.gender);
-                if ((next.human.mask != null))
+                if (next.human.mask != null)
                     ObjectData.MergeValue(ref objectData.human.mask, next.human.mask);
-                if ((next.human.hat != null))
+                if (next.human.hat != null)
                     ObjectData.MergeValue(ref objectData.human.hat, next.human.hat);
-                if ((next.human.glasses != null))
+                if (next.human.glasses != null)
                     ObjectData.MergeValue(ref objectData.human.glasses, next.human.glasses);
-                if ((next.human.helmet != null))
+                if (next.human.helmet != null)
                     ObjectData.MergeValue(ref objectData.human.helmet, next.human.helmet);
-                if ((next.human.vest != null))
+                if (next.human.vest != null)
                     ObjectData.MergeValue(ref objectData.human.vest, next.human.vest);
-                if ((next.human.topColorName != null))
+                if (next.human.topColorName != null)
                     ObjectData.MergeValue(ref objectData.human.topColorName, next.human.topColorName);
-                if ((next.human.bottomColorName != null))
+                if (next.human.bottomColorName != null)
                     ObjectData.MergeValue(ref objectData.human.bottomColorName, next.human.bottomColorName);
-                if ((next.human.faceImageUrl != null))
-                    objectData.setValue(ref objectData.human.faceImageUrl, next.human.faceImageUrl, ObjAttr.FaceImageUrl, next, new FnSet(ObjectData.SetValue), (FnMerge)null);
-                if ((next.human.faceImage != string.Empty))
-                    objectData.setValue(ref objectData.human.faceImage, next.human.faceImage, ObjAttr.FaceImage, next, new FnSet(ObjectData.SetValue), (FnMerge)null);
-                if ((next.human.humanImageUrl != null))
-                    objectData.setValue(ref objectData.human.humanImageUrl, next.human.humanImageUrl, ObjAttr.HumanImageUrl, next, new FnSet(ObjectData.SetValue), (FnMerge)null);
-                if ((next.human.humanImage != string.Empty))
-                    objectData.setValue(ref objectData.human.humanImage, next.human.humanImage, ObjAttr.HumanImage, next, new FnSet(ObjectData.SetValue), (FnMerge)null);
+                if (next.human.faceImageUrl != null)
+                    objectData.setValue(ref objectData.human.faceImageUrl, next.human.faceImageUrl, ObjAttr.FaceImageUrl, next, SetValue, null);
+                if (next.human.faceImage != string.Empty)
+                    objectData.setValue(ref objectData.human.faceImage, next.human.faceImage, ObjAttr.FaceImage, next, SetValue, null);
+                if (next.human.humanImageUrl != null)
+                    objectData.setValue(ref objectData.human.humanImageUrl, next.human.humanImageUrl, ObjAttr.HumanImageUrl, next, SetValue, null);
+                if (next.human.humanImage != string.Empty)
+                    objectData.setValue(ref objectData.human.humanImage, next.human.humanImage, ObjAttr.HumanImage, next, SetValue, null);
             }
             // The overall image is handled after the type-specific branch and for every type,
             // using its own likelihood slot.
-            if ((next.imageUrl != null))
-                objectData.setValue(ref objectData.imageUrl, next.imageUrl, ObjAttr.ImageUrl, next, new FnSet(ObjectData.SetValue), (FnMerge)null);
-            if ((next.image != string.Empty))
-                objectData.setValue(ref objectData.image, next.image, ObjAttr.Image, next, new FnSet(ObjectData.SetValue), (FnMerge)null);
+            if (next.imageUrl != null)
+                objectData.setValue(ref objectData.imageUrl, next.imageUrl, ObjAttr.ImageUrl, next, SetValue, null);
+            if (next.image != string.Empty)
+                objectData.setValue(ref objectData.image, next.image, ObjAttr.Image, next, SetValue, null);
             return objectData;
         }
 
@@ -362,15 +362,15 @@ namespace SmartSearch.Plugin.Server.Metadata
         /// </summary>
         public static bool IsSubsequence(string str, string filter)
         {
-            if ((filter == null || filter == string.Empty))
+            if (filter == null || filter == string.Empty)
                 return false;
-            if ((str == null || str == string.Empty || filter.Length > str.Length))
+            if (str == null || str == string.Empty || filter.Length > str.Length)
                 return false;
             int index1 = 0;
             int index2 = 0;
             while (index1 < str.Length && index2 < filter.Length)
             {
-                if ((int)str[index1] == (int)filter[index2])
+                if (str[index1] == filter[index2])
                     ++index2;
                 ++index1;
             }
@@ -384,14 +384,14 @@ namespace SmartSearch.Plugin.Server.Metadata
         public static bool ContainSubsequence(string val, string selectFilter)
         {
             string lower = selectFilter?.Trim().ToLower();
-            if ((lower == null || lower == string.Empty))
+            if (lower == null || lower == string.Empty)
                 return true;
-            if ((val == null))
+            if (val == null)
                 return false;
             // Lowering only val is not enough; the filter was lowered above as well.
             foreach (string str in val.ToLower().Split(','))
             {
-                if ((str != null && str != string.Empty && ObjectData.IsSubsequence(str, lower)))
+                if (str != null && str != string.Empty && ObjectData.IsSubsequence(str, lower))
                     return true;
             }
             return false;
@@ -402,11 +402,11 @@ namespace SmartSearch.Plugin.Server.Metadata
         /// </summary>
         public static bool ContainValue(List<string> selectedVal, string val)
         {
-            if ((val == null))
+            if (val == null)
                 return false;
             foreach (string str in val.Split(','))
             {
-                if ((str != null && str != string.Empty && selectedVal.Contains(str)))
+                if (str != null && str != string.Empty && selectedVal.Contains(str))
                     return true;
             }
             return false;
@@ -424,11 +424,11 @@ namespace SmartSearch.Plugin.Server.Metadata
         {
             try
             {
-                if ((val == null))
+                if (val == null)
                     return false;
                 foreach (string str in val.Split(','))
                 {
-                    if ((str != null && str != string.Empty))
+                    if (str != null && str != string.Empty)
                     {
                         Match match = ObjectData.SpeedPattern.Match(str);
                         int result;
