@@ -41,7 +41,7 @@ namespace SmartSearch.Plugin.Server
     private RoleAction? _roleAction;
     private RoleEvent? _roleEvent;
     private RoleQuery? _roleQuery;
-    private RoleRequest? _roleRequst;
+    private RoleRequest? _roleRequest;
     #endregion
 
     #region override
@@ -99,10 +99,10 @@ namespace SmartSearch.Plugin.Server
 
         // The request handler was handed _dbService, so it is disposed before the database service
         // below.
-        if (_roleRequst != null)
+        if (_roleRequest != null)
         {
-          _roleRequst.Dispose();
-          _roleRequst = null;
+          _roleRequest.Dispose();
+          _roleRequest = null;
         }
 
         _dbService.Dispose();
@@ -128,12 +128,12 @@ namespace SmartSearch.Plugin.Server
         // Deserialize throws.
         GlobalLogger.Info(Logger, _role.SpecificConfiguration);
         _roleConfiguration = RoleConfiguration.Deserialize(_role.SpecificConfiguration);
-        _roleRequst = new RoleRequest(Engine, _dbService, _role, _roleConfiguration);
-        _roleRequst.OnPluginLoaded();
+        _roleRequest = new RoleRequest(Engine, _dbService, _role, _roleConfiguration);
+        _roleRequest.OnPluginLoaded();
 
         // RoleAction receives the request handler, so the request handler must be created and
         // loaded first.
-        _roleAction = new RoleAction(Engine, _roleRequst);
+        _roleAction = new RoleAction(Engine, _roleRequest);
         _roleAction.OnPluginLoaded();
       }
       catch (Exception ex)

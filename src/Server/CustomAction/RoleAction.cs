@@ -17,15 +17,15 @@ namespace SmartSearch.Plugin.Server.CustomAction
     {
         private static readonly Logger _logger = Logger.CreateClassLogger(typeof(RoleAction));
         /// <summary>
-        /// Both handlers are supplied by the caller; OnActionReceived dereferences _roleRequst and
+        /// Both handlers are supplied by the caller; OnActionReceived dereferences _roleRequest and
         /// its ActionData, PresetData, CameraAuth and ActionExecutor members.
         /// </summary>
         private readonly IEngine _engine;
-        private readonly RoleRequest _roleRequst;
-        public RoleAction(IEngine engine, RoleRequest roleRequst)
+        private readonly RoleRequest _roleRequest;
+        public RoleAction(IEngine engine, RoleRequest roleRequest)
         {
             _engine = engine;
-            _roleRequst = roleRequst;
+            _roleRequest = roleRequest;
         }
         public void OnPluginLoaded()
         {
@@ -56,15 +56,15 @@ namespace SmartSearch.Plugin.Server.CustomAction
                 // Payload cameras are parsed before the action lookup so a preset's own cameras
                 // can be appended to them.
                 List<Guid> camIds = ParsePayload(action.Payload, srcEntity).ToList();
-                ActionDataInfo actionData = _roleRequst.ActionData.Get(actionId);
+                ActionDataInfo actionData = _roleRequest.ActionData.Get(actionId);
                 // An id that is not a known action is tried as a preset, which points at an action
                 // and carries its own camera list.
                 if (actionData == null)
                 {
-                    PresetDataInfo presetData = _roleRequst.PresetData.Get(actionId);
+                    PresetDataInfo presetData = _roleRequest.PresetData.Get(actionId);
                     if (presetData != null)
                     {
-                        actionData = _roleRequst.ActionData.Get(presetData.actionId);
+                        actionData = _roleRequest.ActionData.Get(presetData.actionId);
                         if (actionData == null)
                         {
                             GlobalLogger.Info(_logger, $"OnActionReceived action invalid actionId:{actionId} payload:{action.Payload} for EntityName: {srcEntity?.Name} EntityType:{srcEntity?.EntityType} with EventName:{srcEvent?.EventName} EventType:{srcEvent?.Type}");
@@ -92,7 +92,7 @@ namespace SmartSearch.Plugin.Server.CustomAction
                 GlobalLogger.Info(_logger, $"OnActionReceived execute actionId:{actionId} actionName:{actionData.name} cams:{string.Join(";", camIds)} for EntityName: {srcEntity?.Name} EntityType:{srcEntity?.EntityType} with EventName:{srcEvent?.EventName} EventType:{srcEvent?.Type}");
                 // ExecuteAsync is not awaited, so its failures are not caught by this handler's
                 // catch block.
-                _roleRequst.ActionExecutor.ExecuteAsync(actionData, camIds);
+                _roleRequest.ActionExecutor.ExecuteAsync(actionData, camIds);
             }
             catch (Exception ex)
             {
@@ -114,7 +114,7 @@ namespace SmartSearch.Plugin.Server.CustomAction
                 {
                     // The source entity is added only when CameraAuth has a state for it, so a
                     // non-camera source or an unknown camera is skipped.
-                    if (p.applySource && srcEntity != null && _roleRequst.CameraAuth.GetState(srcEntity.Guid) != null)
+                    if (p.applySource && srcEntity != null && _roleRequest.CameraAuth.GetState(srcEntity.Guid) != null)
                     {
                         camIds.Add(srcEntity.Guid);
                     }

@@ -80,19 +80,19 @@ namespace SmartSearch.Plugin.Server.CustomReport
                 var background = await Common.Common.GetThumbnail(Engine, metadata.sourceId, metadata.triggerTime, 1920);
                 // An empty array is stored when neither the embedded object image nor a crop is
                 // available.
-                var thumnailImage = new byte[0];
+                var thumbnailImage = new byte[0];
                 var img = ObjectData.GetObjectImage(metadata.objData);
                 // The object's own image is preferred; cropping the 1920-wide background to the
                 // box is the fallback and needs both a non-empty frame and a box.
                 if (img != null && img != string.Empty)
                 {
-                    thumnailImage = Common.Base64.FromBase64String(img) ?? thumnailImage;
+                    thumbnailImage = Common.Base64.FromBase64String(img) ?? thumbnailImage;
                 }
                 else if(background.Length != 0 && metadata.box != Rect.Empty)
                 {
-                    thumnailImage = JpegImageCropper.CropImage(background, metadata.box, 90);
+                    thumbnailImage = JpegImageCropper.CropImage(background, metadata.box, 90);
                 }
-                row["Thumbnail"] = thumnailImage;
+                row["Thumbnail"] = thumbnailImage;
                 row["Background"] = background;
 
                 if (metadata.objData.objType == ObjType.ObjType_Vehicle)

@@ -61,7 +61,7 @@ namespace SmartSearch.Plugin.Server.CustomReport
             var reportHandler = fnHandler();
             reportHandler.Engine = _engine;
             reportHandler.IsQueryValid = IsQueryValid;
-            reportHandler.OnReportResult = DoReprotResult;
+            reportHandler.OnReportResult = DoReportResult;
             reportHandler.OnQueryTooMany = DoQueryTooMany;
             reportHandler.OnQueryCompleted = DoQueryCompleted;
 
@@ -110,7 +110,7 @@ namespace SmartSearch.Plugin.Server.CustomReport
             return _queries.ContainsKey(key);
         }
 
-        private void DoReprotResult(ReportQueryReceivedEventArgs args, DataSet results)
+        private void DoReportResult(ReportQueryReceivedEventArgs args, DataSet results)
         {
             var key = (args.Query.QueryId, args.MessageId);
             // Results for a query already removed are dropped so nothing is sent after completion
@@ -130,7 +130,7 @@ namespace SmartSearch.Plugin.Server.CustomReport
             }
             catch (Exception e)
             {
-                _logger.TraceError(e, $"DoReprotResult Exception: {e.Message}");
+                _logger.TraceError(e, $"DoReportResult Exception: {e.Message}");
             }
         }
 

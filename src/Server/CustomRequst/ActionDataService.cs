@@ -218,11 +218,11 @@ namespace SmartSearch.Plugin.Server.CustomRequst
             }
 
             // All cameras are tested in parallel; the results keep the order of camIds.
-            ActionTestResult[] resutls = await Task.WhenAll(camIds.Select(camId =>
+            ActionTestResult[] testResults = await Task.WhenAll(camIds.Select(camId =>
                 _executor.TestOneAsync(req.item, camId, testSound)));
-            List<ActionTestResult> results = resutls == null
+            List<ActionTestResult> results = testResults == null
                ? new List<ActionTestResult>()
-               : resutls.ToList();
+               : testResults.ToList();
             if (results.Count == 0)
             {
                 GlobalLogger.Info(_logger, $"Test action id:{req.item.guid} name:{req.item.name} cams:{camIds.Count} resulte count is empty");
