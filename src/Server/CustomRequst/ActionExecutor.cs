@@ -124,7 +124,7 @@ namespace SmartSearch.Plugin.Server.CustomRequst
                 Url = item.url,
                 Body = item.body,
                 Expected = item.expected,
-                Timeout = 10000
+                Timeout = Common.Web.ApiTimeout
             });
 
             if (result == null) return Ok(camId, StatusValue.HttpFailed);

@@ -282,7 +282,7 @@ namespace SmartSearch.Plugin.Server.CustomRequst
 					Url = "/cgi-bin/admin/admin.cgi?action=set.network.more&format=json",
 					Body = body,
 					ContentType = "application/json",
-					Timeout = 10000,
+					Timeout = Web.ApiTimeout,
 				});
 
 				if (result == null)

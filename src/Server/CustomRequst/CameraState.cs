@@ -139,7 +139,7 @@ namespace SmartSearch.Plugin.Server.CustomRequst
 		private async Task RunCheckAuth()
 		{
 			GlobalLogger.Info(_logger, "Camera:" + Cam.Name + " check auth");
-			string result = await Web.SafeWebGetJson(NetAddr, Username, Password, "get.system.information", 10 * 1000, true);
+			string result = await Web.SafeWebGetJson(NetAddr, Username, Password, "get.system.information", Web.ApiTimeout, true);
 			if (result == null)
 			{
 				Status = StatusValue.HttpFailed;

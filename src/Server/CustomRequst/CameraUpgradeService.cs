@@ -207,7 +207,7 @@ namespace SmartSearch.Plugin.Server.CustomRequst
                     Username = authState.Username,
                     Password = authState.Password,
                     Url = "/vb.htm?checkupdate=http://cloud.torvonix.com/version",
-                    Timeout = 30000,
+                    Timeout = Web.UpgradeTimeout,
                 };
                 var response = await Web.ExecWebCall(webCall);
                 if (response == null)
@@ -282,7 +282,7 @@ namespace SmartSearch.Plugin.Server.CustomRequst
                     Username = authState.Username,
                     Password = authState.Password,
                     Url = "/vb.htm?&updateonline=" + state.UpgradeUrl,
-                    Timeout = 30000,
+                    Timeout = Web.UpgradeTimeout,
                 };
                 var updateResult = await Web.ExecWebCall(updateWc);
                 // The camera must reply with "UW " followed directly by "OK "; anything else
@@ -319,7 +319,7 @@ namespace SmartSearch.Plugin.Server.CustomRequst
                         Username = authState.Username,
                         Password = authState.Password,
                         Url = "/vb.htm?&updateprogress",
-                        Timeout = 5000,
+                        Timeout = Web.ProcessTimeout,
                         LogErr = false
                     };
                     var progressResult = await Web.ExecWebCall(progressWc);
@@ -368,7 +368,7 @@ namespace SmartSearch.Plugin.Server.CustomRequst
                         Username = authState.Username,
                         Password = authState.Password,
                         Url = "/vb.htm?&reloadflag",
-                        Timeout = 5000,
+                        Timeout = Web.ProcessTimeout,
                         LogErr = false
                     };
                     var reloadResult = await Web.ExecWebCall(reloadWc);
@@ -400,7 +400,7 @@ namespace SmartSearch.Plugin.Server.CustomRequst
                         Username = authState.Username,
                         Password = authState.Password,
                         Url = "/vb.htm?&reloadflag",
-                        Timeout = 5000,
+                        Timeout = Web.ProcessTimeout,
                         LogErr = false
                     };
                     var reloadResult = await Web.ExecWebCall(reloadWc);
