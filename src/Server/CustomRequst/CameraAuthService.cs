@@ -15,25 +15,25 @@ namespace SmartSearch.Plugin.Server.CustomRequst
 {
 	internal class CameraAuthService : IDisposable
 	{
-		private readonly Genetec.Sdk.IEngine _engine;
-		private readonly SmartSearch.Plugin.Server.Database.CameraAuthDao _dao;
+		private readonly IEngine _engine;
+		private readonly CameraAuthDao _dao;
 		private bool _loaded;
-		private System.Threading.Timer _timer;
+		private Timer _timer;
 		private int _checking;
 		private bool _disposed;
-		private ConcurrentDictionary<Guid, CameraState> _cache = new ConcurrentDictionary<System.Guid, CameraState>();
-		public CameraAuthService(Genetec.Sdk.IEngine engine, SmartSearch.Plugin.Server.Database.CameraAuthDao dao)
+		private ConcurrentDictionary<Guid, CameraState> _cache = new ConcurrentDictionary<Guid, CameraState>();
+		public CameraAuthService(IEngine engine, CameraAuthDao dao)
 		{
 			_engine = engine;
 			_dao = dao;
 			Global.EntityMonitor.ValidCameraAdded += OnValidCameraAdded;
 			Global.EntityMonitor.ValidCameraRemoved += OnValidCameraRemoved;
-			_timer = new System.Threading.Timer(_ => CheckAllAuth(), null, -1, -1);
+			_timer = new Timer(_ => CheckAllAuth(), null, -1, -1);
 		}
 
 		private void CheckAllAuth()
 		{
-			if (System.Threading.Interlocked.CompareExchange(ref _checking, 1, 0) != 0)
+			if (Interlocked.CompareExchange(ref _checking, 1, 0) != 0)
 			{
 				return;
 			}
@@ -47,13 +47,13 @@ namespace SmartSearch.Plugin.Server.CustomRequst
 			}
 			finally
 			{
-				System.Threading.Interlocked.Exchange(ref _checking, 0);
+				Interlocked.Exchange(ref _checking, 0);
 			}
 		}
 
-		private void OnValidCameraAdded(object sender, SmartSearch.Plugin.Common.EntityMonitorCameraAddedEventArgs e)
+		private void OnValidCameraAdded(object sender, EntityMonitorCameraAddedEventArgs e)
 		{
-			Genetec.Sdk.Entities.Camera cam = e.Camera;
+			Camera cam = e.Camera;
 			if (cam == null)
 			{
 				return;
@@ -61,21 +61,21 @@ namespace SmartSearch.Plugin.Server.CustomRequst
 
 			if (_cache.ContainsKey(cam.Guid))
 			{
-				SmartSearch.Plugin.Common.GlobalLogger.Info(_logger, "Camera:" + cam.Name + " has exist");
+				GlobalLogger.Info(_logger, "Camera:" + cam.Name + " has exist");
 				return;
 			}
 
 			CameraState state = CameraState.New(_engine, cam, _dao);
 			if (state == null)
 			{
-				SmartSearch.Plugin.Common.GlobalLogger.Info(_logger, "Camera:" + cam.Name + " invalid");
+				GlobalLogger.Info(_logger, "Camera:" + cam.Name + " invalid");
 				return;
 			}
 
 			_cache[state.Guid] = state;
 		}
 
-		private void OnValidCameraRemoved(object sender, SmartSearch.Plugin.Common.EntityMonitorCameraRemovedEventArgs e)
+		private void OnValidCameraRemoved(object sender, EntityMonitorCameraRemovedEventArgs e)
 		{
 			if (_cache.TryRemove(e.CameraId, out CameraState state))
 			{
@@ -112,13 +112,13 @@ namespace SmartSearch.Plugin.Server.CustomRequst
 			int removed = 0;
 			foreach (Guid staleId in credentials.Keys.Where(id => !liveIds.Contains(id)).ToList())
 			{
-				SmartSearch.Plugin.Common.GlobalLogger.Info(_logger, $"Prune stale cam_auth: {staleId}");
+				GlobalLogger.Info(_logger, $"Prune stale cam_auth: {staleId}");
 				_dao.Delete(staleId);
 				credentials.Remove(staleId);
 				removed += 1;
 			}
 
-			foreach (Genetec.Sdk.Entities.Camera cam in _engine.GetEntities(Genetec.Sdk.EntityType.Camera).OfType<Genetec.Sdk.Entities.Camera>())
+			foreach (Camera cam in _engine.GetEntities(EntityType.Camera).OfType<Camera>())
 			{
 				if (!_cache.TryGetValue(cam.Guid, out CameraState state))
 				{
@@ -145,7 +145,7 @@ namespace SmartSearch.Plugin.Server.CustomRequst
 				}
 			}
 
-			SmartSearch.Plugin.Common.GlobalLogger.Info(_logger, $"Loaded {_cache.Count} camera, {credentials.Count} auth records (pruned {removed})");
+			GlobalLogger.Info(_logger, $"Loaded {_cache.Count} camera, {credentials.Count} auth records (pruned {removed})");
 
 			_timer.Change(30 * 1000, 30 * 1000);
 		}
@@ -218,7 +218,7 @@ namespace SmartSearch.Plugin.Server.CustomRequst
 			return _cache.Values;
 		}
 
-		private static readonly Genetec.Sdk.Diagnostics.Logging.Core.Logger _logger =
+		private static readonly Logger _logger =
 			Logger.CreateClassLogger(typeof(CameraAuthService));
 
 		public async Task<byte[]> SyncUnifiedAuth(byte[] data)
@@ -242,38 +242,38 @@ namespace SmartSearch.Plugin.Server.CustomRequst
 				.Distinct()
 				.ToList();
 
-			SmartSearch.Plugin.Common.GlobalLogger.Info(_logger, $"SyncUnifiedAuth cams:{camIds.Count} enable:{req.enable}");
+			GlobalLogger.Info(_logger, $"SyncUnifiedAuth cams:{camIds.Count} enable:{req.enable}");
 
 			UnifiedAuthResult[] results = await Task.WhenAll(camIds.Select(id => SyncOneAsync(id, req.enable)));
 
 			var list = (results ?? Array.Empty<UnifiedAuthResult>()).ToList();
 			if (list.Count == 0)
 			{
-				SmartSearch.Plugin.Common.GlobalLogger.Info(_logger, $"SyncUnifiedAuth cams:{camIds.Count} enable:{req.enable} resulte count is empty");
+				GlobalLogger.Info(_logger, $"SyncUnifiedAuth cams:{camIds.Count} enable:{req.enable} resulte count is empty");
 			}
 
 			return new ExecUnifiedAuthResponse { results = list }.Serialize();
 		}
-		private async Task<UnifiedAuthResult> SyncOneAsync(System.Guid camId, int enable)
+		private async Task<UnifiedAuthResult> SyncOneAsync(Guid camId, int enable)
 		{
 			try
 			{
-				SmartSearch.Plugin.Server.CustomRequst.CameraState state = GetState(camId);
+				CameraState state = GetState(camId);
 				if (state == null || state.Cam == null)
 				{
-					return new UnifiedAuthResult { guid = camId, status = SmartSearch.Plugin.Common.StatusValue.CameraNotFound };
+					return new UnifiedAuthResult { guid = camId, status = StatusValue.CameraNotFound };
 				}
 				if (string.IsNullOrWhiteSpace(state.Username) || string.IsNullOrWhiteSpace(state.Password))
 				{
-					return new UnifiedAuthResult { guid = camId, status = SmartSearch.Plugin.Common.StatusValue.NoAuth };
+					return new UnifiedAuthResult { guid = camId, status = StatusValue.NoAuth };
 				}
 				if (!state.Cam.IsOnline)
 				{
-					return new UnifiedAuthResult { guid = camId, status = SmartSearch.Plugin.Common.StatusValue.Offline };
+					return new UnifiedAuthResult { guid = camId, status = StatusValue.Offline };
 				}
 
 				string body = $"{{\"unifiedAuthEnable\":{enable}}}";
-				string result = await SmartSearch.Plugin.Common.Web.ExecWebCall(new SmartSearch.Plugin.Common.WebCall
+				string result = await Web.ExecWebCall(new WebCall
 				{
 					Address = state.NetAddr,
 					Username = state.Username,
@@ -287,26 +287,26 @@ namespace SmartSearch.Plugin.Server.CustomRequst
 
 				if (result == null)
 				{
-					return new UnifiedAuthResult { guid = camId, status = SmartSearch.Plugin.Common.StatusValue.HttpFailed };
+					return new UnifiedAuthResult { guid = camId, status = StatusValue.HttpFailed };
 				}
-				if (result == SmartSearch.Plugin.Common.StatusValue.AuthFailed)
+				if (result == StatusValue.AuthFailed)
 				{
-					return new UnifiedAuthResult { guid = camId, status = SmartSearch.Plugin.Common.StatusValue.AuthFailed };
+					return new UnifiedAuthResult { guid = camId, status = StatusValue.AuthFailed };
 				}
-				if (result == SmartSearch.Plugin.Common.StatusValue.Unreachable)
+				if (result == StatusValue.Unreachable)
 				{
-					return new UnifiedAuthResult { guid = camId, status = SmartSearch.Plugin.Common.StatusValue.Offline };
+					return new UnifiedAuthResult { guid = camId, status = StatusValue.Offline };
 				}
 				if (result.Contains("succeed"))
 				{
-					return new UnifiedAuthResult { guid = camId, status = SmartSearch.Plugin.Common.StatusValue.ExecSuccess };
+					return new UnifiedAuthResult { guid = camId, status = StatusValue.ExecSuccess };
 				}
-				return new UnifiedAuthResult { guid = camId, status = SmartSearch.Plugin.Common.StatusValue.ExecFail };
+				return new UnifiedAuthResult { guid = camId, status = StatusValue.ExecFail };
 			}
 			catch (Exception e)
 			{
 				_logger.TraceError(e, $"SyncOneAsync {camId} failed: {e.Message}");
-				return new UnifiedAuthResult { guid = camId, status = SmartSearch.Plugin.Common.StatusValue.ExecFail };
+				return new UnifiedAuthResult { guid = camId, status = StatusValue.ExecFail };
 			}
 		}
 		public void Dispose()

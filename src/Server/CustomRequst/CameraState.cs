@@ -11,9 +11,9 @@ namespace SmartSearch.Plugin.Server.CustomRequst
 {
 	internal class CameraState
 	{
-		private static readonly Genetec.Sdk.Diagnostics.Logging.Core.Logger _logger =
+		private static readonly Logger _logger =
 			Logger.CreateClassLogger(typeof(CameraAuthService));
-		private SmartSearch.Plugin.Server.Database.CameraAuthDao _dao;
+		private CameraAuthDao _dao;
 		private int _isChecking;
 		private int _recheckPending;
 
@@ -22,8 +22,8 @@ namespace SmartSearch.Plugin.Server.CustomRequst
 		public string Password { get; private set; }
 		public string Status { get; private set; }
 		public string MsType { get; private set; }
-		public Genetec.Sdk.Entities.Camera Cam { get; private set; }
-		public Genetec.Sdk.Entities.VideoUnit Unit { get; private set; }
+		public Camera Cam { get; private set; }
+		public VideoUnit Unit { get; private set; }
 
 		public string NetAddr { get { return SmartSearch.Plugin.Common.Common.GetNetAddr(Unit); } }
 
@@ -32,9 +32,9 @@ namespace SmartSearch.Plugin.Server.CustomRequst
 			MsType = msType;
 		}
 
-		public static CameraState New(Genetec.Sdk.IEngine engine, Genetec.Sdk.Entities.Camera cam, CameraAuthDao dao)
+		public static CameraState New(IEngine engine, Camera cam, CameraAuthDao dao)
 		{
-			Genetec.Sdk.Entities.VideoUnit unit = engine.GetEntity(cam.Unit) as Genetec.Sdk.Entities.VideoUnit;
+			VideoUnit unit = engine.GetEntity(cam.Unit) as VideoUnit;
 			if (unit == null)
 			{
 				return null;
@@ -161,7 +161,7 @@ namespace SmartSearch.Plugin.Server.CustomRequst
 					MsType = type;
 					Guid camId = Guid;
 					string devType = type;
-					_ = System.Threading.Tasks.Task.Run(() =>
+					_ = Task.Run(() =>
 					{
 						_dao?.SaveDevType(camId, devType);
 					});
