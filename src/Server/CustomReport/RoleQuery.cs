@@ -41,7 +41,7 @@ namespace SmartSearch.Plugin.Server.CustomReport
         {
             foreach (var query in _queries)
             {
-                query.Value.reportHandler.Close();;
+                query.Value.reportHandler.Close();
             }
             _queries.Clear();
         }
@@ -120,7 +120,7 @@ namespace SmartSearch.Plugin.Server.CustomReport
             {
                 var reportManager = _engine.ReportManager;
                 var id = args.MessageId;
-                var queryResults = new ReportQueryResults(ReportQueryType.Custom) { Results = (object)results };
+                var queryResults = new ReportQueryResults(ReportQueryType.Custom) { Results = results };
                 queryResults.QuerySource = args.QuerySource;
                 queryResults.ResultSource = _sourceGuid;
                 queryResults.Succeeded = true;
