@@ -272,17 +272,17 @@ namespace SmartSearch.Plugin.Server.CustomRequst
                         continue;
                     // Only exact guid matches are removed; other entries, even unparseable ones,
                     // are kept as they were.
-                    List<string> arr = action.cams.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries).ToList();
-                    int n = arr.RemoveAll(c => Guid.TryParse(c.Trim(), out Guid g) && g == removed);
-                    if (n > 0)
+                    List<string> remaining = action.cams.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries).ToList();
+                    int removedCount = remaining.RemoveAll(c => Guid.TryParse(c.Trim(), out Guid g) && g == removed);
+                    if (removedCount > 0)
                     {
                         // When the last camera goes, cams becomes null rather than an empty
                         // string.
-                        action.cams = arr.Count > 0 ? string.Join(";", arr) : null;
+                        action.cams = remaining.Count > 0 ? string.Join(";", remaining) : null;
                         _dao.Save(action);
                         dirty = true;
                         GlobalLogger.Info(_logger,
-                            $"Removed camera {removed} from action {action.guid} '{action.name}', remaining cams: {arr.Count}");
+                            $"Removed camera {removed} from action {action.guid} '{action.name}', remaining cams: {remaining.Count}");
                     }
                 }
                 // Preset camera lists are cleaned in the same pass, so clients get one change

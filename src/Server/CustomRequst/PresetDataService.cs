@@ -58,10 +58,10 @@ namespace SmartSearch.Plugin.Server.CustomRequst
         /// <summary>
         /// Get the preset for a given ID from cache.
         /// </summary>
-        public PresetDataInfo Get(Guid actionId)
+        public PresetDataInfo Get(Guid presetId)
         {
             Load();
-            return _cache.TryGetValue(actionId, out var info) ? info : null;
+            return _cache.TryGetValue(presetId, out var info) ? info : null;
         }
 
         public byte[] GetList()
