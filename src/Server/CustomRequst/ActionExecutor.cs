@@ -76,18 +76,18 @@ namespace SmartSearch.Plugin.Server.CustomRequst
         {
             try
             {
-                if (item == null) return Ok(camId, StatusValue.ActionEmpty);
+                if (item == null) return TestResult(camId, StatusValue.ActionEmpty);
 
                 var state = _cameraAuth.GetState(camId);
                 var cam = state?.Cam ?? _engine.GetEntity(camId) as Camera;
-                if (cam == null) return Ok(camId, StatusValue.CameraNotFound);
+                if (cam == null) return TestResult(camId, StatusValue.CameraNotFound);
                 // Audio actions go through the SDK transmitter and need no device credentials;
                 // only HTTP actions require a username and password.
                 bool needAuth = item.actionType != ActionType.AudioFile
                     && item.actionType != ActionType.AudioSpeech;
                 if (needAuth && (string.IsNullOrWhiteSpace(state?.Username) || string.IsNullOrWhiteSpace(state?.Password)))
-                    return Ok(camId, StatusValue.NoAuth);
-                if (!cam.IsOnline) return Ok(camId, StatusValue.Offline);
+                    return TestResult(camId, StatusValue.NoAuth);
+                if (!cam.IsOnline) return TestResult(camId, StatusValue.Offline);
 
                 if (item.actionType == ActionType.HttpGet)
                     return await ExecuteHttpAsync(item, camId, state, "GET");
@@ -98,16 +98,16 @@ namespace SmartSearch.Plugin.Server.CustomRequst
                 if (item.actionType == ActionType.AudioSpeech)
                     return await PlayAudioAsync(camId, preSynthesizedWav, state);
 
-                return Ok(camId, StatusValue.UnsupportedAction);
+                return TestResult(camId, StatusValue.UnsupportedAction);
             }
             catch (Exception e)
             {
                 _logger.TraceError(e, $"TestOneAsync {camId} failed: {e.Message}");
-                return Ok(camId, StatusValue.ExecFail);
+                return TestResult(camId, StatusValue.ExecFail);
             }
         }
 
-        private static ActionTestResult Ok(Guid camId, string status) => new ActionTestResult { guid = camId, status = status };
+        private static ActionTestResult TestResult(Guid camId, string status) => new ActionTestResult { guid = camId, status = status };
 
         /// <summary>
         /// Status precedence: null reply, then auth failure, then unreachable (reported as
@@ -127,13 +127,13 @@ namespace SmartSearch.Plugin.Server.CustomRequst
                 Timeout = Common.Web.ApiTimeout
             });
 
-            if (result == null) return Ok(camId, StatusValue.HttpFailed);
-            if (result == StatusValue.AuthFailed) return Ok(camId, StatusValue.AuthFailed);
-            if (result == StatusValue.Unreachable) return Ok(camId, StatusValue.Offline);
+            if (result == null) return TestResult(camId, StatusValue.HttpFailed);
+            if (result == StatusValue.AuthFailed) return TestResult(camId, StatusValue.AuthFailed);
+            if (result == StatusValue.Unreachable) return TestResult(camId, StatusValue.Offline);
             // Body-keyword mismatch: the device was reached, only Expected didn't match the reply.
             if (!string.IsNullOrWhiteSpace(item.expected) && !result.Contains(item.expected))
-                return Ok(camId, StatusValue.ExpectedMismatch);
-            return Ok(camId, StatusValue.ExecSuccess);
+                return TestResult(camId, StatusValue.ExpectedMismatch);
+            return TestResult(camId, StatusValue.ExecSuccess);
         }
 
         /// <summary>
@@ -142,11 +142,11 @@ namespace SmartSearch.Plugin.Server.CustomRequst
         private Task<ActionTestResult> ExecuteAudioFileAsync(ActionDataInfo item, Guid camId, CameraState state)
         {
             if (!Guid.TryParse(item.url, out var audioGuid))
-                return Task.FromResult(Ok(camId, StatusValue.AudioFileInvalid));
+                return Task.FromResult(TestResult(camId, StatusValue.AudioFileInvalid));
 
             var file = _audioFile.Get(audioGuid);
             if (file?.data == null || file.data.Length == 0)
-                return Task.FromResult(Ok(camId, StatusValue.AudioFileNotFound));
+                return Task.FromResult(TestResult(camId, StatusValue.AudioFileNotFound));
 
             return PlayAudioAsync(camId, file.data, state);
         }
@@ -156,7 +156,7 @@ namespace SmartSearch.Plugin.Server.CustomRequst
             // 44 bytes is the size of a canonical WAV header, so anything that short carries no
             // samples.
             if (wavData == null || wavData.Length <= 44)
-                return Task.FromResult(Ok(camId, StatusValue.AudioFileInvalid));
+                return Task.FromResult(TestResult(camId, StatusValue.AudioFileInvalid));
 
             AudioTransmitter audioTransmitter = null;
             CancellationTokenSource cts = null;
@@ -212,7 +212,7 @@ namespace SmartSearch.Plugin.Server.CustomRequst
                         try { localCts.Dispose(); } catch (ObjectDisposedException) { }
                     }, TaskScheduler.Default);
 
-                return Task.FromResult(Ok(camId, StatusValue.ExecSuccess));
+                return Task.FromResult(TestResult(camId, StatusValue.ExecSuccess));
             }
             catch (NoAudioOnCameraException e)
             {
@@ -221,14 +221,14 @@ namespace SmartSearch.Plugin.Server.CustomRequst
                 // need disposing.
                 cts?.Dispose();
                 audioTransmitter?.Dispose();
-                return Task.FromResult(Ok(camId, StatusValue.AudioOutNotSupported));
+                return Task.FromResult(TestResult(camId, StatusValue.AudioOutNotSupported));
             }
             catch (Exception e)
             {
                 _logger.TraceError(e, $"Audio init failed for camera {camId}: {e.Message}");
                 cts?.Dispose();
                 audioTransmitter?.Dispose();
-                return Task.FromResult(Ok(camId, StatusValue.AudioInitFailed));
+                return Task.FromResult(TestResult(camId, StatusValue.AudioInitFailed));
             }
         }
 
