@@ -13,8 +13,8 @@ namespace SmartSearch.Plugin.Server.Metadata;
 
 internal class BoundBoxHelper
 {
-    private double _scaleXdb;
-    private double _scaleYdb;
+    private double _scaleX;
+    private double _scaleY;
     /// <summary>
     /// Set once any Scale element is found and never cleared, so later calls keep using the earlier
     /// factors.
@@ -48,15 +48,15 @@ internal class BoundBoxHelper
         // and Width.
         // Example: x="-2" becomes 2 through Math.Abs and 1 once halved. A missing attribute keeps
         // the factor as it was.
-        if ((xStr != null) && double.TryParse(xStr, NumberStyles.Float, CultureInfo.InvariantCulture, out _scaleXdb))
+        if ((xStr != null) && double.TryParse(xStr, NumberStyles.Float, CultureInfo.InvariantCulture, out _scaleX))
         {
-            _scaleXdb = Math.Abs(_scaleXdb) / 2;
+            _scaleX = Math.Abs(_scaleX) / 2;
         }
 
 
-        if ((yStr != null) && double.TryParse(yStr, NumberStyles.Float, CultureInfo.InvariantCulture, out _scaleYdb))
+        if ((yStr != null) && double.TryParse(yStr, NumberStyles.Float, CultureInfo.InvariantCulture, out _scaleY))
         {
-            _scaleYdb = Math.Abs(_scaleYdb) / 2;
+            _scaleY = Math.Abs(_scaleY) / 2;
         }
 
         _scaleAvailable = true;
@@ -110,8 +110,8 @@ internal class BoundBoxHelper
                 // (-1) still gives a box. Example with factors of 1: left -0.453125 and right
                 // -0.125 give X -0.453125 and Width 0.328125.
                 result = new Rect(
-                    new Point(x1 * _scaleXdb, y1 * _scaleYdb),
-                    new Point(x2 * _scaleXdb, y2 * _scaleYdb));
+                    new Point(x1 * _scaleX, y1 * _scaleY),
+                    new Point(x2 * _scaleX, y2 * _scaleY));
             }
         }
 
