@@ -36,7 +36,7 @@ namespace SmartSearch.Plugin.Server.Database
             GlobalLogger.Info(_logger, $"GetSpecificCreationScript databaseName:{databaseName}");
             //NOTE: if any table is added and the script cannot be created normally, 
             //create the table directly in the SQL table configuration
-            string creationScript = @"
+            return @"
 CREATE TABLE cam_auth
 (
     guid UNIQUEIDENTIFIER NOT NULL PRIMARY KEY,
@@ -87,8 +87,6 @@ CREATE TABLE roi_status
     guid UNIQUEIDENTIFIER NOT NULL PRIMARY KEY,
     status INT NOT NULL DEFAULT 0
 );";
-
-            return creationScript;
         }
 
         public override void SetDatabaseInformation(DatabaseConfiguration databaseConfiguration)
