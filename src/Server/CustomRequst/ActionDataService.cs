@@ -218,11 +218,11 @@ namespace SmartSearch.Plugin.Server.CustomRequst
             }
 
             // All cameras are tested in parallel; the results keep the order of camIds.
-            ActionTestResult[] resutls = await Task.WhenAll(camIds.Select(camId =>
+            ActionTestResult[] testResults = await Task.WhenAll(camIds.Select(camId =>
                 _executor.TestOneAsync(req.item, camId, testSound)));
-            List<ActionTestResult> results = resutls == null
+            List<ActionTestResult> results = testResults == null
                ? new List<ActionTestResult>()
-               : resutls.ToList();
+               : testResults.ToList();
             if (results.Count == 0)
             {
                 GlobalLogger.Info(_logger, $"Test action id:{req.item.guid} name:{req.item.name} cams:{camIds.Count} resulte count is empty");
@@ -272,17 +272,17 @@ namespace SmartSearch.Plugin.Server.CustomRequst
                         continue;
                     // Only exact guid matches are removed; other entries, even unparseable ones,
                     // are kept as they were.
-                    List<string> arr = action.cams.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries).ToList();
-                    int n = arr.RemoveAll(c => Guid.TryParse(c.Trim(), out Guid g) && g == removed);
-                    if (n > 0)
+                    List<string> remaining = action.cams.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries).ToList();
+                    int removedCount = remaining.RemoveAll(c => Guid.TryParse(c.Trim(), out Guid g) && g == removed);
+                    if (removedCount > 0)
                     {
                         // When the last camera goes, cams becomes null rather than an empty
                         // string.
-                        action.cams = arr.Count > 0 ? string.Join(";", arr) : null;
+                        action.cams = remaining.Count > 0 ? string.Join(";", remaining) : null;
                         _dao.Save(action);
                         dirty = true;
                         GlobalLogger.Info(_logger,
-                            $"Removed camera {removed} from action {action.guid} '{action.name}', remaining cams: {arr.Count}");
+                            $"Removed camera {removed} from action {action.guid} '{action.name}', remaining cams: {remaining.Count}");
                     }
                 }
                 // Preset camera lists are cleaned in the same pass, so clients get one change
