@@ -14,7 +14,7 @@ namespace SmartSearch.Plugin.Client.CustomWidget
     /// <summary>
     /// CustomWidgetView.xaml 的交互逻辑
     /// </summary>
-    public partial class CamearaTileWidgetView : UserControl
+    public partial class CameraTileWidgetView : UserControl
     {
         /// <summary>
         /// Id of the camera whose cached ROI entry this view shows; an empty Guid until
@@ -50,7 +50,7 @@ namespace SmartSearch.Plugin.Client.CustomWidget
         /// <summary>
         /// Contructor
         /// </summary>
-        public CamearaTileWidgetView()
+        public CameraTileWidgetView()
         {
             InitializeComponent();
 

@@ -20,7 +20,7 @@ namespace SmartSearch.Plugin.Client.CustomWidget
         /// </summary>
         private Guid _camId;
         // Cache one view.
-        private CamearaTileWidgetView m_view;
+        private CameraTileWidgetView m_view;
 
         /// <summary>
         /// Name of the tile widget (unique in the tile widget gallery).
@@ -51,7 +51,7 @@ namespace SmartSearch.Plugin.Client.CustomWidget
 
                 // One view is reused for every CreateView call on this builder, so each new
                 // TorvonixTileWidget wraps the same control.
-                m_view = m_view ?? new CamearaTileWidgetView();
+                m_view = m_view ?? new CameraTileWidgetView();
                 // VideoContent is null here, so the view drops any content it held and stops
                 // polling. A later IsSupported call for a video tile attaches it again.
                 m_view.UpdateCameraId(_camId, null);
@@ -133,13 +133,13 @@ namespace SmartSearch.Plugin.Client.CustomWidget
     /// </summary>
     public class TorvonixTileWidget : TileWidget
     {
-        private readonly CamearaTileWidgetView m_view = null;
+        private readonly CameraTileWidgetView m_view = null;
 
         /// <summary>
         /// Construct a Torvonix tile widget.
         /// </summary>
         /// <param name="view">The view displayed by the tile widget.</param>
-        public TorvonixTileWidget(CamearaTileWidgetView view)
+        public TorvonixTileWidget(CameraTileWidgetView view)
         {
             m_view = view;
         }
