@@ -370,12 +370,12 @@ namespace SmartSearch.Plugin.Client.CustomConfig
             });
         }
 
-        public void Activate(bool yes)
+        public void Activate(bool active)
         {
             GlobalLogger.Info(_logger, $"m_activeTab:{m_activeTab} IsVisible:{IsVisible}");
             // Activation reloads audio files, server info and cached actions and presets. It does
             // not start polling; that only happens on a tab change.
-            if (yes)
+            if (active)
             {
                 ResetAudioFile();
                 ResetServerInfo();
