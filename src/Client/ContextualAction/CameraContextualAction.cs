@@ -75,17 +75,17 @@ namespace SmartSearch.Plugin.Client.ContextualAction
         {
             camId = System.Guid.Empty;
             var camIds = _camIds; //HashSet<Guid>
-            if (context is EntityBrowserContextualActionContext ctx1)
+            if (context is EntityBrowserContextualActionContext browserContext)
             {
-                return ValidteEntities("browser", ctx1.SelectedEntities, camIds, out camId);
+                return ValidateEntities("browser", browserContext.SelectedEntities, camIds, out camId);
             }
-            else if (context is MapContextualActionContext ctx2)
+            else if (context is MapContextualActionContext mapContext)
             {
-                return ValidteEntities("map", ctx2.SelectedEntities, camIds, out camId);
+                return ValidateEntities("map", mapContext.SelectedEntities, camIds, out camId);
             }
-            else if (context is TileContextualActionContext ctx3 && ctx3.State?.Content != null)
+            else if (context is TileContextualActionContext tileContext && tileContext.State?.Content != null)
             {
-                if (ctx3.State.Content.Current is EntityContent content && camIds.Contains(content.EntityId))
+                if (tileContext.State.Content.Current is EntityContent content && camIds.Contains(content.EntityId))
                 {
                     camId = content.EntityId;
                     return true;
@@ -97,20 +97,20 @@ namespace SmartSearch.Plugin.Client.ContextualAction
         /// Every selected entity must pass, and an empty selection fails. With several, camId ends
         /// as the last one's camera.
         /// </summary>
-        private bool ValidteEntities(string src, IList<Guid> SelectedEntities, HashSet<Guid> camIds, out Guid camId)
+        private bool ValidateEntities(string src, IList<Guid> selectedEntities, HashSet<Guid> camIds, out Guid camId)
         {
             camId = System.Guid.Empty;
-            var Ok = false;
-            foreach (var item in SelectedEntities)
+            var ok = false;
+            foreach (var item in selectedEntities)
             {
                 var entity = Workspace.Sdk.GetEntity(item);
                 if (!ValidateEntity(src, entity, camIds, out camId))
                 {
                     return false;
                 }
-                Ok = true;
+                ok = true;
             }
-            return Ok;
+            return ok;
         }
         private bool ValidateEntity(string src, Entity entity, HashSet<Guid> camIds, out Guid camId) 
         {
@@ -119,10 +119,10 @@ namespace SmartSearch.Plugin.Client.ContextualAction
             if (entity is VideoUnit unit)
             {
                 // Guid.Empty from FirstOrDefault means no camera of the unit is in the set.
-                var comId = unit.Cameras.FirstOrDefault(x => camIds.Contains(x));
-                if(comId != System.Guid.Empty)
+                var unitCamId = unit.Cameras.FirstOrDefault(x => camIds.Contains(x));
+                if(unitCamId != System.Guid.Empty)
                 {
-                    camId = comId; 
+                    camId = unitCamId; 
                     return true;
                 }               
                 return false;
