@@ -205,13 +205,13 @@ namespace SmartSearch.Plugin.Client.ContextualAction
             camId = System.Guid.Empty;
 
             // Entity browser selections are not supported here, unlike the preset actions.
-            if (context is MapContextualActionContext ctx2)
+            if (context is MapContextualActionContext mapContext)
             {
-                return ValidateEntities("map", ctx2.SelectedEntities, out camId);
+                return ValidateEntities("map", mapContext.SelectedEntities, out camId);
             }
-            else if (context is TileContextualActionContext ctx3)
+            else if (context is TileContextualActionContext tileContext)
             {
-                if (ctx3.State?.Content?.Current is EntityContent content)
+                if (tileContext.State?.Content?.Current is EntityContent content)
                 {
                     // Playback tiles are excluded; only live video qualifies.
                     if (content is VideoContent video && video.VideoMode == Genetec.Sdk.VideoMode.Playback)
@@ -226,16 +226,16 @@ namespace SmartSearch.Plugin.Client.ContextualAction
         private bool ValidateEntities(string src, System.Collections.Generic.IList<Guid> selectedEntities, out Guid camId)
         {
             camId = System.Guid.Empty;
-            var Ok = false;
+            var ok = false;
             foreach (var item in selectedEntities)
             {
                 if (!ValidateEntity(src, item, out camId))
                 {
                     return false;
                 }
-                Ok = true;
+                ok = true;
             }
-            return Ok;
+            return ok;
         }
         /// <summary>
         /// The camera must belong to a video unit of a valid manufacturer and must not be rejected
