@@ -27,14 +27,14 @@ namespace SmartSearch.Plugin.Client.ContextualAction
         /// A preset whose actionId is not in dicAction is neither added nor updated, yet stays
         /// registered if it already was.
         /// </summary>
-        public void Update(Dictionary<Guid, ActionDataInfo> dicAction, Dictionary<Guid, PresetDataInfo> dicPpreset)
+        public void Update(Dictionary<Guid, ActionDataInfo> dicAction, Dictionary<Guid, PresetDataInfo> dicPreset)
         {
             StaticLogger.Info("CameraContextualActionMgr Update");
             var lstDel = new List<CameraContextualAction>();
             foreach (var item in _actions)
             {
                 var action = item.Value;
-                if (!dicPpreset.ContainsKey(action.PresetId))
+                if (!dicPreset.ContainsKey(action.PresetId))
                 {
                     lstDel.Add(action);
                 }
@@ -45,19 +45,19 @@ namespace SmartSearch.Plugin.Client.ContextualAction
                 _actions.Remove(action.PresetId);
             }
 
-            foreach (var item in dicPpreset)
+            foreach (var item in dicPreset)
             {
                 var info = item.Value;
 
-                var hash = new HashSet<Guid>();
+                var camIds = new HashSet<Guid>();
                 // cams is a semicolon list of camera Guids; entries that do not parse are skipped,
                 // and duplicates are dropped.
-                var assList = (info.cams ?? "").Split(';');
-                foreach (var s in assList)
+                var camEntries = (info.cams ?? "").Split(';');
+                foreach (var s in camEntries)
                 {
-                    if (Guid.TryParse(s, out var id) && !hash.Contains(id))
+                    if (Guid.TryParse(s, out var id) && !camIds.Contains(id))
                     {
-                        hash.Add(id);
+                        camIds.Add(id);
                     }
                 }
                 if (dicAction.TryGetValue(info.actionId, out var action))
@@ -73,10 +73,10 @@ namespace SmartSearch.Plugin.Client.ContextualAction
                         {
                             preset.IconName = action.icon;
                             //截取到的像素是透明的，导致图标没有显示，这里改个颜色
-                            preset.Icon = (ImageSource)GlobalImage.RecolorBitmapImage(GlobalImage.GetIcon(action.icon), System.Drawing.Color.White, System.Drawing.Color.Black, 50);
+                            preset.Icon = GlobalImage.RecolorBitmapImage(GlobalImage.GetIcon(action.icon), System.Drawing.Color.White, System.Drawing.Color.Black, 50);
                         }
 
-                        preset.CamIds = hash;
+                        preset.CamIds = camIds;
                     }
                     else
                     {
@@ -85,8 +85,8 @@ namespace SmartSearch.Plugin.Client.ContextualAction
                         preset.PresetId = info.guid;
                         preset.Name = info.name;
                         preset.IconName = action.icon;
-                        preset.Icon = (ImageSource)GlobalImage.RecolorBitmapImage(GlobalImage.GetIcon(action.icon), System.Drawing.Color.White, System.Drawing.Color.Black, 50);
-                        preset.CamIds = hash;
+                        preset.Icon = GlobalImage.RecolorBitmapImage(GlobalImage.GetIcon(action.icon), System.Drawing.Color.White, System.Drawing.Color.Black, 50);
+                        preset.CamIds = camIds;
 
                         preset.Initialize(Global.Workspace);
                         _service.Register(preset);
