@@ -69,7 +69,7 @@ namespace SmartSearch.Plugin.Client.CustomAction
         /// Same remove, update and add pass as the custom action manager; only the name is synced
         /// here, so a changed description is not applied to an existing preset.
         /// </summary>
-        public void Update(Dictionary<Guid, PresetDataInfo> dicAction)
+        public void Update(Dictionary<Guid, PresetDataInfo> dicPreset)
         {
             GlobalLogger.Info( PresetActionControl._logger, "Update");
             //remove
@@ -77,7 +77,7 @@ namespace SmartSearch.Plugin.Client.CustomAction
             foreach (var item in _actions)
             {
                 var act = item.Value;
-                if (!dicAction.ContainsKey(act.ActionId))
+                if (!dicPreset.ContainsKey(act.ActionId))
                 {
                     lstDel.Add(act);
                 }
@@ -89,7 +89,7 @@ namespace SmartSearch.Plugin.Client.CustomAction
                 _actions.Remove(act.ActionId);
             }
             //add
-            foreach (var kv in dicAction)
+            foreach (var kv in dicPreset)
             {
 
                 var gid = kv.Key;
