@@ -16,7 +16,6 @@ namespace SmartSearch.Plugin.Client
     using Microsoft.Web.WebView2.Core;
     using Plugin.Common;
     using Plugin.Common.Resources;
-    using StrKey = System.String;
 
     /// <summary>
     /// Interaction logic for CameraWebView.xaml
@@ -282,8 +281,8 @@ namespace SmartSearch.Plugin.Client
                 return;
             }
 
-            e.Response.UserName = this.m_authUser ?? StrKey.Empty;
-            e.Response.Password = this.m_authPw ?? StrKey.Empty;
+            e.Response.UserName = this.m_authUser ?? string.Empty;
+            e.Response.Password = this.m_authPw ?? string.Empty;
         }
 
         /// <summary>Loads <paramref name="url"/> into the embedded WebView2 host.</summary>
