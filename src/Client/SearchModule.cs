@@ -66,15 +66,9 @@ namespace SmartSearch.Plugin.Client
                     // Register the widget only when tile show is enabled.
                     if (tileShow)
                     {
-                        Component torvonixTileWidgetBuilder = null;
-
-                        torvonixTileWidgetBuilder = new CustomWidget.TorvonixTileWidgetBuilder();
-
-                        if (torvonixTileWidgetBuilder != null)
-                        {
-                            torvonixTileWidgetBuilder.Initialize(this.Workspace);
-                            this.Workspace.Components.Register(torvonixTileWidgetBuilder);
-                        }
+                        Component torvonixTileWidgetBuilder = new CustomWidget.TorvonixTileWidgetBuilder();
+                        torvonixTileWidgetBuilder.Initialize(this.Workspace);
+                        this.Workspace.Components.Register(torvonixTileWidgetBuilder);
                     }
                 }
 
