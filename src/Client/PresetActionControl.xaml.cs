@@ -76,8 +76,7 @@ namespace SmartSearch.Plugin.Client
 
                 // The payload stores m_cams as guids, not the display names used in the
                 // description.
-                var payload = Encoding.UTF8.GetString(actionPayload.Serialize());
-                return payload;
+                return Encoding.UTF8.GetString(actionPayload.Serialize());
 
             }
             catch (Exception ex)
