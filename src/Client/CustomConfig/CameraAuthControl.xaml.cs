@@ -86,14 +86,14 @@ namespace SmartSearch.Plugin.Client.CustomConfig
 
             foreach (var cam in data.list)
             {
-                if (existing.TryGetValue(cam.guid, out var existFile))
+                if (existing.TryGetValue(cam.guid, out var row))
                 {
-                    existFile.Camera = cam.camera;
-                    existFile.Model = cam.model;
-                    existFile.MacAddr = cam.macAddr;
-                    existFile.NetAddr = cam.netAddr;
-                    existFile.Archiver = cam.archiver;
-                    existFile.Status = cam.status;
+                    row.Camera = cam.camera;
+                    row.Model = cam.model;
+                    row.MacAddr = cam.macAddr;
+                    row.NetAddr = cam.netAddr;
+                    row.Archiver = cam.archiver;
+                    row.Status = cam.status;
                 }
                 else
                 {
@@ -282,14 +282,14 @@ namespace SmartSearch.Plugin.Client.CustomConfig
             else
             {
                 view.Filter = obj =>
-                    obj is CameraAuthStatus Model &&
-                    ((Model.Camera?.ToLower().Contains(keyword) ?? false) ||
-                     (Model.Model?.ToLower().Contains(keyword) ?? false) ||
-                     (Model.MacAddrDisplay?.ToLower().Contains(keyword) ?? false) ||
-                     (Model.MacAddr?.ToLower().Contains(keyword) ?? false) ||
-                     (Model.NetAddr?.ToLower().Contains(keyword) ?? false) ||
-                     (Model.Archiver?.ToLower().Contains(keyword) ?? false) ||
-                     (Model.Status?.ToLower().Contains(keyword) ?? false));
+                    obj is CameraAuthStatus row &&
+                    ((row.Camera?.ToLower().Contains(keyword) ?? false) ||
+                     (row.Model?.ToLower().Contains(keyword) ?? false) ||
+                     (row.MacAddrDisplay?.ToLower().Contains(keyword) ?? false) ||
+                     (row.MacAddr?.ToLower().Contains(keyword) ?? false) ||
+                     (row.NetAddr?.ToLower().Contains(keyword) ?? false) ||
+                     (row.Archiver?.ToLower().Contains(keyword) ?? false) ||
+                     (row.Status?.ToLower().Contains(keyword) ?? false));
             }
             view.Refresh();
             UpdateSelectLabel();
