@@ -448,8 +448,8 @@ namespace SmartSearch.Plugin.Client.CustomConfig
             double vScrollBar = SystemParameters.VerticalScrollBarWidth + 2;
             // The form keeps a 708-pixel minimum and otherwise fills the pane less the scrollbar
             // width, so the vertical scrollbar does not force a horizontal one.
-            double maxWidth = Math.Max(708, e.NewSize.Width - vScrollBar);
-            m_formGrid.Width = maxWidth;
+            double newWidth = Math.Max(708, e.NewSize.Width - vScrollBar);
+            m_formGrid.Width = newWidth;
         }
 
         private void OnIconPickerClick(object sender, RoutedEventArgs e)
@@ -671,14 +671,14 @@ namespace SmartSearch.Plugin.Client.CustomConfig
 
         private void UpdatePane()
         {
-            var selected = m_listBox.SelectedItems.Count;
-            var hasSelected = (selected == 1) && (m_selected != null);
-            m_emptyHint.Content = (selected > 1)
-                ? string.Format(UIStrings.ActionMgr.Hint.MultiSelectFormat, selected)
+            var selectedCount = m_listBox.SelectedItems.Count;
+            var hasSelected = (selectedCount == 1) && (m_selected != null);
+            m_emptyHint.Content = (selectedCount > 1)
+                ? string.Format(UIStrings.ActionMgr.Hint.MultiSelectFormat, selectedCount)
                 : UIStrings.ActionMgr.Hint.Empty;
             m_emptyHint.Visibility = hasSelected ? Visibility.Collapsed : Visibility.Visible;
             m_editForm.Visibility = hasSelected ? Visibility.Visible : Visibility.Collapsed;
-            m_duplicateBtn.IsEnabled = selected > 0;
+            m_duplicateBtn.IsEnabled = selectedCount > 0;
             // Delete is enabled by the lock flag alone; usage by presets is checked when Delete is
             // clicked.
             m_deleteBtn.IsEnabled = HasRemovableInSelection();

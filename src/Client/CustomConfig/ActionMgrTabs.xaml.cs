@@ -113,19 +113,19 @@ namespace SmartSearch.Plugin.Client.CustomConfig
         {
             // Only the first item with an error in each list is checked; the return value names a
             // tab, not the error text.
-            var a = m_actionMgrContent.Items.FirstOrDefault(x => x.HasError)?.ErrorSummary;
-            var p = m_actionPresetsContent.Items.FirstOrDefault(x => x.HasError)?.ErrorSummary;
+            var actionError = m_actionMgrContent.Items.FirstOrDefault(x => x.HasError)?.ErrorSummary;
+            var presetError = m_actionPresetsContent.Items.FirstOrDefault(x => x.HasError)?.ErrorSummary;
             // The tab the user is looking at is reported first, so a problem on the visible tab
             // wins over one on the hidden tab.
             if (m_tabActionPresets.IsChecked.GetValueOrDefault())
             {
-                if (!string.IsNullOrWhiteSpace(p)) return UIStrings.RoleConfig.Tab.ActionPresets;
-                if (!string.IsNullOrWhiteSpace(a)) return UIStrings.RoleConfig.Tab.CustomActions;
+                if (!string.IsNullOrWhiteSpace(presetError)) return UIStrings.RoleConfig.Tab.ActionPresets;
+                if (!string.IsNullOrWhiteSpace(actionError)) return UIStrings.RoleConfig.Tab.CustomActions;
             }
             else
             {
-                if (!string.IsNullOrWhiteSpace(a)) return UIStrings.RoleConfig.Tab.CustomActions;
-                if (!string.IsNullOrWhiteSpace(p)) return UIStrings.RoleConfig.Tab.ActionPresets;
+                if (!string.IsNullOrWhiteSpace(actionError)) return UIStrings.RoleConfig.Tab.CustomActions;
+                if (!string.IsNullOrWhiteSpace(presetError)) return UIStrings.RoleConfig.Tab.ActionPresets;
             }
             // Null means both lists are free of errors.
             return null;
