@@ -238,15 +238,6 @@ namespace SmartSearch.Plugin.Client.CustomWidget
             m_btnRefresh.ToolTip = (op & RoiOperations.Refresh) > 0
                 ? UIStrings.TileWidget.Tooltip.Refreshing
                 : UIStrings.TileWidget.Tooltip.Refresh;
-
-            if (status == RoiStatus.Show)
-            {
-                _ = GlobalImage.OverlayCheck;
-            }
-            else
-            {
-                _ = GlobalImage.Overlay;
-            }
         }
 
         private void OnOverlayClicked(object sender, RoutedEventArgs e)
