@@ -14,7 +14,7 @@ namespace SmartSearch.Plugin.Client.CustomWidget
     /// <summary>
     /// CustomWidgetView.xaml 的交互逻辑
     /// </summary>
-    public partial class CamearaTileWidgetView : UserControl
+    public partial class CameraTileWidgetView : UserControl
     {
         /// <summary>
         /// Id of the camera whose cached ROI entry this view shows; an empty Guid until
@@ -50,7 +50,7 @@ namespace SmartSearch.Plugin.Client.CustomWidget
         /// <summary>
         /// Contructor
         /// </summary>
-        public CamearaTileWidgetView()
+        public CameraTileWidgetView()
         {
             InitializeComponent();
 
@@ -238,15 +238,6 @@ namespace SmartSearch.Plugin.Client.CustomWidget
             m_btnRefresh.ToolTip = (op & RoiOperations.Refresh) > 0
                 ? UIStrings.TileWidget.Tooltip.Refreshing
                 : UIStrings.TileWidget.Tooltip.Refresh;
-
-            if (status == RoiStatus.Show)
-            {
-                _ = GlobalImage.OverlayCheck;
-            }
-            else
-            {
-                _ = GlobalImage.Overlay;
-            }
         }
 
         private void OnOverlayClicked(object sender, RoutedEventArgs e)
