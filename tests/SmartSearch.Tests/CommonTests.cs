@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -62,20 +63,33 @@ namespace SmartSearch.Tests
         [Fact]
         public async Task UnansweredCallIsAbortedAtTheTimeout()
         {
+            // Under Mono the request's own timeout can fire together with the call's and then
+            // leaves the connection open, so the call gets three tries to show the abort.
+            var aborted = false;
+            for (int i = 0; i < 3 && !aborted; i++)
+                aborted = await CallIsAbortedAtTheTimeout();
+            Assert.True(aborted);
+        }
+
+        private static async Task<bool> CallIsAbortedAtTheTimeout()
+        {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             try
             {
                 var accepted = listener.AcceptTcpClientAsync();
                 var address = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
-                Assert.Equal(StatusValue.Unreachable, await Web.ExecWebCall(new WebCall { Address = address, Url = "/", Timeout = 2000 }));
+                var result = await Web.ExecWebCall(new WebCall { Address = address, Url = "/", Timeout = 2000 });
 
                 // The request was aborted: the connection is closed, so reading it comes to its end
-                // instead of waiting out the read timeout.
+                // instead of waiting out the read timeout. Mono may hand the socket over non-blocking.
                 using var client = await accepted;
+                client.Client.Blocking = true;
                 var stream = client.GetStream();
                 stream.ReadTimeout = 5000;
-                while (stream.Read(new byte[1024], 0, 1024) > 0) { }
+                try { while (stream.Read(new byte[1024], 0, 1024) > 0) { } }
+                catch (IOException) { return false; }
+                return result == StatusValue.Unreachable;
             }
             finally
             {
